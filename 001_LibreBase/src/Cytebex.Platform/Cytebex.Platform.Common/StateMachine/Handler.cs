@@ -1,0 +1,3 @@
+namespace Cytebex.Platform.Common.StateMachine;
+
+public delegate void Handler(Context context);

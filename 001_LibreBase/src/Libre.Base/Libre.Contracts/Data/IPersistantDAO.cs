@@ -1,0 +1,7 @@
+namespace Cytebex.Core.Data;
+
+public interface IPersistantDAO
+{
+    void Save();
+    Task SaveAsync();
+}

@@ -1,0 +1,33 @@
+namespace Cytebex.Core.Logging;
+
+public enum LogCategoryEnum
+{
+    GENERAL = 0,
+    DEVICE_IO = 1,
+    PERFORMANCE = 2,
+    REPROVISIONING = 3,
+    NAVIGATION_LOG = 4,
+    ENVIRONMENT = 5,
+    APP_UPGRADE = 6,
+    BACKGROUND = 7,
+    REACHABILITY = 8,
+    UPLOAD_LOG = 9,
+    LIFECYCLE = 10,
+    UPLOAD_SR = 11,
+    COMPLIANCE = 12,
+    REFRESH_CERTIFICATE = 13,
+    REFRESH_PIR = 14,
+    REFRESH_RELATIONSHIP = 15,
+    LOCALIZATION = 16,
+    ETP = 17,
+    PROFILE_UPDATE = 18,
+    CDN = 19,
+    WEB_VIEW = 20,
+    PUSH_NOTIFICATION = 21,
+    EHD = 22,
+    CHECK_LAST_CMD = 23,
+    RECORD_SYMPTOMS = 24,
+    SEGMENTATION = 25,
+    INAPPUPDATE = 26,
+    EXCEPTION = 27
+}

@@ -1,0 +1,8 @@
+namespace Cytebex.Core.TimeProvider;
+
+public interface ITimeProvider
+{
+    DateTimeOffset Now { get; }
+
+    DateTimeOffset UtcNow { get; }
+}

@@ -1,0 +1,7 @@
+namespace Cytebex.Core.Event;
+
+public enum ThreadOption
+{
+   PublisherThread,
+   UIThread,
+}

@@ -1,0 +1,7 @@
+using Cytebex.Core.Event;
+
+namespace Cytebex.Platform.IMD.Communication;
+
+public class ReconnectingEvent : BaseEvent
+{
+}

@@ -1,0 +1,57 @@
+using Newtonsoft.Json;
+
+namespace Cytebex.Platform.IMD.Data;
+
+
+public class DeviceData : IDeviceData
+{
+    [JsonProperty(PropertyName = "relationshipKey")]
+    public string RelationshipKey { get; set; }
+
+    [JsonProperty(PropertyName = "serialNumber")]
+    public string SerialNumber { get; set; }
+
+    [JsonProperty(PropertyName = "modelNumber")] 
+    public string ModelNumber { get; set; }
+
+    [JsonProperty(PropertyName = "dimVersion")]
+    public string DimVersion { get; set; }
+
+    [JsonProperty(PropertyName = "bleIdentifier")]
+    public string BleIdentifier { get; set; }
+
+    [JsonProperty(PropertyName = "relationshipTimestamp")]
+    public long RelationshipTimestamp { get; set; }
+
+    [JsonProperty(PropertyName = "deviceAtERI")]
+    public bool DeviceAtERI { get; set; }
+
+    [JsonProperty(PropertyName = "bonded")]
+    public bool Bonded { get; set; }
+
+    [JsonProperty(PropertyName = "serviceApp")]
+    public bool ServiceApp { get; set; }
+
+    [JsonProperty(PropertyName = "authenticationKey")]
+    public string AuthenticationKey { get; set; }
+
+    [JsonProperty(PropertyName = "fwVersion")]
+    public string FwVersion { get; set; }
+
+    [JsonProperty(PropertyName = "implantableDeviceType")]
+    public int ImplantableDeviceType { get; set; }
+
+    public override string ToString()
+    {
+        return $"DeviceData [" +
+               $"SerialNumber={SerialNumber} " +
+               $"ModelNumber={ModelNumber} " +
+               $"FwVersion='{FwVersion}' " +
+               $"DimVersion='{DimVersion}' " +
+               $"BleIdentifier='{BleIdentifier}' " +
+               $"DeviceAtERI='{DeviceAtERI}' " +
+               $"Bonded='{Bonded}' " +
+               $"ServiceApp='{ServiceApp}' " +
+               $"DeviceType='{ImplantableDeviceType}']";
+    }
+}

@@ -1,0 +1,8 @@
+using Cytebex.Core.Event;
+
+namespace Cytebex.Platform.IMD.Shared.Workflow.Communication
+{
+    public class SocketReconnectingEvent : BaseEvent
+    {
+    }
+}

@@ -1,0 +1,5 @@
+namespace Cytebex.Platform.IMD.Workflow.Commands;
+
+public class WorkflowSuccessCmd : BaseCmd
+{
+}

@@ -1,0 +1,88 @@
+using Cytebex.Core.Extensions;
+using Cytebex.Core.Logging;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Encodings;
+using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Security;
+using System.Security.Cryptography.X509Certificates;
+
+namespace Cytebex.Platform.Security
+{
+    public partial class Security : ISecurity
+    {
+        public X509Certificate2 CreateX509CertificateFromPem(string certPem, string privateKeyString)
+        {
+            var certBytes = certPem.Base64UrlSafeDecode();
+            var certString = System.Text.Encoding.UTF8.GetString(certBytes);
+
+            return X509Certificate2.CreateFromPem(certString.AsSpan(), privateKeyString.AsSpan());
+        }
+
+        public AsymmetricKeyParameter LoadRsaPublicKey(bool isPrivate, string mod, string exp)
+        {
+            var modulus = new BigInteger(1, System.Convert.FromBase64String(mod));
+            var exponent = new BigInteger(1, System.Convert.FromBase64String(exp));
+            var rsaKeyParams = new RsaKeyParameters(isPrivate, modulus, exponent);
+            return rsaKeyParams;
+        }
+
+        public byte[] RsaEncrypt(AsymmetricKeyParameter keyParameters, byte[] secretMessage)
+        {
+            if(keyParameters == null)
+            {
+                throw new ArgumentException("RSA key is null");
+            }
+
+            if (secretMessage == null || secretMessage.Length == 0)
+            {
+                return secretMessage;
+            }
+
+            try
+            {
+                var cipher = new Pkcs1Encoding(new RsaEngine());
+                cipher.Init(true, keyParameters);
+                byte[] result = cipher.ProcessBlock(secretMessage, 0, secretMessage.Length);
+
+                return result;
+            }
+            catch (Exception ex) when (ex is CryptoException || ex is GeneralSecurityException)
+            {
+                const string DetailedMessage = "Exception encountered while performing RSA encryption";
+                Log.Exception(DetailedMessage, ex);
+                return null;
+            }            
+        }
+
+        public byte[] RsaDecrypt(AsymmetricKeyParameter keyParameters, byte[] encryptedMessage)
+        {
+            if (keyParameters == null)
+            {
+                throw new ArgumentException("RSA key is null");
+            }
+
+            if (encryptedMessage == null || encryptedMessage.Length == 0)
+            {
+                return encryptedMessage;
+            }
+
+            try
+            {
+                var cipher = new Pkcs1Encoding(new RsaEngine());
+                cipher.Init(false, keyParameters);
+                byte[] result = cipher.ProcessBlock(encryptedMessage, 0, encryptedMessage.Length);
+
+                return result;
+            }
+            catch (Exception ex) when (ex is CryptoException || ex is GeneralSecurityException)
+            {
+                const string DetailedMessage = "Exception encountered while performing RSA decryption";
+                Log.Exception(DetailedMessage, ex);
+                return null;
+            }
+            
+        }
+    }
+}

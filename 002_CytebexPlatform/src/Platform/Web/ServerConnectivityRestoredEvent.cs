@@ -1,0 +1,12 @@
+using Cytebex.Core.Event;
+
+namespace Cytebex.Platform.Web
+{
+  public class ServerConnectivityRestoredEvent : BaseEvent
+  {
+    public ServerConnectivityRestoredEvent()
+    {
+     
+    }
+  }
+}

@@ -1,0 +1,11 @@
+using Cytebex.Core.Logging;
+
+namespace Cytebex.Platform.IMD.Workflow.Exceptions
+{
+    public class BluetoothOffException : WorkflowExecutionException
+    {
+        public BluetoothOffException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using Cytebex.Core.Data;
+
+namespace Cytebex.Shared.PushNotificationService.Data;
+public interface IPushNotificationDAO : IPersistantDAO
+{
+    public IPushNotificationData PushNotificationData { get; }
+}
+
+public interface IPushNotificationData
+{
+    public bool PushNotificationTokenRegistered { get; set; }
+    public string PushNotificationToken { get; set; }
+}

@@ -1,0 +1,12 @@
+using Cytebex.Core.Data;
+using System.Collections.Generic;
+namespace Cytebex.Shared.Data
+{
+    public interface IEHDUsageDAO : IPersistantDAO
+    {
+        void DeleteAll();
+        IEnumerable<EhdUsageData> GetAllEHDUsagePermissions();
+        IEnumerable<EhdUsageData> GetAllEnabledEHDUsagePermissions();
+        IEnumerable<EhdUsageData> AddAll(IEnumerable<EhdUsageData> list);
+    }
+}
