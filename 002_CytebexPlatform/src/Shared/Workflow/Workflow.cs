@@ -4,7 +4,6 @@ using System.Linq;
 using Cytebex.Core.Extensions;
 using Cytebex.Core.Logging;
 using Cytebex.Core.Repository;
-using Cytebex.Core.Shared;
 using Cytebex.Platform.IMD.Data;
 using Cytebex.Platform.IMD.Workflow.Communication;
 using Cytebex.Platform.IMD.Workflow.Commands;

@@ -9,6 +9,7 @@ public enum LogLevel
     Phi = 1 << 3,    // PHI Logs
     Verify = 1 << 4,    // Verify Logs
     Init = 1 << 5,    // Init Logs
+    Trace = 1 << 6,    // BLE proxy trace Logs
     All = Info | Debug | Error | Verify | Init,  // All levels except PHI
     Verbose = All,
     NonVerbose = All & ~Debug

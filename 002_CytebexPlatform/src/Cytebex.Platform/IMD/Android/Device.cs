@@ -3,15 +3,11 @@ using AbtBleCommProxy;
 using Cytebex.Core.Data;
 using Cytebex.Core.Event;
 using Cytebex.Core.Logging;
-using Cytebex.Core.Notifications;
 using Cytebex.Core.Repository;
 using Cytebex.Core.Utils;
 using Cytebex.Platform.Common;
 using Cytebex.Platform.IMD.Communication;
 using Cytebex.Platform.IMD.Data;
-using Cytebex.Platform.IMD.Helper;
-using Cytebex.Platform.IMD.Workflow.Dex;
-using Cytebex.Platform.IMD.Workflow.Interrogator;
 using Cytebex.Platform.IMD.Workflow.Communication;
 using Android.OS;
 using CommunityToolkit.Mvvm.Messaging;
@@ -20,7 +16,6 @@ using Java.Security;
 using Exception = System.Exception;
 using Cytebex.Platform.Permissions;
 using Java.Util;
-using Cytebex.Core.Networking;
 
 namespace Cytebex.Platform.IMD
 {

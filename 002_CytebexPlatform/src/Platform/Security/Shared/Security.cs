@@ -1,5 +1,4 @@
 using Cytebex.Core.Data;
-using Cytebex.Core.Diagnostics;
 using Cytebex.Core.Extensions;
 using Cytebex.Core.Logging;
 using Cytebex.Platform.Security.Data;

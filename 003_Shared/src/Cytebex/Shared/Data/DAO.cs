@@ -5,9 +5,7 @@ using Cytebex.Core.Data;
 using Cytebex.Core.Logging;
 using Cytebex.Core.Repository;
 using Cytebex.Platform.Security;
-using Cytebex.Shared.Extensions;
 using Cytebex.Shared.Data.Storage;
-using Cytebex.Core.Exception;
 using Cytebex.Core.Extensions;
 using Newtonsoft.Json;
 

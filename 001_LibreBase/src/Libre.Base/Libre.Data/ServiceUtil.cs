@@ -1,0 +1,9 @@
+namespace Cytebex.Core.Repository;
+
+/// <summary>
+/// Service locator: answers from the same registrations as <see cref="Data.Repository"/>
+/// </summary>
+public static class ServiceUtil
+{
+    public static T Get<T>() where T : class => Data.Repository.Get<T>();
+}

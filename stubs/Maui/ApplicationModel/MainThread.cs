@@ -1,0 +1,23 @@
+// Stand-in for Microsoft.Maui.ApplicationModel.MainThread (MAUI Essentials):
+// the phone's UI thread is one background thread that runs the actions in the order they are given.
+using System.Collections.Concurrent;
+
+namespace Microsoft.Maui.ApplicationModel;
+
+public static class MainThread
+{
+    private static readonly BlockingCollection<Action> Actions = new();
+
+    static MainThread()
+    {
+        new Thread(() =>
+        {
+            foreach (var action in Actions.GetConsumingEnumerable())
+            {
+                action();
+            }
+        }) { IsBackground = true, Name = "MainThread" }.Start();
+    }
+
+    public static void BeginInvokeOnMainThread(Action action) => Actions.Add(action);
+}
