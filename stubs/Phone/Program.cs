@@ -2,10 +2,11 @@
 // on the console as the phone's log would, and takes one command a line, from the arguments or from standard input.
 using System.Diagnostics;
 using Cytebex.Core.Logging;
-using Cytebex.Platform;
+using Cytebex.Phone;
 
 Log.Logging.AddListener(new ConsoleTraceListener());
-new MainApplication().OnCreate();
+Phone.Start(Environment.GetEnvironmentVariable("CYTEBEX_HOME") ??
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".cytebex"));
 
 var commands = args.Length > 0 ? args : ReadLines();
 foreach (var line in commands)

@@ -5,17 +5,19 @@ using Cytebex.Platform;
 namespace Cytebex.Tests;
 
 /// <summary>
-/// Starts the app as the phone does, in a fresh app-data folder
+/// Starts the app as the phone does, in an emptied app-data folder of this test run
 /// </summary>
 public static class TestApp
 {
+    public static readonly string Home = Path.Combine(Path.GetTempPath(), "cytebex-tests", Environment.ProcessId.ToString());
+
     public static MainApplication Start()
     {
-        var home = Path.Combine(Path.GetTempPath(), "cytebex-tests", Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(home);
-        Environment.SetEnvironmentVariable("CYTEBEX_HOME", home);
-        var app = new MainApplication();
-        app.OnCreate();
-        return app;
+        if (Directory.Exists(Home))
+        {
+            Directory.Delete(Home, true);
+        }
+
+        return Phone.Phone.Start(Home);
     }
 }

@@ -82,12 +82,12 @@ namespace Cytebex.Platform.Localize
                     var newFilename = filename.Replace(TempFileExtension, string.Empty);
                     try
                     {
-                        if (File.Exists(newFilename))
+                        if (System.IO.File.Exists(newFilename))
                         {
-                            File.Delete(newFilename);
+                            System.IO.File.Delete(newFilename);
                         }
-                        File.Copy(filename, newFilename);
-                        File.Delete(filename);
+                        System.IO.File.Copy(filename, newFilename);
+                        System.IO.File.Delete(filename);
                     }
                     catch (IOException e)
                     {

@@ -1,5 +1,4 @@
 using Android.Content;
-using Microsoft.Maui.Platform;
 using Newtonsoft.Json;
 
 namespace Cytebex.Platform.Data

@@ -20,6 +20,22 @@ namespace Cytebex.Platform.Security
             return X509Certificate2.CreateFromPem(certString.AsSpan(), privateKeyString.AsSpan());
         }
 
+        public bool VerifySignature(string certificatePem, byte[] content, byte[] signature)
+        {
+            try
+            {
+                using var certificate = X509Certificate2.CreateFromPem(certificatePem);
+                using var rsa = certificate.GetRSAPublicKey();
+
+                return rsa != null && rsa.VerifyData(content, signature, System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
+            }
+            catch (System.Security.Cryptography.CryptographicException ex)
+            {
+                Log.Exception("Signature verification failed", ex);
+                return false;
+            }
+        }
+
         public AsymmetricKeyParameter LoadRsaPublicKey(bool isPrivate, string mod, string exp)
         {
             var modulus = new BigInteger(1, System.Convert.FromBase64String(mod));

@@ -2,7 +2,6 @@ using Cytebex.Core.Data;
 using Cytebex.Core.Extensions;
 using Cytebex.Core.Logging;
 using Cytebex.Platform.Security.Data;
-using Cytebex.Platform.Security.Data.Utility;
 using Org.BouncyCastle.Asn1.X9;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Engines;

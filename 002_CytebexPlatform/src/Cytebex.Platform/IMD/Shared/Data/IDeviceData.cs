@@ -2,6 +2,24 @@ using Newtonsoft.Json;
 
 namespace Cytebex.Platform.IMD.Data;
 
+/// <summary>
+/// The paired implant's identity and bond, as the app keeps it
+/// </summary>
+public interface IDeviceData
+{
+    string RelationshipKey { get; set; }
+    string SerialNumber { get; set; }
+    string ModelNumber { get; set; }
+    string DimVersion { get; set; }
+    string BleIdentifier { get; set; }
+    long RelationshipTimestamp { get; set; }
+    bool DeviceAtERI { get; set; }
+    bool Bonded { get; set; }
+    bool ServiceApp { get; set; }
+    string AuthenticationKey { get; set; }
+    string FwVersion { get; set; }
+    int ImplantableDeviceType { get; set; }
+}
 
 public class DeviceData : IDeviceData
 {

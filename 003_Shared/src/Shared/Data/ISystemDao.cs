@@ -1,0 +1,9 @@
+using Cytebex.Core.Data;
+
+namespace Cytebex.Shared.Data
+{
+    public interface ISystemDAO : IPersistantDAO
+    {
+        ISystemData SystemData { get; }
+    }
+}

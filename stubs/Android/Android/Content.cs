@@ -1,0 +1,7 @@
+// Stand-in for Android.Content (Android): the application context.
+namespace Android.Content
+{
+    public class Context
+    {
+    }
+}
