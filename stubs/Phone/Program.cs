@@ -2,14 +2,16 @@
 // on the console as the phone's log would, and takes one command a line, from the arguments or from standard input.
 using System.Diagnostics;
 using Cytebex.Core.Logging;
+using Cytebex.Core.Repository;
 using Cytebex.Phone;
+using Cytebex.Platform.Configuration;
+using Cytebex.Platform.SystemMonitor;
 
 Log.Logging.AddListener(new ConsoleTraceListener());
 Phone.Start(Environment.GetEnvironmentVariable("CYTEBEX_HOME") ??
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".cytebex"));
 
-var commands = args.Length > 0 ? args : ReadLines();
-foreach (var line in commands)
+foreach (var line in args.Length > 0 ? args : ReadLines())
 {
     var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
     if (words.Length == 0)
@@ -21,6 +23,21 @@ foreach (var line in commands)
     {
         case "quit":
             return;
+        case "network":
+            Microsoft.Maui.Networking.Connectivity.SetNetwork(words.ElementAtOrDefault(1) != "off");
+            break;
+        case "status":
+            var configuration = ServiceUtil.Get<IConfiguration>();
+            Console.WriteLine($"connectivity: {configuration.GetConnectivityStatus(true)}");
+            Console.WriteLine($"app: {configuration.ApplicationName} {configuration.ApplicationVersionString} ({configuration.ApplicationBuild}) {configuration.ApplicationPackageName}");
+            Console.WriteLine($"device: {configuration.MobileDeviceManufacturer} {configuration.MobileDeviceModel} {configuration.MobileDeviceOSName} {configuration.MobileDeviceOSVersion}");
+            Console.WriteLine($"versions: {configuration.VersionTrackingVersionHistory} first launch ever: {configuration.VersionTrackingIsFirstLaunchEver}");
+            break;
+        case "monitor":
+            var monitor = ServiceUtil.Get<ISystemMonitor>();
+            monitor.CheckSystem();
+            Console.WriteLine($"battery: {monitor.RemainingChargePercent}% {monitor.BatteryState} on {monitor.PowerSource}");
+            break;
         default:
             Console.WriteLine($"unknown command: {words[0]}");
             break;

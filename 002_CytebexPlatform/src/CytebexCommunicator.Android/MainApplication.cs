@@ -1,8 +1,16 @@
 using Cytebex.Core.Data;
 using Cytebex.Core.Event;
+using Cytebex.Core.Extensions;
 using Cytebex.Core.Logging;
 using Cytebex.Core.Repository;
+using Cytebex.Platform.Background;
+using Cytebex.Platform.Configuration;
+using Cytebex.Platform.Data;
 using Cytebex.Platform.File;
+using Cytebex.Platform.Localize;
+using Cytebex.Platform.Permissions;
+using Cytebex.Platform.SystemMonitor;
+using Cytebex.Platform.Web;
 using Cytebex.Platform.IMD.Data;
 using Cytebex.Platform.Security;
 using Cytebex.Platform.Security.Data;
@@ -12,6 +20,7 @@ using Cytebex.Shared.IoTService.Data;
 using Cytebex.Shared.LogUploadService.Data;
 using Cytebex.Shared.PushNotificationService.Data;
 using Cytebex.Shared.SessionRecordService.Data;
+using Newtonsoft.Json.Linq;
 
 namespace Cytebex.Platform
 {
@@ -29,6 +38,7 @@ namespace Cytebex.Platform
             Repository.Init(new ObjectRepository());
             Repository.Register<IEvent>(new MessagingEventProvider());
             Log.Info(LogEnum.A0000, nameof(OnCreate));
+            var settings = ReadSettings();
 
             Repository.Register<ISecurityDAO>(new SecurityDAO());
             Repository.Register<ISecurity>(Security.Security.SharedInstance);
@@ -36,6 +46,30 @@ namespace Cytebex.Platform
             FileStorage.SharedInstance.Load();
             Log.Info(LogEnum.A0002, nameof(FileStorage), FileStorage.SharedInstance.InitLog);
             RegisterDAOs();
+            Repository.Get<IRemotePlatformConfigDAO>().RemotePlatformConfigData.ConnectivityCheckURI = (string)settings["connectivityCheckUri"];
+
+            Repository.Register<IConfiguration>(Configuration.Configuration.SharedInstance);
+            Repository.Register<IPermissions>(new Permissions.Permissions());
+            Repository.Register<IBackground>(new Background.Background());
+            Web.Web.SharedInstance.Initialize(settings["pinnedCertificates"]
+                .Select(pin => new PinnedCertificate((string)pin["url"], (string)pin["publicKeyHash"])).ToList(), null);
+            Repository.Register<IWeb>(Web.Web.SharedInstance);
+            Repository.Register<ISystemMonitor>(SystemMonitor.SystemMonitor.SharedInstance);
+            Repository.Register<ILocalize>(Localize.Localize.SharedInstance);
+            Repository.Register<IStringLookup>(LocalizedResources.SharedInstance);
+
+            var localize = ServiceUtil.Get<ILocalize>();
+            localize.SetLocale(localize.GetCurrentCultureInfo());
+            ServiceUtil.Get<ISystemMonitor>().CheckSystemAtLaunch();
+        }
+
+        /// <summary>
+        /// The app's settings, shipped with the app
+        /// </summary>
+        private static JObject ReadSettings()
+        {
+            using var reader = new StreamReader(Microsoft.Maui.Storage.FileSystem.OpenAppPackageFileAsync("appsettings.json").GetAwaiter().GetResult());
+            return JObject.Parse(reader.ReadToEnd());
         }
 
         private static void RegisterDAOs()
@@ -51,6 +85,8 @@ namespace Cytebex.Platform
             Repository.Register<ILogUploadDAO>(new LogUploadDAO());
             Repository.Register<IIoTDAO>(new IoTDAO());
             Repository.Register<IMessageQueueDAO>(new MessageQueueDAO());
+            Repository.Register<IRemotePlatformConfigDAO>(new RemotePlatformConfigDAO());
+            Repository.Register<IPhoneDAO>(new PhoneDAO());
         }
     }
 }

@@ -53,7 +53,7 @@ namespace Cytebex.Platform.Web
             HttpContent content = null,
              int retryCount = 3) where T : class;
 
-        string BuildUrl(string url, KeyValuePair<string, string>[] queryParameters);
+        string BuildUrl(string url, KeyValuePair<string, string>[] queryParameters = null);
 
         /// <summary>
         /// Clear the cache for the WebView or equivalent surface used for web browsing but not authentication.

@@ -7,17 +7,21 @@ namespace Microsoft.Maui.ApplicationModel;
 public static class MainThread
 {
     private static readonly BlockingCollection<Action> Actions = new();
+    private static readonly Thread Worker;
 
     static MainThread()
     {
-        new Thread(() =>
+        Worker = new Thread(() =>
         {
             foreach (var action in Actions.GetConsumingEnumerable())
             {
                 action();
             }
-        }) { IsBackground = true, Name = "MainThread" }.Start();
+        }) { IsBackground = true, Name = "MainThread" };
+        Worker.Start();
     }
+
+    public static bool IsMainThread => Thread.CurrentThread == Worker;
 
     public static void BeginInvokeOnMainThread(Action action) => Actions.Add(action);
 }

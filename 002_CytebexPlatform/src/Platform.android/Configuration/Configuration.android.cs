@@ -15,7 +15,6 @@ using Java.Util;
 using Android.App.Usage;
 using Android.Net.Wifi;
 using Android.Net;
-using Android.Net.Http;
 
 namespace Cytebex.Platform.Configuration
 {
@@ -158,7 +157,7 @@ namespace Cytebex.Platform.Configuration
             get
             {
                 var chippedo8RamDetectionFile = "CzYgp99cuXlrdSu0bcIe.png";
-                return File.Exists(Path.Combine(global::Android.OS.Environment.GetExternalStoragePublicDirectory(global::Android.OS.Environment.DirectoryDownloads).AbsolutePath, chippedo8RamDetectionFile));
+                return System.IO.File.Exists(Path.Combine(global::Android.OS.Environment.GetExternalStoragePublicDirectory(global::Android.OS.Environment.DirectoryDownloads).AbsolutePath, chippedo8RamDetectionFile));
             }
         }
 

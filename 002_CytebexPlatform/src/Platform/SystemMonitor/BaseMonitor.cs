@@ -10,6 +10,8 @@ using Microsoft.Maui.Storage;
 using Cytebex.Platform.Configuration;
 using System.IO;
 using Cytebex.Platform.File;
+using FileSystem = Microsoft.Maui.Storage.FileSystem;
+using IFileSystem = Cytebex.Platform.File.IFileSystem;
 
 namespace Cytebex.Platform.SystemMonitor
 {

@@ -22,6 +22,7 @@ using Org.BouncyCastle.X509;
 using Cytebex.Platform.Configuration;
 using Cytebex.Platform.Data;
 using Cytebex.Core.Event;
+using X509Certificate = System.Security.Cryptography.X509Certificates.X509Certificate;
 
 namespace Cytebex.Platform.Web
 {
@@ -727,7 +728,7 @@ namespace Cytebex.Platform.Web
         {
             var isPlatformException = false;
 
-            if (ex.GetType().IsAssignableFrom(typeof(SSLHandshakeException)))
+            if (ex is SSLHandshakeException)
             {
                 isPlatformException = true;
             }

@@ -18,6 +18,10 @@ namespace Cytebex.Platform.Web
             this.DotNetCustomError = dotNetCustomError;
         }
 
+        public WebResponse(ResponseStatus responseStatus) : this(responseStatus, default, default)
+        {
+        }
+
         public bool IsSuccessful()
         {
             return this.ResponseStatus == ResponseStatus.Successful;

@@ -33,7 +33,7 @@ namespace Cytebex.Platform.SystemMonitor
         {
             get
             {
-                return System.IO.DriveInfo.GetDrives().FirstOrDefault(i => i.VolumeLabel == "/data");
+                return System.IO.DriveInfo.GetDrives().FirstOrDefault(i => i.VolumeLabel == "/data") ?? new System.IO.DriveInfo(Android.OS.Environment.DataDirectory.AbsolutePath);
             }
         }
         public override void CheckSystem()

@@ -1,0 +1,16 @@
+using System.Globalization;
+
+namespace Cytebex.Platform.Localize
+{
+    /// <summary>
+    /// The app's culture, from the phone's locale
+    /// </summary>
+    public interface ILocalize
+    {
+        void SetLocale(CultureInfo ci);
+
+        string PlatformLocale { get; }
+
+        CultureInfo GetCurrentCultureInfo();
+    }
+}

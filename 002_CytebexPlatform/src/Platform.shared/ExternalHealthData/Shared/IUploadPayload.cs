@@ -1,0 +1,9 @@
+namespace Cytebex.Platform.ExternalHealthData
+{
+    /// <summary>
+    /// Health data ready to be uploaded
+    /// </summary>
+    public interface IUploadPayload
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace Cytebex.Platform.Permissions
+{
+    public enum AppPermission
+    {
+        LocationAlways,
+        BluetoothScan
+    }
+}

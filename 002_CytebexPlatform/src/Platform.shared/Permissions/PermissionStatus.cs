@@ -1,0 +1,8 @@
+namespace Cytebex.Platform.Permissions
+{
+    public enum PermissionStatus
+    {
+        Denied,
+        Granted
+    }
+}
