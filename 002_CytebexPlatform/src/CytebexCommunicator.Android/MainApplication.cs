@@ -46,7 +46,9 @@ namespace Cytebex.Platform
             FileStorage.SharedInstance.Load();
             Log.Info(LogEnum.A0002, nameof(FileStorage), FileStorage.SharedInstance.InitLog);
             RegisterDAOs();
-            Repository.Get<IRemotePlatformConfigDAO>().RemotePlatformConfigData.ConnectivityCheckURI = (string)settings["connectivityCheckUri"];
+            var remotePlatformConfig = Repository.Get<IRemotePlatformConfigDAO>();
+            remotePlatformConfig.RemotePlatformConfigData.ConnectivityCheckURI = (string)settings["connectivityCheckUri"];
+            remotePlatformConfig.Save();
 
             Repository.Register<IConfiguration>(Configuration.Configuration.SharedInstance);
             Repository.Register<IPermissions>(new Permissions.Permissions());
