@@ -1,3 +1,4 @@
+using Cytebex.Shared.CDNService.Data;
 namespace Cytebex.Shared.MerlinDotNetService.Data;
 
 public interface IBaseUpgradeResponse
