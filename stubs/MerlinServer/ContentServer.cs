@@ -67,10 +67,14 @@ internal sealed class ContentServer(MerlinServer server)
         return Reply.Json(new { encodedContent, signature = server.Keys.Sign(encodedContent) });
     }
 
-    /// <summary>The strings of a language as a .resources file; 404 for a language it does not hold.</summary>
-    public Reply Strings(string language)
+    /// <summary>
+    /// The strings file "{baseName}.{language}.resources" (the name the app's resource manager looks for) built
+    /// with a ResourceWriter; 404 for a language it does not hold.
+    /// </summary>
+    public Reply Strings(string file)
     {
-        if (!StringsByLanguage.TryGetValue(language, out var strings))
+        var parts = file.Split('.');
+        if (parts.Length != 3 || parts[2] != "resources" || !StringsByLanguage.TryGetValue(parts[1], out var strings))
         {
             throw ApiError.NotFound();
         }

@@ -68,7 +68,7 @@ internal sealed class Host(MerlinServer server)
         Reply reply;
         try
         {
-            reply = await RouteAsync(context);
+            reply = server.TakeUnavailableRequest() ? Reply.Text("maintenance") with { Status = 503 } : await RouteAsync(context);
         }
         catch (ApiError error)
         {
@@ -101,8 +101,8 @@ internal sealed class Host(MerlinServer server)
                 return Reply.Text("ok");
             case ["cdn", "environment"] when get:
                 return content.Environment();
-            case ["content", "strings", var language] when get:
-                return content.Strings(language);
+            case ["content", "strings", var file] when get:
+                return content.Strings(file);
             case ["content", "appversion"] when get:
                 return content.AppVersions();
             case ["content", var page] when get:

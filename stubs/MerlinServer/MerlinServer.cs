@@ -35,7 +35,7 @@ public sealed class MerlinServer : IDisposable
     internal readonly string CertificateRefreshToken = Guid.NewGuid().ToString("N");
     private Host host;
 
-    /// <summary>The port it serves on, once started.</summary>
+    /// <summary>The port it serves on while started, else 0.</summary>
     public int Port { get; private set; }
 
     /// <summary>https://127.0.0.1:port</summary>
@@ -57,6 +57,9 @@ public sealed class MerlinServer : IDisposable
     /// <summary>Base64 SHA-256 of the TLS certificate's SubjectPublicKeyInfo, as Web.cs computes pins.</summary>
     public string TlsPin => Keys.TlsPin;
 
+    /// <summary>How many of the next requests it answers 503 Service Unavailable, as during maintenance.</summary>
+    public int UnavailableRequests { get; set; }
+
     /// <summary>How many days the identity certificates it issues are valid.</summary>
     public int CertificateValidityDays { get; set; } = 365;
 
@@ -68,14 +71,29 @@ public sealed class MerlinServer : IDisposable
         host.Start(port);
     }
 
-    /// <summary>Stops serving.</summary>
+    /// <summary>Stops serving; what it keeps stays for the next start.</summary>
     public void Stop()
     {
         host?.Stop();
         host = null;
+        Port = 0;
     }
 
     public void Dispose() => Stop();
+
+    internal bool TakeUnavailableRequest()
+    {
+        lock (Lock)
+        {
+            if (UnavailableRequests == 0)
+            {
+                return false;
+            }
+
+            UnavailableRequests--;
+            return true;
+        }
+    }
 
     /// <summary>Sets up a patient, or replaces the one with the same serial number.</summary>
     public PatientRecord AddPatient(string serialNumber, DateTime dateOfBirth, long userRecordId, string azureId,

@@ -17,7 +17,7 @@ internal sealed class ServerKeys
     /// <summary>The server's EC key ("AliasMerlinDotNetAuthPublicKey" on the app's side).</summary>
     public X509Certificate2 Auth { get; }
 
-    /// <summary>The self-signed TLS certificate for 127.0.0.1.</summary>
+    /// <summary>The self-signed TLS certificate for 127.0.0.1, the same at every start.</summary>
     public X509Certificate2 Tls { get; }
 
     public string TlsPin { get; }
@@ -37,15 +37,11 @@ internal sealed class ServerKeys
         authRequest.CertificateExtensions.Add(new X509KeyUsageExtension(IssuedKeyUsage, true));
         Auth = Persist(authRequest.CreateSelfSigned(now.AddDays(-1), now.AddYears(10)));
 
-        // Self-signed (issuer = subject): Web.cs accepts a pinned certificate's chain errors only then
-        using var tlsKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var tlsRequest = new CertificateRequest("CN=127.0.0.1", tlsKey, HashAlgorithmName.SHA256);
-        var names = new SubjectAlternativeNameBuilder();
-        names.AddIpAddress(System.Net.IPAddress.Loopback);
-        names.AddDnsName("localhost");
-        tlsRequest.CertificateExtensions.Add(names.Build());
-        tlsRequest.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false));
-        Tls = Persist(tlsRequest.CreateSelfSigned(now.AddDays(-1), now.AddYears(1)));
+        // Self-signed (issuer = subject): Web.cs accepts a pinned certificate's chain errors only then. It is fixed
+        // (tls.pem), so that the app's settings can pin it
+        using var tlsPem = new StreamReader(typeof(ServerKeys).Assembly.GetManifestResourceStream("tls.pem"));
+        var pem = tlsPem.ReadToEnd();
+        Tls = Persist(X509Certificate2.CreateFromPem(pem, pem));
         TlsPin = Convert.ToBase64String(SHA256.HashData(Tls.PublicKey.ExportSubjectPublicKeyInfo()));
     }
 

@@ -24,7 +24,7 @@ foreach (var line in args.Length > 0 ? args : ReadLines())
         case "quit":
             return;
         case "network":
-            Microsoft.Maui.Networking.Connectivity.SetNetwork(words.ElementAtOrDefault(1) != "off");
+            Phone.SetNetwork(words.ElementAtOrDefault(1) != "off");
             break;
         case "status":
             var configuration = ServiceUtil.Get<IConfiguration>();
@@ -37,6 +37,30 @@ foreach (var line in args.Length > 0 ? args : ReadLines())
             var monitor = ServiceUtil.Get<ISystemMonitor>();
             monitor.CheckSystem();
             Console.WriteLine($"battery: {monitor.RemainingChargePercent}% {monitor.BatteryState} on {monitor.PowerSource}");
+            break;
+        case "setup":
+            Console.WriteLine(Cloud.Setup(words[1]));
+            break;
+        case "cdn":
+            Console.WriteLine(Cloud.Cdn());
+            break;
+        case "strings":
+            Console.WriteLine(Cloud.Strings(words[1], words.ElementAtOrDefault(2)));
+            break;
+        case "update":
+            if (words.Length > 1)
+            {
+                Phone.Server.AppVersions = new[] { new Stubs.Merlin.AppVersion("Android", Microsoft.Maui.ApplicationModel.AppInfo.PackageName, words[1], "1.0") };
+            }
+
+            Console.WriteLine(Cloud.Update());
+            break;
+        case "store":
+            Console.WriteLine(Cloud.Store());
+            break;
+        case "token":
+            Console.WriteLine(Cloud.Token(words[1]));
+            Console.WriteLine($"server: push token of {Cloud.Serial}: {Phone.Server.FindPatient(Cloud.Serial ?? "")?.PushNotificationToken}");
             break;
         default:
             Console.WriteLine($"unknown command: {words[0]}");

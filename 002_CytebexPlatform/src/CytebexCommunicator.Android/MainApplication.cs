@@ -3,6 +3,7 @@ using Cytebex.Core.Event;
 using Cytebex.Core.Extensions;
 using Cytebex.Core.Logging;
 using Cytebex.Core.Repository;
+using Cytebex.Platform.Azure;
 using Cytebex.Platform.Background;
 using Cytebex.Platform.Configuration;
 using Cytebex.Platform.Data;
@@ -14,10 +15,14 @@ using Cytebex.Platform.Web;
 using Cytebex.Platform.IMD.Data;
 using Cytebex.Platform.Security;
 using Cytebex.Platform.Security.Data;
+using Cytebex.Shared.CDNService;
 using Cytebex.Shared.Data;
 using Cytebex.Shared.Data.Storage;
+using Cytebex.Shared.InAppUpdateService;
 using Cytebex.Shared.IoTService.Data;
 using Cytebex.Shared.LogUploadService.Data;
+using Cytebex.Shared.MerlinDotNetService;
+using Cytebex.Shared.PushNotificationService;
 using Cytebex.Shared.PushNotificationService.Data;
 using Cytebex.Shared.SessionRecordService.Data;
 using Newtonsoft.Json.Linq;
@@ -60,9 +65,24 @@ namespace Cytebex.Platform
             Repository.Register<ILocalize>(Localize.Localize.SharedInstance);
             Repository.Register<IStringLookup>(LocalizedResources.SharedInstance);
 
+            StartCloudServices(settings);
+
             var localize = ServiceUtil.Get<ILocalize>();
             localize.SetLocale(localize.GetCurrentCultureInfo());
             ServiceUtil.Get<ISystemMonitor>().CheckSystemAtLaunch();
+        }
+
+        private static void StartCloudServices(JObject settings)
+        {
+            var merlinDotNet = new MerlinDotNet();
+            Repository.Register<IMerlinDotNet>(merlinDotNet);
+            Repository.Register<IAzure>(new Azure.Azure());
+
+            CDNService.SharedInstance.SetBearerTokens((string)settings["azureDataUrlBearerToken"],
+                settings["prebondingLogUrlBearerTokens"].ToObject<Dictionary<string, string>>());
+            CDNService.SharedInstance.SetScopeId((string)settings["scopeId"]);
+            InAppUpdateService.SharedInstance.Initialize(merlinDotNet);
+            PushNotificationService.SharedInstance.Initialize(merlinDotNet);
         }
 
         /// <summary>

@@ -125,6 +125,7 @@ namespace Cytebex.Shared.ContentService
             catch (Exception ex)
             {
                 Log.Exception("Failed to download strings", ex);
+                isFileExceptionEncountered = true;
             }
             finally
             {

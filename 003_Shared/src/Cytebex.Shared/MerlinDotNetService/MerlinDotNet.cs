@@ -8,6 +8,7 @@ using Cytebex.Core.Data;
 using Cytebex.Core.Extensions;
 using Cytebex.Core.Logging;
 using Cytebex.Core.Repository;
+using Cytebex.Platform.Data;
 using Cytebex.Platform.Security;
 using Cytebex.Platform.Web;
 using Cytebex.Shared.CertificateRefreshService.Data;
@@ -54,8 +55,6 @@ public class MerlinDotNet : IMerlinDotNet
     /// The header that carries the encoded user device info of a log upload.
     /// </summary>
     public const string UserDeviceInfoHeader = "userDeviceInfo";
-
-    private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(60);
 
     private IServerEnvironmentData serverEnvironment;
 
@@ -202,8 +201,10 @@ public class MerlinDotNet : IMerlinDotNet
         }
 
         Log.Info(LogEnum.C1725, nameof(SendAsync), method, url, authHeaderType);
-        var response = await ServiceUtil.Get<IWeb>().ExecuteAsync<T>(method, new Uri(url), cancellationToken, RequestTimeout,
-            headers, content).ConfigureAwait(false);
+        var remoteConfig = Repository.Get<IRemotePlatformConfigDAO>().RemotePlatformConfigData;
+        var response = await ServiceUtil.Get<IWeb>().ExecuteAsync<T>(method, new Uri(url), cancellationToken,
+            TimeSpan.FromSeconds(remoteConfig.GeneralHttpRequestTimeout.Value), headers, content,
+            remoteConfig.GeneralHttpRequestRetryCount.Value).ConfigureAwait(false);
         Log.Info(LogEnum.C1726, nameof(SendAsync), url, response?.ResponseStatus, response?.ResponseCode, response?.DotNetCustomError?.Code);
 
         return response;

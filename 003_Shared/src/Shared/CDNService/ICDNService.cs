@@ -6,7 +6,7 @@ namespace Cytebex.Shared.CDNService
 {
     public interface ICDNService
     {
-        bool SetAzureEnvironment(Environment azureEnvironment);
+        bool SetAzureEnvironment(Data.Environment azureEnvironment);
 
         Task<CDNResponse> RequestAzureConfiguration(string cdnUrl);
 
