@@ -6,24 +6,33 @@ namespace Cytebex.Tests;
 
 public class LoggingTests
 {
-    private sealed class Lines : TraceListener
+    /// <summary>
+    /// The lines of the given ids; the app's background work may log other lines meanwhile
+    /// </summary>
+    private sealed class Lines(params string[] ids) : TraceListener
     {
         public readonly List<string> Written = new();
 
-        public override void Write(string message) => Written.Add(message);
+        public override void Write(string message) => WriteLine(message);
 
-        public override void WriteLine(string message) => Written.Add(message);
+        public override void WriteLine(string message)
+        {
+            if (ids.Any(message.Contains))
+            {
+                lock (Written) Written.Add(message);
+            }
+        }
     }
 
     [Fact]
     public void LineStartsWithItsTimestampAndStaysOnOneLine()
     {
         TestApp.Start();
-        var lines = new Lines();
+        var lines = new Lines(": A0007", "]: failed:");
         Log.Logging.AddListener(lines);
         try
         {
-            Log.Info(LogEnum.S0153, "first\nsecond", 5);
+            Log.Info(LogEnum.A0007, "first\nsecond", 5);
             Log.Exception("failed", new InvalidOperationException("line one\nline two"));
         }
         finally
@@ -32,7 +41,7 @@ public class LoggingTests
         }
 
         Assert.Equal(2, lines.Written.Count);
-        Assert.StartsWith(" S0153", lines.Written[0].Substring(lines.Written[0].IndexOf(':', 20) + 1));
+        Assert.StartsWith(" A0007", lines.Written[0].Substring(lines.Written[0].IndexOf(':', 20) + 1));
         foreach (var line in lines.Written)
         {
             Assert.DoesNotContain('\n', line);
@@ -47,15 +56,15 @@ public class LoggingTests
     public void NonVerboseLoggingDropsDebugOnly()
     {
         TestApp.Start();
-        var lines = new Lines();
+        var lines = new Lines(": A0008", ": A0010", ": A0011");
         Log.Logging.AddListener(lines);
         try
         {
             Log.Logging.SetAppLoggingVerbose(false);
-            Log.Debug(LogEnum.C0001);
-            Log.Verify(LogEnum.C0002);
+            Log.Debug(LogEnum.A0008);
+            Log.Verify(LogEnum.A0010);
             Log.Logging.SetAppLoggingVerbose(true);
-            Log.Debug(LogEnum.C0003);
+            Log.Debug(LogEnum.A0011);
         }
         finally
         {
@@ -64,7 +73,7 @@ public class LoggingTests
         }
 
         Assert.Equal(2, lines.Written.Count);
-        Assert.Contains("[Verify]: C0002", lines.Written[0]);
-        Assert.Contains("[Debug]: C0003", lines.Written[1]);
+        Assert.Contains("[Verify]: A0010", lines.Written[0]);
+        Assert.Contains("[Debug]: A0011", lines.Written[1]);
     }
 }
