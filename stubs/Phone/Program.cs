@@ -10,6 +10,8 @@ using Cytebex.Platform.SystemMonitor;
 Log.Logging.AddListener(new ConsoleTraceListener());
 Phone.Start(Environment.GetEnvironmentVariable("CYTEBEX_HOME") ??
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".cytebex"));
+Bluetooth.PlaceImplants();
+Bluetooth.Show(line => Console.WriteLine(line));
 
 foreach (var line in args.Length > 0 ? args : ReadLines())
 {
@@ -61,6 +63,24 @@ foreach (var line in args.Length > 0 ? args : ReadLines())
         case "token":
             Console.WriteLine(Cloud.Token(words[1]));
             Console.WriteLine($"server: push token of {Cloud.Serial}: {Phone.Server.FindPatient(Cloud.Serial ?? "")?.PushNotificationToken}");
+            break;
+        case "bluetooth":
+            Bluetooth.Turn(words.ElementAtOrDefault(1) != "off");
+            break;
+        case "scan":
+            Bluetooth.Scan(words[1], words.ElementAtOrDefault(2));
+            break;
+        case "connect":
+            Bluetooth.Connect();
+            break;
+        case "disconnect":
+            ServiceUtil.Get<Cytebex.Platform.IMD.IDevice>().Disconnect();
+            break;
+        case "drop":
+            Console.WriteLine(AbtBleCommProxy.Simulation.DropLink() ? "implant drops the link" : "no link to drop");
+            break;
+        case "wait":
+            Thread.Sleep(TimeSpan.FromSeconds(double.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture)));
             break;
         default:
             Console.WriteLine($"unknown command: {words[0]}");

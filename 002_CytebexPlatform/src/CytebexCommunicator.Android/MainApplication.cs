@@ -8,6 +8,7 @@ using Cytebex.Platform.Background;
 using Cytebex.Platform.Configuration;
 using Cytebex.Platform.Data;
 using Cytebex.Platform.File;
+using Cytebex.Platform.IMD;
 using Cytebex.Platform.Localize;
 using Cytebex.Platform.Permissions;
 using Cytebex.Platform.SystemMonitor;
@@ -36,12 +37,18 @@ namespace Cytebex.Platform
     public class MainApplication
     {
         /// <summary>
+        /// The app's event bus and Bluetooth receiver live as long as its process, as its singletons do
+        /// </summary>
+        private static readonly IEvent Events = new MessagingEventProvider();
+        private static readonly BluetoothStateReceiver BluetoothStateReceiver = new();
+
+        /// <summary>
         /// Called once when the app's process starts
         /// </summary>
         public void OnCreate()
         {
             Repository.Init(new ObjectRepository());
-            Repository.Register<IEvent>(new MessagingEventProvider());
+            Repository.Register<IEvent>(Events);
             Log.Info(LogEnum.A0000, nameof(OnCreate));
             var settings = ReadSettings();
 
@@ -66,10 +73,20 @@ namespace Cytebex.Platform
             Repository.Register<IStringLookup>(LocalizedResources.SharedInstance);
 
             StartCloudServices(settings);
+            StartDevice();
 
             var localize = ServiceUtil.Get<ILocalize>();
             localize.SetLocale(localize.GetCurrentCultureInfo());
             ServiceUtil.Get<ISystemMonitor>().CheckSystemAtLaunch();
+        }
+
+        private static void StartDevice()
+        {
+            Repository.Register<IDevice>(Device.SharedInstance);
+            Device.SharedInstance.Initialize();
+            Device.SharedInstance.InitializeBluetoothLibraries();
+            Android.App.Application.Context.RegisterReceiver(BluetoothStateReceiver,
+                new Android.Content.IntentFilter(Android.Bluetooth.BluetoothAdapter.ActionStateChanged));
         }
 
         private static void StartCloudServices(JObject settings)

@@ -1,5 +1,6 @@
 // Stand-in for Android.Content, Android.Content.PM and Android.Content.Res (Android): the application
-// context, answering from this machine. The phone grants every permission the app asks for.
+// context, answering from this machine, and its broadcasts to the receivers the app registers.
+// The phone grants every permission the app asks for.
 using Android.Content.PM;
 using Android.Content.Res;
 
@@ -31,7 +32,34 @@ namespace Android.Content
 
         public Resources Resources { get; } = new();
 
+        private readonly List<(BroadcastReceiver Receiver, IntentFilter Filter)> receivers = new();
+
         public Permission CheckSelfPermission(string permission) => Permission.Granted;
+
+        public Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter)
+        {
+            lock (receivers)
+            {
+                receivers.RemoveAll(registered => registered.Receiver == receiver);
+                receivers.Add((receiver, filter));
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// Delivers the intent to the receivers registered for its action
+        /// </summary>
+        public void SendBroadcast(Intent intent)
+        {
+            List<BroadcastReceiver> matching;
+            lock (receivers)
+            {
+                matching = receivers.Where(registered => registered.Filter.Action == intent.Action).Select(registered => registered.Receiver).ToList();
+            }
+
+            matching.ForEach(receiver => receiver.OnReceive(this, intent));
+        }
 
         public Java.Lang.Object GetSystemService(string name) => name switch
         {
@@ -52,6 +80,41 @@ namespace Android.Content
 
     public class ContentResolver
     {
+    }
+
+    public abstract class BroadcastReceiver : Java.Lang.Object
+    {
+        public abstract void OnReceive(Context context, Intent intent);
+    }
+
+    public class IntentFilter
+    {
+        public IntentFilter(string action)
+        {
+            Action = action;
+        }
+
+        internal string Action { get; }
+    }
+
+    public class Intent
+    {
+        private readonly Dictionary<string, int> extras = new();
+
+        public Intent(string action)
+        {
+            Action = action;
+        }
+
+        public string Action { get; }
+
+        public Intent PutExtra(string name, int value)
+        {
+            extras[name] = value;
+            return this;
+        }
+
+        public int GetIntExtra(string name, int defaultValue) => extras.GetValueOrDefault(name, defaultValue);
     }
 }
 

@@ -69,8 +69,8 @@ namespace Cytebex.Platform.IMD.Workflow.SessionRecord
             CreateChildElement(device, "manufactureDate", sessionData.ManufactureDate);
             CreateChildElement(device, "familyId", sessionData.FamilyId);
             XElement patientData = CreateChildElement(session, "patientData");
-            CreateChildElement(patientData, "patientName", sessionData.PatientId);
-            CreateChildElement(patientData, "patientId", sessionData.PatientName);
+            CreateChildElement(patientData, "patientName", sessionData.PatientName);
+            CreateChildElement(patientData, "patientId", sessionData.PatientId);
             XElement clinicData = CreateChildElement(session, "clinicData");
             CreateChildElement(clinicData, "clinicId", sessionData.ClinicId);
             CreateChildElement(clinicData, "uploadPreference", sessionData.UploadPreference);

@@ -367,7 +367,7 @@ public class CommunicationStateMachine : BaseStateMachine, DeviceEntryDelegate, 
 
             deviceServices.LastDiscovered = discoveryTime;
 
-            AdvertisedDeviceData advertisedDeviceData = ConvertToAdvertisedDeviceData((ushort)args.JunoAlertStatus);
+            AdvertisedDeviceData advertisedDeviceData = nonsecureAdvertisedDeviceData = ConvertToAdvertisedDeviceData((ushort)args.JunoAlertStatus);
 
             deviceEntry = newDeviceEntry;
 

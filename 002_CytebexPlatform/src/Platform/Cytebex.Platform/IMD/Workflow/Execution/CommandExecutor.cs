@@ -938,7 +938,7 @@ namespace Cytebex.Platform.IMD.Workflow.Execution
         {
             Log.Info(LogEnum.S0137, sessionRecordDataSetNameCmd.SnapshotIdentifier);
             currentSnapshotIdentifier = sessionRecordDataSetNameCmd.SnapshotIdentifier;
-            snapshotRepositories.Add(sessionRecordDataSetNameCmd.SnapshotIdentifier, new AttributeRepository());
+            snapshotRepositories[sessionRecordDataSetNameCmd.SnapshotIdentifier] = new AttributeRepository();
             return new ExecutionResult(CommandResult.Completed);
         }
 

@@ -4,7 +4,7 @@ namespace Cytebex.Platform.IMD.Workflow.Execution
 {
     public class ExecutionResult
     {
-        public ExecutionResult(CommandResult commandResult, byte[] responseBytes)
+        public ExecutionResult(CommandResult commandResult, byte[] responseBytes = null)
         {
             CommandResult = commandResult;
             ResponseBytes = responseBytes;

@@ -67,8 +67,8 @@ namespace Cytebex.Platform.IMD.Workflow.Execution.Protocol
 
         public static byte[] EncodeObjectId(ushort value)
         {
-            //Handled 0-255 obj ids here
-            if (value <= byte.MaxValue)
+            //Handled 0-127 obj ids here
+            if (value <= sbyte.MaxValue)
             {
                 return new byte[] { (byte)System.Convert.ToUInt16(value) };
             }
