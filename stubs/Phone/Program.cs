@@ -79,6 +79,18 @@ foreach (var line in args.Length > 0 ? args : ReadLines())
         case "drop":
             Console.WriteLine(AbtBleCommProxy.Simulation.DropLink() ? "implant drops the link" : "no link to drop");
             break;
+        case "interrogate":
+            Console.WriteLine(Interrogation.Interrogate(words.ElementAtOrDefault(1) ?? Path.Combine(AppContext.BaseDirectory, "scripts.json")));
+            break;
+        case "commit":
+            Console.WriteLine(Interrogation.Commit());
+            break;
+        case "record":
+            Console.WriteLine(Interrogation.Workflow.GetRawDeviceData(false));
+            break;
+        case "abort":
+            Interrogation.Workflow.Abort();
+            break;
         case "wait":
             Thread.Sleep(TimeSpan.FromSeconds(double.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture)));
             break;
