@@ -12,6 +12,7 @@ Phone.Start(Environment.GetEnvironmentVariable("CYTEBEX_HOME") ??
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".cytebex"));
 Bluetooth.PlaceImplants();
 Bluetooth.Show(line => Console.WriteLine(line));
+Records.Show(line => Console.WriteLine(line));
 
 foreach (var line in args.Length > 0 ? args : ReadLines())
 {
@@ -86,7 +87,18 @@ foreach (var line in args.Length > 0 ? args : ReadLines())
             Console.WriteLine(Interrogation.Commit());
             break;
         case "record":
-            Console.WriteLine(Interrogation.Workflow.GetRawDeviceData(false));
+            var rawDeviceData = Interrogation.Workflow.GetRawDeviceData(false);
+            Console.WriteLine(rawDeviceData);
+            Console.WriteLine(Records.Enqueue(rawDeviceData));
+            break;
+        case "upload":
+            Console.WriteLine(Records.Upload());
+            break;
+        case "records":
+            Console.WriteLine(Records.Count());
+            break;
+        case "refresh":
+            Console.WriteLine(Records.Refresh(words.ElementAtOrDefault(1)));
             break;
         case "abort":
             Interrogation.Workflow.Abort();

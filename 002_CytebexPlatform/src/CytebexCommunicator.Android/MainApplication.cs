@@ -9,6 +9,7 @@ using Cytebex.Platform.Configuration;
 using Cytebex.Platform.Data;
 using Cytebex.Platform.File;
 using Cytebex.Platform.IMD;
+using Cytebex.Platform.IMD.Communication;
 using Cytebex.Platform.Localize;
 using Cytebex.Platform.Permissions;
 using Cytebex.Platform.SystemMonitor;
@@ -17,6 +18,8 @@ using Cytebex.Platform.IMD.Data;
 using Cytebex.Platform.Security;
 using Cytebex.Platform.Security.Data;
 using Cytebex.Shared.CDNService;
+using Cytebex.Shared.CertificateRefreshService;
+using Cytebex.Shared.CertificateRefreshService.Data;
 using Cytebex.Shared.Data;
 using Cytebex.Shared.Data.Storage;
 using Cytebex.Shared.InAppUpdateService;
@@ -25,6 +28,7 @@ using Cytebex.Shared.LogUploadService.Data;
 using Cytebex.Shared.MerlinDotNetService;
 using Cytebex.Shared.PushNotificationService;
 using Cytebex.Shared.PushNotificationService.Data;
+using Cytebex.Shared.SessionRecordService;
 using Cytebex.Shared.SessionRecordService.Data;
 using Newtonsoft.Json.Linq;
 
@@ -41,6 +45,17 @@ namespace Cytebex.Platform
         /// </summary>
         private static readonly IEvent Events = new MessagingEventProvider();
         private static readonly BluetoothStateReceiver BluetoothStateReceiver = new();
+
+        /// <summary>
+        /// A bond lost on the refresh of its credential ends the Bluetooth session as a lost bond does
+        /// </summary>
+        private static readonly EventRecipient<CertificateRefreshBondLostEvent> BondLostRecipient =
+            new(_ => Events.Publish(new BondLostDisconnectEvent()));
+
+        static MainApplication()
+        {
+            Events.Subscribe(BondLostRecipient);
+        }
 
         /// <summary>
         /// Called once when the app's process starts
@@ -72,8 +87,9 @@ namespace Cytebex.Platform
             Repository.Register<ILocalize>(Localize.Localize.SharedInstance);
             Repository.Register<IStringLookup>(LocalizedResources.SharedInstance);
 
-            StartCloudServices(settings);
+            var merlinDotNet = StartCloudServices(settings);
             StartDevice();
+            StartSessionRecordsAndCertificateRefresh(merlinDotNet, settings);
 
             var localize = ServiceUtil.Get<ILocalize>();
             localize.SetLocale(localize.GetCurrentCultureInfo());
@@ -89,7 +105,7 @@ namespace Cytebex.Platform
                 new Android.Content.IntentFilter(Android.Bluetooth.BluetoothAdapter.ActionStateChanged));
         }
 
-        private static void StartCloudServices(JObject settings)
+        private static IMerlinDotNet StartCloudServices(JObject settings)
         {
             var merlinDotNet = new MerlinDotNet();
             Repository.Register<IMerlinDotNet>(merlinDotNet);
@@ -100,6 +116,19 @@ namespace Cytebex.Platform
             CDNService.SharedInstance.SetScopeId((string)settings["scopeId"]);
             InAppUpdateService.SharedInstance.Initialize(merlinDotNet);
             PushNotificationService.SharedInstance.Initialize(merlinDotNet);
+            return merlinDotNet;
+        }
+
+        private static void StartSessionRecordsAndCertificateRefresh(IMerlinDotNet merlinDotNet, JObject settings)
+        {
+            SessionRecordService.SharedInstance.Initialize(merlinDotNet);
+            Repository.Register<ISessionRecordService>(SessionRecordService.SharedInstance);
+            CertificateRefreshService.SharedInstance.Initialize(merlinDotNet, (int)settings["dpsRetryCount"]);
+            Repository.Register<ICertificateRefreshService>(CertificateRefreshService.SharedInstance);
+
+            // Session records left from an earlier run go when they can
+            TaskUtil.FireAndForget(() => SessionRecordService.SharedInstance.RetryPendingSessionRecordUploadsAsync().GetAwaiter().GetResult(),
+                TaskDescriptor: nameof(ISessionRecordService.RetryPendingSessionRecordUploadsAsync));
         }
 
         /// <summary>
@@ -126,6 +155,7 @@ namespace Cytebex.Platform
             Repository.Register<IMessageQueueDAO>(new MessageQueueDAO());
             Repository.Register<IRemotePlatformConfigDAO>(new RemotePlatformConfigDAO());
             Repository.Register<IPhoneDAO>(new PhoneDAO());
+            Repository.Register<ICertificateRefreshDAO>(new CertificateRefreshDAO());
         }
     }
 }

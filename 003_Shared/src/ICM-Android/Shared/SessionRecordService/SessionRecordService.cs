@@ -672,7 +672,7 @@ namespace Cytebex.Shared.SessionRecordService
                 {
                     Log.Error(LogEnum.C1176, nameof(UploadSessionRecordAsync), sessionRecordEntry.RecordId);
 
-                    Repository.Get<ISessionRecordDAO>().DeleteSessionRecordEntry(sessionRecordEntry.RecordId);
+                    this.DeleteSessionRecordEntry(sessionRecordEntry.RecordId);
                 }
             }
             else
