@@ -53,11 +53,17 @@ public static class Cloud
 
     /// <summary>
     /// The setup screens: the patient (enrolled at the clinic with the phone's date of birth) is validated and
-    /// activated, and the phone keeps what an activated phone holds
+    /// activated, and the phone keeps what an activated phone holds; the server issues the identity certificate
+    /// for the days given, if given
     /// </summary>
-    public static string Setup(string serial)
+    public static string Setup(string serial, int? certificateValidityDays = null)
     {
         Serial = serial;
+        if (certificateValidityDays.HasValue)
+        {
+            Phone.Server.CertificateValidityDays = certificateValidityDays.Value;
+        }
+
         if (Phone.Server.FindPatient(serial) == null)
         {
             var userRecordId = long.Parse(new string(serial.Where(char.IsDigit).DefaultIfEmpty('1').ToArray()), CultureInfo.InvariantCulture) % 1_000_000_000;

@@ -42,7 +42,7 @@ foreach (var line in args.Length > 0 ? args : ReadLines())
             Console.WriteLine($"battery: {monitor.RemainingChargePercent}% {monitor.BatteryState} on {monitor.PowerSource}");
             break;
         case "setup":
-            Console.WriteLine(Cloud.Setup(words[1]));
+            Console.WriteLine(Cloud.Setup(words[1], words.Length > 2 ? int.Parse(words[2], System.Globalization.CultureInfo.InvariantCulture) : null));
             break;
         case "cdn":
             Console.WriteLine(Cloud.Cdn());
