@@ -2,7 +2,6 @@ using Cytebex.Core.Extensions;
 using Cytebex.Core.Logging;
 using Cytebex.Core.Repository;
 using Cytebex.Platform.Security;
-using Cytebex.Shared.IoTService.Security;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Threading.Tasks;

@@ -24,7 +24,7 @@ namespace Cytebex.Platform.File
 
         public IFile CreateFile(string name, CollisionOption option)
         {
-            var file = new File(Path.Combine(FullPath, name));
+            var file = new LocalFile(Path.Combine(FullPath, name));
             if (option == CollisionOption.ReplaceExisting || !file.FileInfo.Exists)
             {
                 file.WriteAllBytes(Array.Empty<byte>());
@@ -34,6 +34,6 @@ namespace Cytebex.Platform.File
         }
 
         public IList<IFile> GetFiles(string searchPattern, SearchOption searchOption) =>
-            Directory.GetFiles(FullPath, searchPattern, searchOption).Select(path => (IFile)new File(path)).ToList();
+            Directory.GetFiles(FullPath, searchPattern, searchOption).Select(path => (IFile)new LocalFile(path)).ToList();
     }
 }

@@ -21,7 +21,6 @@ using Cytebex.Shared.Data;
 using Cytebex.Shared.IoTService.Data;
 using Cytebex.Shared.IoTService.Handlers;
 using Cytebex.Shared.IoTService.Messages;
-using Cytebex.Shared.IoTService.Provisioning;
 using Cytebex.Shared.LogUploadService;
 using Cytebex.Shared.Messages;
 using Cytebex.Shared.Utilities;
@@ -144,7 +143,8 @@ namespace Cytebex.Shared.IoTService
             }
 
             IPhoneData phoneData = Repository.Get<IPhoneDAO>().CurrentPhoneData;
-            phoneData.Clone().ServerRegion = serverRegion;
+            phoneData = phoneData.Clone();
+            phoneData.ServerRegion = serverRegion;
             string phoneDataAsString = GetCurrentPhoneDataAsString(phoneData);
 
             if (string.IsNullOrEmpty(phoneDataAsString))
@@ -1006,7 +1006,7 @@ namespace Cytebex.Shared.IoTService
                 {
                     JObject o = (JObject)JsonConvert.DeserializeObject(kvp.Value);
                     string encodedAleContent = o["encodedContent"].ToString();
-                    string aleType = o["content"].ToString();
+                    string aleType = o["content"]["type"].ToString();
 
                     string aleContent = encodedAleContent.Base64Decode().Utf8Decode().Replace(AzureIdPlaceHolder, this.AzureId, StringComparison.InvariantCulture);
                     Log.Info(LogEnum.C1406, nameof(EnqueueQueuedMessages), aleContent); // Enqueueing IoTHub message

@@ -5,8 +5,6 @@ using Cytebex.Core.Logging;
 using Cytebex.Core.Repository;
 using Cytebex.Platform.File;
 using Cytebex.Platform.Security;
-using Cytebex.Platform.SystemServices;
-using Cytebex.Shared.Activation.ProvCert;
 using Cytebex.Shared.Data;
 using Cytebex.Shared.IoTService;
 using Newtonsoft.Json;

@@ -1,8 +1,8 @@
 namespace Cytebex.Platform.File
 {
-    public class File : IFile
+    public class LocalFile : IFile
     {
-        public File(string fullPath)
+        public LocalFile(string fullPath)
         {
             FullPath = fullPath;
         }
