@@ -80,6 +80,8 @@ internal sealed class Host(MerlinServer server)
         }
 
         context.Response.StatusCode = reply.Status;
+        // No connection outlives its call: each call shows the client certificate the app holds at that time
+        context.Response.Headers.Connection = "close";
         context.Response.ContentType = reply.ContentType;
         context.Response.ContentLength = reply.Body.Length;
         if (!HttpMethods.IsHead(context.Request.Method))

@@ -115,6 +115,7 @@ public static class Cloud
         shared.Save();
 
         var pir = CredentialRetriever.RetrievePatientAppIdentityRecordX509Certificate();
+        ServiceUtil.Get<Platform.Web.IWeb>().SetClientCertificate(pir);
         return $"setup: azure id {azureId}, user record {validated.UserRecordId}, PIR {pir?.Subject} valid until {pir?.NotAfter:yyyy-MM-dd}, " +
                $"activation code sent to {activation.ResponseObject.UserContacts?.Email}";
     }

@@ -1,6 +1,10 @@
 // Stand-in for the phone: what Android does before and when it starts the app, the phone's network,
-// and the servers the app reaches through it (started in-process on 127.0.0.1).
+// and the servers the app reaches through it (started in-process on 127.0.0.1, the IoT hub and DPS in memory).
+using Cytebex.Core.Logging;
 using Cytebex.Platform;
+using Cytebex.Shared.IoTService;
+using Cytebex.Shared.LogUploadService.LogListeners;
+using Microsoft.Azure.Devices.Client.Simulation;
 using Newtonsoft.Json.Linq;
 using Stubs.Merlin;
 
@@ -20,10 +24,13 @@ public static class Phone
     /// </summary>
     public static MainApplication Start(string home)
     {
+        EndApp();
         Environment.SetEnvironmentVariable("CYTEBEX_HOME", home);
         Environment.SetEnvironmentVariable("HOME", home);
         Directory.CreateDirectory(Path.Combine(home, "Documents"));
         SetNetwork(true);
+        IotHubSimulation.TrustedCa = Server.CaCertificate;
+        IotHubSimulation.AssignedHubHostName = (string)Settings["iotHubHostName"];
 
         var app = new MainApplication();
         app.OnCreate();
@@ -31,7 +38,12 @@ public static class Phone
     }
 
     /// <summary>
-    /// The phone loses or regains its network: the servers are out of reach while it is off
+    /// The phone ends: Android ends the app's process with it
+    /// </summary>
+    public static void Quit() => Environment.Exit(0);
+
+    /// <summary>
+    /// The phone loses or regains its network: the servers and the IoT hub are out of reach while it is off
     /// </summary>
     public static void SetNetwork(bool on)
     {
@@ -45,5 +57,40 @@ public static class Phone
         }
 
         Microsoft.Maui.Networking.Connectivity.SetNetwork(on);
+        IotHubSimulation.NetworkAvailable = on;
+    }
+
+    /// <summary>
+    /// Android starts the app in a new process and ends the old one with all that runs in it. A phone that started the app
+    /// before in this process (the tests restart it) ends what that start left running: its log writer stops where it is,
+    /// taking no more lines, its link to the IoT hub closes, and its web client forgets the identity certificate it showed.
+    /// </summary>
+    public static void EndApp()
+    {
+        foreach (var listener in Log.Logging.DefaultLogger.Listeners.OfType<RemoteLogListener>().ToList())
+        {
+            Log.Logging.RemoveListener(listener);
+            var stopped = new ManualResetEventSlim();
+            listener.Write(new LogEntry(LogLevel.Debug, null, "the app's process ends", null, new Stop(stopped)));
+            stopped.Wait(TimeSpan.FromSeconds(10));
+        }
+
+        if (IoTService.SharedInstance.ConnectionStatus != ConnectionStatus.Disconnected)
+        {
+            IoTService.SharedInstance.DisconnectAsync().GetAwaiter().GetResult();
+        }
+
+        Platform.Web.Web.SharedInstance.ClearClientCertificates();
+    }
+
+    /// <summary>The argument of the log writer's last line: the writer's thread stops for good where it reads it</summary>
+    private sealed class Stop(ManualResetEventSlim stopped)
+    {
+        public override string ToString()
+        {
+            stopped.Set();
+            Thread.Sleep(Timeout.Infinite);
+            return null;
+        }
     }
 }

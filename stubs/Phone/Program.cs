@@ -22,6 +22,7 @@ foreach (var line in args.Length > 0 ? args : ReadLines())
     switch (words[0])
     {
         case "quit":
+            Phone.Quit();
             return;
         case "network":
             Phone.SetNetwork(words.ElementAtOrDefault(1) != "off");
@@ -62,11 +63,34 @@ foreach (var line in args.Length > 0 ? args : ReadLines())
             Console.WriteLine(Cloud.Token(words[1]));
             Console.WriteLine($"server: push token of {Cloud.Serial}: {Phone.Server.FindPatient(Cloud.Serial ?? "")?.PushNotificationToken}");
             break;
+        case "iot":
+            Console.WriteLine(words.ElementAtOrDefault(1) == "disconnect" ? Iot.Disconnect() : Iot.Connect());
+            break;
+        case "event":
+            Console.WriteLine(Iot.Event(words[1]));
+            break;
+        case "send":
+            Console.WriteLine(Iot.Send());
+            break;
+        case "hub":
+            Console.WriteLine(Iot.Hub());
+            break;
+        case "c2d":
+            Console.WriteLine(Iot.CloudToDevice(words[1..]));
+            break;
+        case "twin":
+            Console.WriteLine(Iot.Twin(string.Join(' ', words[1..])));
+            break;
+        case "logs":
+            Console.WriteLine(Iot.Logs());
+            break;
         default:
             Console.WriteLine($"unknown command: {words[0]}");
             break;
     }
 }
+
+Phone.Quit();
 
 static IEnumerable<string> ReadLines()
 {

@@ -13,6 +13,7 @@ public static class TestApp
 
     public static MainApplication Start()
     {
+        Phone.Phone.EndApp();
         if (Directory.Exists(Home))
         {
             Directory.Delete(Home, true);

@@ -19,12 +19,17 @@ using Cytebex.Shared.CDNService;
 using Cytebex.Shared.Data;
 using Cytebex.Shared.Data.Storage;
 using Cytebex.Shared.InAppUpdateService;
+using Cytebex.Shared.IoTService;
 using Cytebex.Shared.IoTService.Data;
+using Cytebex.Shared.IoTService.Handlers;
+using Cytebex.Shared.LogUploadService;
 using Cytebex.Shared.LogUploadService.Data;
+using Cytebex.Shared.LogUploadService.LogListeners;
 using Cytebex.Shared.MerlinDotNetService;
 using Cytebex.Shared.PushNotificationService;
 using Cytebex.Shared.PushNotificationService.Data;
 using Cytebex.Shared.SessionRecordService.Data;
+using Cytebex.Shared.Utilities;
 using Newtonsoft.Json.Linq;
 
 namespace Cytebex.Platform
@@ -66,6 +71,7 @@ namespace Cytebex.Platform
             Repository.Register<IStringLookup>(LocalizedResources.SharedInstance);
 
             StartCloudServices(settings);
+            StartIoT();
 
             var localize = ServiceUtil.Get<ILocalize>();
             localize.SetLocale(localize.GetCurrentCultureInfo());
@@ -83,6 +89,30 @@ namespace Cytebex.Platform
             CDNService.SharedInstance.SetScopeId((string)settings["scopeId"]);
             InAppUpdateService.SharedInstance.Initialize(merlinDotNet);
             PushNotificationService.SharedInstance.Initialize(merlinDotNet);
+        }
+
+        /// <summary>
+        /// The app's log lines kept for upload (a start in a process that ran one before drops that start's listener), the IoT hub
+        /// service (with the azure id once setup gave one), and the log upload, whose post-bonding uploads show the app's identity
+        /// certificate once setup gave one
+        /// </summary>
+        private static void StartIoT()
+        {
+            foreach (var previous in Log.Logging.DefaultLogger.Listeners.OfType<RemoteLogListener>().ToList())
+            {
+                Log.Logging.RemoveListener(previous);
+            }
+
+            Log.Logging.AddListener(new RemoteLogListener());
+
+            var iotService = IoTService.SharedInstance;
+            Repository.Register<IIoTService>(iotService);
+            iotService.Initialize(Repository.Get<ICloudDAO>().CloudData.AppConfig?.AzureId, new CloudDataTwinHandler(), new List<IC2DMessageHandler>());
+
+            ServiceUtil.Get<IWeb>().SetClientCertificate(CredentialRetriever.RetrievePatientAppIdentityRecordX509Certificate());
+            var logUploadService = new LogUploadService();
+            Repository.Register<ILogUploadService>(logUploadService);
+            logUploadService.Initialize(ServiceUtil.Get<IMerlinDotNet>());
         }
 
         /// <summary>
