@@ -10,9 +10,12 @@ using Cytebex.Platform.IMD;
 using Cytebex.Platform.Security;
 using Cytebex.Shared;
 using Cytebex.Shared.CertificateRefreshService;
+using Cytebex.Shared.CertificateRefreshService.Data;
 using Cytebex.Shared.Data;
+using Cytebex.Shared.IoTService;
 using Cytebex.Shared.SessionRecordService;
 using Cytebex.Shared.SessionRecordService.Data;
+using Cytebex.Shared.Utilities;
 
 namespace Cytebex.Phone;
 
@@ -67,7 +70,18 @@ public static class Records
     public static string Count() =>
         $"{SessionRecordService.SharedInstance.GetQueueDepthCount().ToString(CultureInfo.InvariantCulture)} records queued";
 
-    public static string Refresh(string what) => $"refresh {what}: " + (what == "key"
-        ? CertificateRefreshService.SharedInstance.RefreshPatientAppRelationshipKeyAsync()
-        : CertificateRefreshService.SharedInstance.RefreshPatientAppIdentityRecordAsync()).GetAwaiter().GetResult();
+    /// <summary>
+    /// Refreshes the identity record ("pir") or the bond credential ("key"); the result, the identity certificate's
+    /// validity and the IoT hub connection, or the bond credential held
+    /// </summary>
+    public static string Refresh(string what)
+    {
+        var result = (what == "key"
+            ? CertificateRefreshService.SharedInstance.RefreshPatientAppRelationshipKeyAsync()
+            : CertificateRefreshService.SharedInstance.RefreshPatientAppIdentityRecordAsync()).GetAwaiter().GetResult();
+        var held = what == "key"
+            ? $"bond credential {(Repository.Get<ICertificateRefreshDAO>().CertificateRefreshData.RelationshipRefreshCredential == null ? "none" : "held")}"
+            : $"PIR valid until {CredentialRetriever.RetrievePatientAppIdentityRecordX509Certificate()?.NotAfter:yyyy-MM-dd}, IoT hub {ServiceUtil.Get<IIoTService>().ConnectionStatus}";
+        return $"refresh {what}: successful {result.IsSuccessful}, recoverable {result.IsRecoverable?.ToString() ?? "n/a"}, code {result.CustomErrorCode ?? "none"}; {held}";
+    }
 }
