@@ -26,6 +26,12 @@ public sealed class PhoneSession
             Next("disconnected");
         }
 
+        // The radio and Android's broadcast both end a session; the later of the two must not end the next one
+        Thread.Sleep(500);
+        while (shown.TryTake(out _))
+        {
+        }
+
         Bluetooth.Turn(true);
         Simulation.AddImplant(serial, DeviceType.ICM2);
     }

@@ -57,10 +57,7 @@ public class SessionRecordTests
             Phone.Phone.SetNetwork(true);
         }
 
-        for (var i = 0; i < 100 && ServiceUtil.Get<IConfiguration>().GetConnectivityStatus() == ConnectivityStatus.None; i++)
-        {
-            await Task.Delay(50);
-        }
+        await TestApp.Connectivity(status => status != ConnectivityStatus.None);
 
         Assert.True(Upload());
         Assert.Contains(Phone.Phone.Server.SessionRecords, record => record.RecordId == recordId);

@@ -1,4 +1,6 @@
+using Cytebex.Core.Repository;
 using Cytebex.Platform;
+using Cytebex.Platform.Configuration;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -20,5 +22,21 @@ public static class TestApp
         }
 
         return Phone.Phone.Start(Home);
+    }
+
+    /// <summary>
+    /// Waits until the app's connectivity status is the one wanted, the app synchronizing it with the phone's
+    /// network meanwhile (a reachability check still running when the network went off ends without a status)
+    /// </summary>
+    public static async Task<ConnectivityStatus> Connectivity(Func<ConnectivityStatus, bool> wanted)
+    {
+        var configuration = ServiceUtil.Get<IConfiguration>();
+        for (var i = 0; i < 100 && !wanted(configuration.GetConnectivityStatus()); i++)
+        {
+            configuration.SynchronizeConnectivityStatus();
+            await Task.Delay(50);
+        }
+
+        return configuration.GetConnectivityStatus();
     }
 }

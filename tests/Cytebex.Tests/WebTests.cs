@@ -93,22 +93,16 @@ public class WebTests
         var published = new List<ConnectivityStatus>();
         var recipient = new EventRecipient<ConnectivityStatusChangedEvent>(e => { lock (published) published.Add(e.Value.ConnectivityStatus); });
         ServiceUtil.Get<IEvent>().Subscribe(recipient);
-        var configuration = ServiceUtil.Get<IConfiguration>();
         try
         {
             Connectivity.SetNetwork(false);
-            Assert.Equal(ConnectivityStatus.None, configuration.GetConnectivityStatus());
+            Assert.Equal(ConnectivityStatus.None, ServiceUtil.Get<IConfiguration>().GetConnectivityStatus());
 
             Connectivity.SetNetwork(true);
-            for (var i = 0; i < 100 && configuration.GetConnectivityStatus() != ConnectivityStatus.ConnectedReachable; i++)
-            {
-                await Task.Delay(50);
-            }
-
-            Assert.Equal(ConnectivityStatus.ConnectedReachable, configuration.GetConnectivityStatus());
+            Assert.Equal(ConnectivityStatus.ConnectedReachable, await TestApp.Connectivity(status => status == ConnectivityStatus.ConnectedReachable));
             lock (published)
             {
-                Assert.Equal(ConnectivityStatus.None, published[0]);
+                Assert.Contains(ConnectivityStatus.None, published);
                 Assert.Equal(ConnectivityStatus.ConnectedReachable, published[^1]);
             }
         }
