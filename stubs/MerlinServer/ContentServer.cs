@@ -1,5 +1,5 @@
 // Stand-in for the Merlin.net API, the CDN and the content server: the CDN's environment document, and the content
-// server's strings files, app-version file and pages.
+// server's strings files and app-version file.
 using System.Resources;
 
 namespace Stubs.Merlin;
@@ -16,14 +16,6 @@ internal sealed class ContentServer(MerlinServer server)
         ["en-US"] = new() { ["label.x"] = "Hello", ["label.title"] = "Cytebex communicator", ["label.sent"] = "Your data was sent" },
         ["de-DE"] = new() { ["label.x"] = "Hallo", ["label.title"] = "Cytebex Kommunikator", ["label.sent"] = "Ihre Daten wurden gesendet" },
         ["fr-FR"] = new() { ["label.x"] = "Bonjour", ["label.title"] = "Communicateur Cytebex", ["label.sent"] = "Vos données ont été envoyées" }
-    };
-
-    private static readonly Dictionary<string, string> Pages = new(StringComparer.OrdinalIgnoreCase)
-    {
-        ["eula"] = "End user licence agreement",
-        ["privacy"] = "Privacy notice",
-        ["faq"] = "Frequently asked questions",
-        ["demo"] = "Demonstration"
     };
 
     /// <summary>
@@ -98,13 +90,6 @@ internal sealed class ContentServer(MerlinServer server)
         object List(string os) => versions.Where(v => string.Equals(v.Os, os, StringComparison.OrdinalIgnoreCase))
             .Select(v => new { id = v.Id, version = v.Version, minimumOSVersion = v.MinimumOSVersion }).ToList();
         return Reply.Json(new { App = new { Android = List("Android"), iOS = List("iOS") } });
-    }
-
-    public Reply Page(string page)
-    {
-        return Pages.TryGetValue(page, out var title)
-            ? Reply.Text($"<html><body><h1>{title}</h1></body></html>", "text/html")
-            : throw ApiError.NotFound();
     }
 
     private object Region(string region, bool isDefault, string[] countries)

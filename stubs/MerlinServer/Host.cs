@@ -107,8 +107,6 @@ internal sealed class Host(MerlinServer server)
                 return content.Strings(file);
             case ["content", "appversion"] when get:
                 return content.AppVersions();
-            case ["content", var page] when get:
-                return content.Page(page);
             case [var region, "azuredata", "connect", var serial] when post && ContentServer.Regions.Contains(region):
                 RequireToken(request, MerlinServer.AzureDataBearerToken);
                 return api.Connect(region, Uri.UnescapeDataString(serial), Json(await BodyAsync(request)));

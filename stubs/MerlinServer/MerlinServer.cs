@@ -41,14 +41,8 @@ public sealed class MerlinServer : IDisposable
     /// <summary>https://127.0.0.1:port</summary>
     public string BaseUrl => $"https://127.0.0.1:{Port}";
 
-    /// <summary>The CDN address of the environment document (the app's settings).</summary>
-    public string CdnUrl => BaseUrl + "/cdn/environment";
-
     /// <summary>The CA that issues the app's identity certificates (public part only).</summary>
     public X509Certificate2 CaCertificate => X509CertificateLoader.LoadCertificate(Keys.Ca.RawData);
-
-    /// <summary>The CA certificate in PEM.</summary>
-    public string CaCertificatePem => Keys.Ca.ExportCertificatePem();
 
     /// <summary>The certificate (PEM) of the server's EC key: what the app stores as "AliasMerlinDotNetAuthPublicKey",
     /// and the key that signs the CDN document.</summary>

@@ -138,17 +138,12 @@ namespace Cytebex.Platform
         }
 
         /// <summary>
-        /// The app's log lines kept for upload (a start in a process that ran one before drops that start's listener), the IoT hub
+        /// The app's log lines kept for upload, the IoT hub
         /// service (with the azure id once setup gave one), and the log upload, whose post-bonding uploads show the app's identity
         /// certificate once setup gave one
         /// </summary>
         private static void StartIoT()
         {
-            foreach (var previous in Log.Logging.DefaultLogger.Listeners.OfType<RemoteLogListener>().ToList())
-            {
-                Log.Logging.RemoveListener(previous);
-            }
-
             Log.Logging.AddListener(new RemoteLogListener());
 
             var iotService = IoTService.SharedInstance;
