@@ -13,6 +13,14 @@ public static class TestApp
 {
     public static readonly string Home = Path.Combine(Path.GetTempPath(), "cytebex-tests", Environment.ProcessId.ToString());
 
+    static TestApp()
+    {
+        // The app blocks thread-pool threads in its fire-and-forget work (reachability checks waiting out their
+        // back-off, uploads); the restarts of one test run leave many, so the pool starts with enough threads
+        // that the app's own background work (a late disconnect, say) runs when it is due
+        ThreadPool.SetMinThreads(128, 128);
+    }
+
     public static MainApplication Start()
     {
         Phone.Phone.EndApp();
