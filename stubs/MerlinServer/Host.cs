@@ -79,6 +79,11 @@ internal sealed class Host(MerlinServer server)
             reply = Reply.Json(new { code = ApiError.BadRequest().Code }) with { Status = 400 };
         }
 
+        if (reply.Status == 200 && HttpMethods.IsPost(context.Request.Method))
+        {
+            server.Save();
+        }
+
         context.Response.StatusCode = reply.Status;
         // No connection outlives its call: each call shows the client certificate the app holds at that time
         context.Response.Headers.Connection = "close";

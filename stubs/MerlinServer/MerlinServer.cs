@@ -1,6 +1,7 @@
 // Stand-in for the Merlin.net API, the CDN and the content server: the public face that the phone stand-in and the
 // tests use to start the server in-process on 127.0.0.1, set up patients and app versions, and read what it keeps.
 using System.Security.Cryptography.X509Certificates;
+using Newtonsoft.Json;
 
 namespace Stubs.Merlin;
 
@@ -8,11 +9,13 @@ namespace Stubs.Merlin;
 /// The Merlin.net API, the CDN and the content server, served over HTTPS on 127.0.0.1.
 /// </summary>
 /// <remarks>
-/// The server makes its keys when it is created: a CA (signs the app's certificate requests; the IoT stand-in's DPS
+/// The server makes its keys when it is created, unless the folder it is given holds what an earlier server kept: a CA (signs the app's certificate requests; the IoT stand-in's DPS
 /// trusts it), an EC P-256 key whose certificate the app keeps as "AliasMerlinDotNetAuthPublicKey" (the app encrypts
 /// for it; it signs the CDN document) and a self-signed TLS certificate for 127.0.0.1 (pinned by <see cref="TlsPin"/>).
 /// The tokens it hands out in the global configuration (public token, certificate refresh token) are made at creation
-/// too; the tokens below are those the app's settings carry.
+/// too; the tokens below are those the app's settings carry. Given a folder, it keeps its keys, tokens and patients in
+/// <see cref="StateFileName"/> there, written after each call and taken up by the next server given that folder; what it
+/// received (session records, logs) it keeps in memory only.
 /// </remarks>
 public sealed class MerlinServer : IDisposable
 {
@@ -25,15 +28,34 @@ public sealed class MerlinServer : IDisposable
     /// <summary>The DPS scope id (the app's settings: CDNService.SetScopeId; also in the CDN document).</summary>
     public const string ScopeId = "0ne00CYTEBEX";
 
-    internal readonly ServerKeys Keys = new();
+    /// <summary>The file in the creator's folder that holds what the server keeps across its restarts.</summary>
+    public const string StateFileName = "merlinserver.json";
+
+    internal readonly ServerKeys Keys;
     internal readonly object Lock = new();
     internal readonly Dictionary<string, PatientRecord> Patients = new(StringComparer.OrdinalIgnoreCase);
     internal readonly List<KeptSessionRecord> KeptSessionRecords = new();
     internal readonly List<KeptLog> KeptLogs = new();
     internal List<AppVersion> Versions = new();
-    internal readonly string PublicToken = Guid.NewGuid().ToString("N");
-    internal readonly string CertificateRefreshToken = Guid.NewGuid().ToString("N");
+    internal readonly string PublicToken;
+    internal readonly string CertificateRefreshToken;
+    private readonly string statePath;
     private Host host;
+
+    /// <summary>A server that keeps what it holds in <paramref name="stateFolder"/> (null: nowhere), taking up what that
+    /// folder holds from an earlier server.</summary>
+    public MerlinServer(string stateFolder = null)
+    {
+        statePath = stateFolder == null ? null : Path.Combine(stateFolder, StateFileName);
+        var state = statePath != null && File.Exists(statePath) ? JsonConvert.DeserializeObject<State>(File.ReadAllText(statePath)) : null;
+        Keys = new ServerKeys(state?.Ca, state?.Auth);
+        PublicToken = state?.PublicToken ?? Guid.NewGuid().ToString("N");
+        CertificateRefreshToken = state?.CertificateRefreshToken ?? Guid.NewGuid().ToString("N");
+        foreach (var patient in state?.Patients ?? new List<PatientRecord>())
+        {
+            Patients[patient.SerialNumber] = patient;
+        }
+    }
 
     /// <summary>The port it serves on while started, else 0.</summary>
     public int Port { get; private set; }
@@ -75,6 +97,25 @@ public sealed class MerlinServer : IDisposable
 
     public void Dispose() => Stop();
 
+    /// <summary>Writes what it keeps to its folder, if it was given one.</summary>
+    internal void Save()
+    {
+        if (statePath == null)
+        {
+            return;
+        }
+
+        string json;
+        lock (Lock)
+        {
+            json = JsonConvert.SerializeObject(new State(Keys.Ca.Export(X509ContentType.Pfx), Keys.Auth.Export(X509ContentType.Pfx),
+                PublicToken, CertificateRefreshToken, Patients.Values.ToList()), Formatting.Indented);
+        }
+
+        Directory.CreateDirectory(Path.GetDirectoryName(statePath));
+        File.WriteAllText(statePath, json);
+    }
+
     internal bool TakeUnavailableRequest()
     {
         lock (Lock)
@@ -107,6 +148,7 @@ public sealed class MerlinServer : IDisposable
             Patients[serialNumber] = patient;
         }
 
+        Save();
         return patient;
     }
 
@@ -116,6 +158,15 @@ public sealed class MerlinServer : IDisposable
         lock (Lock)
         {
             return Patients.GetValueOrDefault(serialNumber);
+        }
+    }
+
+    /// <summary>The patient with this azure id, or null.</summary>
+    public PatientRecord FindPatientByAzureId(string azureId)
+    {
+        lock (Lock)
+        {
+            return Patients.Values.FirstOrDefault(patient => patient.AzureId == azureId);
         }
     }
 
@@ -137,6 +188,9 @@ public sealed class MerlinServer : IDisposable
         get { lock (Lock) { return Versions.ToList(); } }
         set { lock (Lock) { Versions = value?.ToList() ?? new List<AppVersion>(); } }
     }
+
+    /// <summary>What the server keeps across its restarts: its CA and auth keys (PKCS#12), its tokens and its patients.</summary>
+    private sealed record State(byte[] Ca, byte[] Auth, string PublicToken, string CertificateRefreshToken, List<PatientRecord> Patients);
 }
 
 /// <summary>
@@ -161,9 +215,11 @@ public sealed class PatientRecord
     public string BondCredentialIdentifier => AzureId + "/bond";
 
     /// <summary>The app's raw EC public key ("AliasAppEcKeyPair", base64) given at validation.</summary>
+    [JsonProperty]
     public string AppPublicKey { get; internal set; }
 
     /// <summary>The last identity certificate issued to the app (PEM).</summary>
+    [JsonProperty]
     public string PirCertificatePem { get; internal set; }
 
     /// <summary>The last bond credential issued.</summary>
@@ -175,6 +231,7 @@ public sealed class PatientRecord
     /// <summary>The phone data of the last global configuration request (JSON).</summary>
     public string PhoneProfile { get; internal set; }
 
+    [JsonProperty]
     public string PushNotificationToken { get; internal set; }
     public string PushNotificationOsName { get; internal set; }
     public string NotificationHubName { get; internal set; }

@@ -22,20 +22,11 @@ internal sealed class ServerKeys
 
     public string TlsPin { get; }
 
-    public ServerKeys()
+    /// <summary>Keys from the PKCS#12 of an earlier server's CA and auth certificates, else new ones.</summary>
+    public ServerKeys(byte[] ca, byte[] auth)
     {
-        var now = DateTimeOffset.UtcNow;
-
-        using var caKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var caRequest = new CertificateRequest("CN=Merlin.net stand-in CA", caKey, HashAlgorithmName.SHA256);
-        caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-        caRequest.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
-        Ca = Persist(caRequest.CreateSelfSigned(now.AddDays(-1), now.AddYears(10)));
-
-        using var authKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var authRequest = new CertificateRequest("CN=Merlin.net stand-in auth", authKey, HashAlgorithmName.SHA256);
-        authRequest.CertificateExtensions.Add(new X509KeyUsageExtension(IssuedKeyUsage, true));
-        Auth = Persist(authRequest.CreateSelfSigned(now.AddDays(-1), now.AddYears(10)));
+        Ca = ca != null ? X509CertificateLoader.LoadPkcs12(ca, null, X509KeyStorageFlags.Exportable) : NewCertificate("CN=Merlin.net stand-in CA", true);
+        Auth = auth != null ? X509CertificateLoader.LoadPkcs12(auth, null, X509KeyStorageFlags.Exportable) : NewCertificate("CN=Merlin.net stand-in auth", false);
 
         // Self-signed (issuer = subject): Web.cs accepts a pinned certificate's chain errors only then. It is fixed
         // (tls.pem), so that the app's settings can pin it
@@ -167,6 +158,21 @@ internal sealed class ServerKeys
         using var aes = new AesGcm(key, 16);
         aes.Decrypt(item.AsSpan(0, 12), item.AsSpan(12, item.Length - 28), item.AsSpan(item.Length - 16), plain);
         return plain;
+    }
+
+    /// <summary>A new self-signed EC P-256 certificate: the CA, or the server's auth key.</summary>
+    private static X509Certificate2 NewCertificate(string subject, bool ca)
+    {
+        var now = DateTimeOffset.UtcNow;
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var request = new CertificateRequest(subject, key, HashAlgorithmName.SHA256);
+        if (ca)
+        {
+            request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        }
+
+        request.CertificateExtensions.Add(new X509KeyUsageExtension(ca ? X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign : IssuedKeyUsage, true));
+        return Persist(request.CreateSelfSigned(now.AddDays(-1), now.AddYears(10)));
     }
 
     // A certificate with an ephemeral key does not serve TLS everywhere; a PKCS#12 round trip keeps the key

@@ -26,8 +26,8 @@ public static class Cloud
     /// <summary>The date of birth the patients of the phone's setup have at the clinic and give on the setup screen</summary>
     public static readonly DateTime DateOfBirth = new(1950, 1, 1);
 
-    /// <summary>The serial number of the implant of the patient set up last</summary>
-    public static string Serial { get; private set; }
+    /// <summary>The server's record of the patient the app is set up for (by the azure id the app keeps), or null</summary>
+    public static Stubs.Merlin.PatientRecord Patient => Phone.Server.FindPatientByAzureId(Repository.Get<ICloudDAO>().CloudData.AppConfig?.AzureId);
 
     /// <summary>
     /// The environment screen: the environment document from the CDN of the settings, decoded and applied
@@ -58,7 +58,6 @@ public static class Cloud
     /// </summary>
     public static string Setup(string serial, int? certificateValidityDays = null)
     {
-        Serial = serial;
         if (certificateValidityDays.HasValue)
         {
             Phone.Server.CertificateValidityDays = certificateValidityDays.Value;

@@ -69,11 +69,11 @@ public static class Iot
 
     /// <summary>
     /// The events the hub received: each one's type, and whether its signature checks with the app's public key that the
-    /// server holds for the patient set up last
+    /// server holds for the patient the app is set up for
     /// </summary>
     public static string Hub()
     {
-        var appPublicKey = Convert.FromBase64String(Phone.Server.FindPatient(Cloud.Serial ?? "")?.AppPublicKey ?? "");
+        var appPublicKey = Convert.FromBase64String(Cloud.Patient?.AppPublicKey ?? "");
         var lines = IotHubSimulation.Events.Select((hubEvent, i) =>
         {
             var message = JObject.Parse(hubEvent.Body.Utf8Decode());

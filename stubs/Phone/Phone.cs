@@ -15,8 +15,16 @@ public static class Phone
     /// <summary>The app's settings, as shipped with the app</summary>
     public static readonly JObject Settings = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json")));
 
-    /// <summary>The Merlin.net, CDN and content server the app's settings point at</summary>
-    public static readonly MerlinServer Server = new();
+    /// <summary>The Merlin.net, CDN and content server the app's settings point at: one that keeps nothing on disk,
+    /// unless the phone gives it a folder (<see cref="KeepCloudIn"/>)</summary>
+    public static MerlinServer Server { get; private set; } = new();
+
+    /// <summary>The cloud keeps what it holds in <paramref name="folder"/>, and takes up what an earlier run kept there</summary>
+    public static void KeepCloudIn(string folder)
+    {
+        Server.Stop();
+        Server = new MerlinServer(folder);
+    }
 
     /// <summary>
     /// Starts the app with its data in <paramref name="home"/>: as Android gives an app its own folder,

@@ -8,8 +8,10 @@ using Cytebex.Platform.Configuration;
 using Cytebex.Platform.SystemMonitor;
 
 Log.Logging.AddListener(new ConsoleTraceListener());
-Phone.Start(Environment.GetEnvironmentVariable("CYTEBEX_HOME") ??
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".cytebex"));
+var home = Environment.GetEnvironmentVariable("CYTEBEX_HOME") ??
+           Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".cytebex");
+Phone.KeepCloudIn(home);
+Phone.Start(home);
 Bluetooth.PlaceImplants();
 Bluetooth.Show(line => Console.WriteLine(line));
 Records.Show(line => Console.WriteLine(line));
@@ -64,7 +66,7 @@ foreach (var line in args.Length > 0 ? args : ReadLines())
             break;
         case "token":
             Console.WriteLine(Cloud.Token(words[1]));
-            Console.WriteLine($"server: push token of {Cloud.Serial}: {Phone.Server.FindPatient(Cloud.Serial ?? "")?.PushNotificationToken}");
+            Console.WriteLine($"server: push token of {Cloud.Patient?.SerialNumber}: {Cloud.Patient?.PushNotificationToken}");
             break;
         case "bluetooth":
             Bluetooth.Turn(words.ElementAtOrDefault(1) != "off");

@@ -131,10 +131,6 @@ namespace Cytebex.Platform
             Repository.Register<ISessionRecordService>(SessionRecordService.SharedInstance);
             CertificateRefreshService.SharedInstance.Initialize(merlinDotNet, (int)settings["dpsRetryCount"]);
             Repository.Register<ICertificateRefreshService>(CertificateRefreshService.SharedInstance);
-
-            // Session records left from an earlier run go when they can
-            TaskUtil.FireAndForget(() => SessionRecordService.SharedInstance.RetryPendingSessionRecordUploadsAsync().GetAwaiter().GetResult(),
-                TaskDescriptor: nameof(ISessionRecordService.RetryPendingSessionRecordUploadsAsync));
         }
 
         /// <summary>
