@@ -1,5 +1,5 @@
 // Stand-in for the Merlin.net API, the CDN and the content server: the CDN's environment document, and the content
-// server's strings files and app-version file.
+// server's pages, strings files and app-version file.
 using System.Resources;
 
 namespace Stubs.Merlin;
@@ -58,6 +58,10 @@ internal sealed class ContentServer(MerlinServer server)
         var encodedContent = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(environment)));
         return Reply.Json(new { encodedContent, signature = server.Keys.Sign(encodedContent) });
     }
+
+    /// <summary>The page of the environment's EULA, privacy notice, FAQ or demo: a short HTML page.</summary>
+    public static Reply Page(string name) =>
+        Reply.Text($"<!DOCTYPE html><html><head><title>Cytebex {name}</title></head><body><h1>Cytebex {name}</h1></body></html>", "text/html");
 
     /// <summary>
     /// The strings file "{baseName}.{language}.resources" (the name the app's resource manager looks for) built

@@ -112,6 +112,8 @@ internal sealed class Host(MerlinServer server)
                 return content.Strings(file);
             case ["content", "appversion"] when get:
                 return content.AppVersions();
+            case ["content", "eula" or "privacy" or "faq" or "demo"] when get:
+                return ContentServer.Page(path[1]);
             case [var region, "azuredata", "connect", var serial] when post && ContentServer.Regions.Contains(region):
                 RequireToken(request, MerlinServer.AzureDataBearerToken);
                 return api.Connect(region, Uri.UnescapeDataString(serial), Json(await BodyAsync(request)));

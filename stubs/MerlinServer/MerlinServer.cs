@@ -70,6 +70,9 @@ public sealed class MerlinServer : IDisposable
     /// and the key that signs the CDN document.</summary>
     public string ServerCertificatePem => Keys.Auth.ExportCertificatePem();
 
+    /// <summary>The self-signed TLS certificate it serves with (public part only).</summary>
+    public X509Certificate2 TlsCertificate => X509CertificateLoader.LoadCertificate(Keys.Tls.RawData);
+
     /// <summary>Base64 SHA-256 of the TLS certificate's SubjectPublicKeyInfo, as Web.cs computes pins.</summary>
     public string TlsPin => Keys.TlsPin;
 

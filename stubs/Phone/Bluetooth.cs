@@ -90,6 +90,32 @@ public static class Bluetooth
     }
 
     /// <summary>
+    /// Ends the connection, and waits (up to 10 s) until the app shows it disconnected, as the screen does before it goes on
+    /// </summary>
+    public static void Disconnect()
+    {
+        using var disconnected = new ManualResetEventSlim();
+        var events = ServiceUtil.Get<IEvent>();
+        var recipient = new EventRecipient<DisconnectedEvent>(_ => disconnected.Set());
+        events.Subscribe(recipient);
+        ServiceUtil.Get<IDevice>().Disconnect();
+        disconnected.Wait(TimeSpan.FromSeconds(10));
+        events.Unsubscribe(recipient);
+    }
+
+    /// <summary>
+    /// The pairing screen, before it pairs another implant: the app forgets the one it is bonded with (its device data
+    /// reset), and its Bluetooth session, which looks for that implant again, ends
+    /// </summary>
+    public static string Forget()
+    {
+        var device = ServiceUtil.Get<IDevice>();
+        device.BondLost();
+        device.Disconnect();
+        return $"forget: the app's implant data reset (bonded {device.Bonded})";
+    }
+
+    /// <summary>
     /// The phone's Bluetooth: the radio, then Android's broadcast of the adapter's state
     /// </summary>
     public static void Turn(bool on)

@@ -143,6 +143,21 @@ public static class Cloud
     }
 
     /// <summary>
+    /// A content screen: whether the environment's page (eula, privacy, faq or demo) that it is about to open is reachable
+    /// </summary>
+    public static string Page(string name)
+    {
+        if (name is not ("eula" or "privacy" or "faq" or "demo"))
+        {
+            return $"page: no such page {name} (eula, privacy, faq, demo)";
+        }
+
+        var urls = Repository.Get<ICloudDAO>().CloudData.Content?.ContentUrls;
+        var url = name switch { "eula" => urls?.Eula, "privacy" => urls?.Privacy, "faq" => urls?.Faq, _ => urls?.Demo };
+        return $"page: {name} {url} {(ContentService.SharedInstance.CheckContentUrl(url).GetAwaiter().GetResult() ? "reachable" : "not reachable")}";
+    }
+
+    /// <summary>
     /// The update check: whether the server lists a newer version of the app
     /// </summary>
     public static string Update() =>

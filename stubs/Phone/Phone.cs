@@ -1,5 +1,6 @@
 // Stand-in for the phone: what Android does before and when it starts the app, the phone's network,
 // and the servers the app reaches through it (started in-process on 127.0.0.1, the IoT hub and DPS in memory).
+using System.Security.Cryptography.X509Certificates;
 using Cytebex.Core.Logging;
 using Cytebex.Platform;
 using Cytebex.Shared.IoTService;
@@ -36,6 +37,14 @@ public static class Phone
         Environment.SetEnvironmentVariable("CYTEBEX_HOME", home);
         Environment.SetEnvironmentVariable("HOME", home);
         Directory.CreateDirectory(Path.Combine(home, "Documents"));
+        // The phone trusts the server's TLS certificate as a phone trusts the public CA of the real CDN: a root of the user's
+        // store (under HOME), which .NET honours where the app's own pins do not apply (ContentService's plain HttpClient)
+        using (var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+        {
+            roots.Open(OpenFlags.ReadWrite);
+            roots.Add(Server.TlsCertificate);
+        }
+
         SetNetwork(true);
         IotHubSimulation.TrustedCa = Server.CaCertificate;
         IotHubSimulation.AssignedHubHostName = (string)Settings["iotHubHostName"];

@@ -53,6 +53,9 @@ foreach (var line in args.Length > 0 ? args : ReadLines())
         case "strings":
             Console.WriteLine(Cloud.Strings(words[1], words.ElementAtOrDefault(2)));
             break;
+        case "page":
+            Console.WriteLine(Cloud.Page(words[1]));
+            break;
         case "update":
             if (words.Length > 1)
             {
@@ -78,7 +81,15 @@ foreach (var line in args.Length > 0 ? args : ReadLines())
             Bluetooth.Connect();
             break;
         case "disconnect":
-            ServiceUtil.Get<Cytebex.Platform.IMD.IDevice>().Disconnect();
+            Bluetooth.Disconnect();
+            break;
+        case "forget":
+            Console.WriteLine(Bluetooth.Forget());
+            break;
+        case "verbose":
+            var verbose = words.ElementAtOrDefault(1) != "off";
+            Log.Logging.SetAppLoggingVerbose(verbose);
+            ServiceUtil.Get<Cytebex.Platform.IMD.IDevice>().SetProxyLoggingVerbose(verbose);
             break;
         case "drop":
             Console.WriteLine(AbtBleCommProxy.Simulation.DropLink() ? "implant drops the link" : "no link to drop");

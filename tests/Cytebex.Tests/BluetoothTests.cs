@@ -30,6 +30,22 @@ public class BluetoothTests
     }
 
     [Fact]
+    public void ForgottenImplantIsBondedAnew()
+    {
+        var phone = new PhoneSession("5100006").Ready();
+        Bluetooth.Disconnect();
+
+        Bluetooth.Forget();
+
+        Assert.False(phone.Device.Bonded);
+        Bluetooth.Scan("5100006", "ICM2");
+        phone.Next("discovered");
+        Bluetooth.Connect();
+        phone.Next("passkey");
+        Assert.Equal("secure connected: new bond", phone.Next("secure connected"));
+    }
+
+    [Fact]
     public void DroppedLinkIsReconnected()
     {
         var phone = new PhoneSession("5100002").Ready();

@@ -7,6 +7,7 @@ using Cytebex.Platform.File;
 using Cytebex.Platform.Security;
 using Cytebex.Platform.Web;
 using Cytebex.Shared;
+using Cytebex.Shared.ContentService;
 using Cytebex.Shared.Data;
 using Cytebex.Shared.MerlinDotNetService;
 using Stubs.Merlin;
@@ -71,6 +72,27 @@ public class CloudTests
         Assert.Equal("strings: xx-XX not downloaded", Cloud.Strings("xx-XX", "label.x"));
         var localization = Path.Combine(ServiceUtil.Get<IFileSystem>().LocalStorage.FullPath, SharedConstants.LocalizationFolderName);
         Assert.Empty(Directory.GetFiles(localization, "*.tmp"));
+    }
+
+    [Fact]
+    public void ContentPageIsReachableOnlyWhenServedAndOnline()
+    {
+        TestApp.Start();
+        Cloud.Cdn();
+        var urls = Repository.Get<ICloudDAO>().CloudData.Content.ContentUrls;
+        var content = ContentService.SharedInstance;
+
+        Assert.True(content.CheckContentUrl(urls.Eula).GetAwaiter().GetResult());
+        Assert.False(content.CheckContentUrl(urls.Eula + "-missing").GetAwaiter().GetResult());
+        Phone.Phone.SetNetwork(false);
+        try
+        {
+            Assert.False(content.CheckContentUrl(urls.Faq).GetAwaiter().GetResult());
+        }
+        finally
+        {
+            Phone.Phone.SetNetwork(true);
+        }
     }
 
     [Fact]
