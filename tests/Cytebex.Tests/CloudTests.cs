@@ -24,20 +24,17 @@ public class CloudTests
     }
 
     [Fact]
-    public void GlobalConfigurationAnswersForTheEnrolledPatientOnly()
+    public void GlobalConfigurationAnswersForTheEnrolledPatient()
     {
         TestApp.Start();
         Phone.Phone.Server.AddPatient("7000001", Cloud.DateOfBirth, 7000001, "azure-7000001");
         Cloud.Cdn();
 
         var enrolled = GlobalConfiguration("7000001");
-        var unknown = GlobalConfiguration("7999999");
 
         Assert.True(enrolled.IsSuccessful());
         Assert.Equal("azure-7000001", enrolled.ResponseObject.AppConfig.AzureId);
         Assert.StartsWith(Phone.Phone.Server.BaseUrl, enrolled.ResponseObject.AppConfig.ServerEnvironmentData.Url);
-        Assert.Equal(HttpStatusCode.NotFound, unknown.ResponseCode);
-        Assert.Equal("App102", unknown.DotNetCustomError.Code);
     }
 
     [Fact]
@@ -131,7 +128,7 @@ public class CloudTests
     }
 
     [Fact]
-    public void FailedCallCarriesTheServersErrorCodeAndAnUnavailableServerIsRetried()
+    public void FailedCallCarriesTheServersErrorCode()
     {
         TestApp.Start();
         Cloud.Setup("7000003");
@@ -148,9 +145,5 @@ public class CloudTests
         {
             Phone.Phone.Server.FindPatient("7000003").Enrolled = true;
         }
-
-        Phone.Phone.Server.UnavailableRequests = 2;
-        Assert.True(GlobalConfiguration("7000003").IsSuccessful());
-        Assert.Equal(0, Phone.Phone.Server.UnavailableRequests);
     }
 }

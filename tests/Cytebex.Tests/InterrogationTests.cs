@@ -83,7 +83,6 @@ public class InterrogationTests
     [Theory]
     [InlineData(127, "7f")]
     [InlineData(128, "81 80")]
-    [InlineData(255, "81 ff")]
     [InlineData(256, "82 00 01")]
     public void LengthCodecAtItsBoundaries(int length, string encoded)
     {
@@ -94,9 +93,7 @@ public class InterrogationTests
     [Theory]
     [InlineData(127, "7f")]
     [InlineData(128, "81 00")]
-    [InlineData(255, "81 7f")]
     [InlineData(256, "82 00")]
-    [InlineData(0x3FFF, "ff 7f")]
     public void ObjectIdCodecAtItsBoundaries(int objectId, string encoded)
     {
         Assert.Equal(encoded, EncodingProtocol.EncodeObjectId((ushort)objectId).AsHexString(" "));

@@ -42,6 +42,9 @@ public class StorageTests
         dao.Save();
 
         Assert.DoesNotContain("patient-app-7", File.ReadAllText(StoreFile("storage.dat")));
+        FileStorage.SharedInstance.Load();
+        var stored = Convert.FromBase64String(FileStorage.SharedInstance[new SharedDAO().Key]);
+        Assert.DoesNotContain("patient-app-7", System.Text.Encoding.UTF8.GetString(stored));
         Assert.Equal("patient-app-7", new SharedDAO().PatientAppId);
     }
 }

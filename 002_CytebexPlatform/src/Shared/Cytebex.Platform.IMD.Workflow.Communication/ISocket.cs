@@ -5,8 +5,6 @@ namespace Cytebex.Platform.IMD.Workflow.Communication
     /// </summary>
     public interface ISocket
     {
-        string Name { get; }
-
         bool IsReconnecting { get; }
 
         bool IsDisconnected { get; }

@@ -4,6 +4,5 @@ namespace Cytebex.Shared.Data
 {
     public interface ISystemDAO : IPersistantDAO
     {
-        ISystemData SystemData { get; }
     }
 }

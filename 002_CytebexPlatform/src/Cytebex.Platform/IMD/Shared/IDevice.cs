@@ -17,22 +17,13 @@ namespace Cytebex.Platform.IMD
         string RelationshipKey { get; set; }
         long RelationshipTimestamp { get; set; }
         bool Bonded { get; set; }
-        bool DeviceAtERI { get; set; }
-        bool ServiceApp { get; set; }
         string FwVersion { get; set; }
         ImplantableDeviceType ImplantableDeviceType { get; set; }
         string AuthenticationKey { get; set; }
         DateTimeOffset? LastDiscovered { get; set; }
         bool BluetoothEnabled { get; }
-        bool ConnectionEstablished { get; }
-        bool InService { get; }
-        bool IsDeviceEntryAvailable { get; }
-        bool ConnectionInProgress { get; set; }
-        bool MockDeviceInteractions { get; set; }
-        bool MockDeviceAutoAdvertise { get; set; }
         bool HasBluetoothPermission { get; }
         IChannel Channel { get; }
-        PerformanceData PerformanceData { get; }
 
         void Initialize(ICommunicationStateMachine mockCommunicationStateMachine = null, bool mockDeviceInteractions = false, bool mockDeviceAutoAdvertise = false, bool isVerboseLogging = true);
 
@@ -48,13 +39,7 @@ namespace Cytebex.Platform.IMD
 
         void Disconnect(DisconnectReason disconnectReason = DisconnectReason.Normal);
 
-        void SerializeDeviceEntry(DeviceEntry deviceEntry);
-
-        Task SaveDeviceInformationAsync();
-
         void SaveDeviceInformation();
-
-        void RequestBluetoothSessionRestart();
 
         void InitializeBluetoothLibraries();
     }

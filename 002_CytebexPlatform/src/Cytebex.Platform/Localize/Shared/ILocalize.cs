@@ -9,8 +9,6 @@ namespace Cytebex.Platform.Localize
     {
         void SetLocale(CultureInfo ci);
 
-        string PlatformLocale { get; }
-
         CultureInfo GetCurrentCultureInfo();
     }
 }

@@ -1,4 +1,3 @@
-using Org.BouncyCastle.Crypto;
 using System.Security.Cryptography.X509Certificates;
 
 namespace Cytebex.Platform.Security
@@ -12,11 +11,7 @@ namespace Cytebex.Platform.Security
 
         void SaveCertificate(string alias, string certificate);
 
-        string RetrieveKey(string alias);
-
         byte[] ComputeSHA256Hash(byte[] bytes);
-
-        byte[] RetrieveOrGenerateAesKey(string alias);
 
         EncryptionResult AesEncrypt(KeyStorage keyStorage, string alias, byte[] message);
 
@@ -37,12 +32,6 @@ namespace Cytebex.Platform.Security
         string GetPrivateKeyAsString(string alias);
 
         X509Certificate2 CreateX509CertificateFromPem(string certPem, string privateKeyString);
-
-        AsymmetricKeyParameter LoadRsaPublicKey(bool isPrivate, string mod, string exp);
-
-        byte[] RsaEncrypt(AsymmetricKeyParameter keyParameters, byte[] secretMessage);
-
-        byte[] RsaDecrypt(AsymmetricKeyParameter keyParameters, byte[] encryptedMessage);
 
         /// <summary>
         /// Verifies a SHA256withRSA signature with the public key of a PEM certificate

@@ -7,8 +7,6 @@ namespace Cytebex.Platform.IMD.Workflow.SessionRecord
     /// </summary>
     public interface IRawDeviceDataGenerator
     {
-        ISessionData SessionHeader { get; set; }
-
         string RawDeviceData { get; }
 
         void CreateSessionRecord();

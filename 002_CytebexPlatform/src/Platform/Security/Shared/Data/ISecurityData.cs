@@ -9,12 +9,8 @@ namespace Cytebex.Platform.Security.Data
 
         void AddKey(string alias, string key);
 
-        void ClearKeys();
-
         string GetCertificate(string alias);
 
         void AddCertificate(string alias, string certificate);
-
-        void ClearCertificates();
     }
 }
