@@ -30,7 +30,7 @@ public class ObjectRepository : IObjectRepository
 
         lock (list)
         {
-            return list.Count == 0 ? null : (T)list[^1];
+            return list.Count == 0 ? null : (T)list[list.Count - 1];
         }
     }
 

@@ -5,5 +5,8 @@ namespace Cytebex.Core.Repository;
 /// </summary>
 public static class ServiceUtil
 {
-    public static T Get<T>() where T : class => Data.Repository.Get<T>();
+    public static T Get<T>() where T : class
+    {
+        return Data.Repository.Get<T>();
+    }
 }

@@ -8,7 +8,10 @@ namespace Cytebex.Core.Extensions;
 /// </summary>
 public static class StringExtensions
 {
-    public static byte[] Base64Decode(this string value) => Convert.FromBase64String(value);
+    public static byte[] Base64Decode(this string value)
+    {
+        return Convert.FromBase64String(value);
+    }
 
     /// <summary>
     /// Decodes URL-safe Base64 ('-' and '_', padding optional)
@@ -19,26 +22,44 @@ public static class StringExtensions
         return Convert.FromBase64String(base64.PadRight(base64.Length + (4 - base64.Length % 4) % 4, '='));
     }
 
-    public static byte[] Utf8Encode(this string value) => Encoding.UTF8.GetBytes(value);
+    public static byte[] Utf8Encode(this string value)
+    {
+        return Encoding.UTF8.GetBytes(value);
+    }
 
     /// <summary>
     /// One hex byte, with or without "0x", e.g. "0x60"
     /// </summary>
-    public static byte HexStringAsByte(this string value) =>
-        byte.Parse(StripHexPrefix(value.Trim()), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+    public static byte HexStringAsByte(this string value)
+    {
+        return byte.Parse(StripHexPrefix(value.Trim()), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+    }
 
     /// <summary>
     /// Space-separated hex bytes, e.g. "86 09 01"; repeated or trailing spaces are ignored
     /// </summary>
-    public static byte[] HexStringAsByteArray(this string value) =>
-        value.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(HexStringAsByte).ToArray();
+    public static byte[] HexStringAsByteArray(this string value)
+    {
+        return value.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(HexStringAsByte).ToArray();
+    }
 
-    public static ushort ToUshort(this string value) => ushort.Parse(value, NumberStyles.Integer, CultureInfo.InvariantCulture);
+    public static ushort ToUshort(this string value)
+    {
+        return ushort.Parse(value, NumberStyles.Integer, CultureInfo.InvariantCulture);
+    }
 
-    public static byte ToByte(this string value) => byte.Parse(value, NumberStyles.Integer, CultureInfo.InvariantCulture);
+    public static byte ToByte(this string value)
+    {
+        return byte.Parse(value, NumberStyles.Integer, CultureInfo.InvariantCulture);
+    }
 
-    public static string RemoveLineBreaks(this string value) => value?.Replace("\r", string.Empty).Replace("\n", string.Empty);
+    public static string RemoveLineBreaks(this string value)
+    {
+        return value?.Replace("\r", string.Empty).Replace("\n", string.Empty);
+    }
 
-    private static string StripHexPrefix(string value) =>
-        value.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? value.Substring(2) : value;
+    private static string StripHexPrefix(string value)
+    {
+        return value.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? value.Substring(2) : value;
+    }
 }

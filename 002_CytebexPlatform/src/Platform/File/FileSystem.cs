@@ -24,13 +24,25 @@ namespace Cytebex.Platform.File
             }
         }
 
-        public bool FileExists(string path) => System.IO.File.Exists(path);
+        public bool FileExists(string path)
+        {
+            return System.IO.File.Exists(path);
+        }
 
-        public void DeleteFile(string path) => System.IO.File.Delete(path);
+        public void DeleteFile(string path)
+        {
+            System.IO.File.Delete(path);
+        }
 
-        public byte[] ReadAllBytes(string path) => System.IO.File.ReadAllBytes(path);
+        public byte[] ReadAllBytes(string path)
+        {
+            return System.IO.File.ReadAllBytes(path);
+        }
 
-        public void AppendToFile(string path, IEnumerable<string> lines) => System.IO.File.AppendAllLines(path, lines);
+        public void AppendToFile(string path, IEnumerable<string> lines)
+        {
+            System.IO.File.AppendAllLines(path, lines);
+        }
 
         public string WriteSR(string folderName, string fileName, byte[] content)
         {

@@ -20,7 +20,10 @@ namespace Cytebex.Platform.File
             return new Folder(path);
         }
 
-        public IFolder GetFolder(string name) => new Folder(Path.Combine(FullPath, name));
+        public IFolder GetFolder(string name)
+        {
+            return new Folder(Path.Combine(FullPath, name));
+        }
 
         public IFile CreateFile(string name, CollisionOption option)
         {
@@ -33,7 +36,9 @@ namespace Cytebex.Platform.File
             return file;
         }
 
-        public IList<IFile> GetFiles(string searchPattern, SearchOption searchOption) =>
-            Directory.GetFiles(FullPath, searchPattern, searchOption).Select(path => (IFile)new LocalFile(path)).ToList();
+        public IList<IFile> GetFiles(string searchPattern, SearchOption searchOption)
+        {
+            return Directory.GetFiles(FullPath, searchPattern, searchOption).Select(path => (IFile)new LocalFile(path)).ToList();
+        }
     }
 }

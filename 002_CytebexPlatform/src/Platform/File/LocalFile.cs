@@ -13,6 +13,9 @@ namespace Cytebex.Platform.File
 
         public FileInfo FileInfo => new(FullPath);
 
-        public void WriteAllBytes(byte[] bytes) => System.IO.File.WriteAllBytes(FullPath, bytes);
+        public void WriteAllBytes(byte[] bytes)
+        {
+            System.IO.File.WriteAllBytes(FullPath, bytes);
+        }
     }
 }

@@ -193,7 +193,11 @@ public class MerlinDotNet : IMerlinDotNet
             return new WebResponse<T>(ResponseStatus.Error, null, HttpStatusCode.BadRequest);
         }
 
-        headers ??= new NameValueCollection();
+        if (headers == null)
+        {
+            headers = new NameValueCollection();
+        }
+
         var authorization = Authorization(authHeaderType, token);
         if (authorization != null)
         {

@@ -56,7 +56,9 @@ public class LogUploadService : ILogUploadService
         await this.uploadSemaphore.WaitAsync().ConfigureAwait(false);
         try
         {
-            var (zipInfo, zippedFiles) = logListener.CreateZippedContentData();
+            var zippedContent = logListener.CreateZippedContentData();
+            var zipInfo = zippedContent.Item1;
+            var zippedFiles = zippedContent.Item2;
             if (zipInfo == null)
             {
                 Log.Info(LogEnum.C1275, nameof(UploadAsync));

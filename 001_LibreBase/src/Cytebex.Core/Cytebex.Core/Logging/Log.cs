@@ -8,23 +8,44 @@ namespace Cytebex.Core.Logging
     {
         public static ILogging Logging { get; } = new LogManager();
 
-        public static void Info(LogId id, params object[] args) => Write(LogLevel.Info, id, args);
+        public static void Info(LogId id, params object[] args)
+        {
+            Write(LogLevel.Info, id, args);
+        }
 
-        public static void Debug(LogId id, params object[] args) => Write(LogLevel.Debug, id, args);
+        public static void Debug(LogId id, params object[] args)
+        {
+            Write(LogLevel.Debug, id, args);
+        }
 
-        public static void Verify(LogId id, params object[] args) => Write(LogLevel.Verify, id, args);
+        public static void Verify(LogId id, params object[] args)
+        {
+            Write(LogLevel.Verify, id, args);
+        }
 
-        public static void Error(LogId id, params object[] args) => Write(LogLevel.Error, id, args);
+        public static void Error(LogId id, params object[] args)
+        {
+            Write(LogLevel.Error, id, args);
+        }
 
-        public static void Init(LogId id, params object[] args) => Write(LogLevel.Init, id, args);
+        public static void Init(LogId id, params object[] args)
+        {
+            Write(LogLevel.Init, id, args);
+        }
 
-        public static void Exception(string message, System.Exception ex, string source = null) =>
+        public static void Exception(string message, System.Exception ex, string source = null)
+        {
             Logging.DefaultLogger.Write(LogLevel.Error, source, message, ex);
+        }
 
-        public static void WriteProxyLog(string msgName, LogLevel level, string source, System.Exception ex, params object[] args) =>
+        public static void WriteProxyLog(string msgName, LogLevel level, string source, System.Exception ex, params object[] args)
+        {
             Logging.DefaultLogger.Write(level, source, msgName, ex, args);
+        }
 
-        private static void Write(LogLevel level, LogId id, object[] args) =>
+        private static void Write(LogLevel level, LogId id, object[] args)
+        {
             Logging.DefaultLogger.Write(level, null, id?.Name, null, args);
+        }
     }
 }

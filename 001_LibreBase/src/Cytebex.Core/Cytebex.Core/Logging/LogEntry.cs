@@ -50,7 +50,9 @@ namespace Cytebex.Core.Logging
             return Args.Length == 0 ? line : OneLine(line + " " + string.Join(", ", Args.Select(arg => arg?.ToString() ?? "n/a")));
         }
 
-        private static string OneLine(string text) =>
-            text?.Replace("\r\n", " | ").Replace('\n', ' ').Replace('\r', ' ');
+        private static string OneLine(string text)
+        {
+            return text?.Replace("\r\n", " | ").Replace('\n', ' ').Replace('\r', ' ');
+        }
     }
 }

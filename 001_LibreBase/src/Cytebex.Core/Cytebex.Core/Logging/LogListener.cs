@@ -9,8 +9,14 @@ namespace Cytebex.Core.Logging
     {
         public abstract void Write(LogEntry logEntry);
 
-        public override void Write(string message) => Write(new LogEntry(LogLevel.Info, null, message));
+        public override void Write(string message)
+        {
+            Write(new LogEntry(LogLevel.Info, null, message));
+        }
 
-        public override void WriteLine(string message) => Write(message);
+        public override void WriteLine(string message)
+        {
+            Write(message);
+        }
     }
 }

@@ -17,10 +17,15 @@ namespace Cytebex.Core.Logging
 
         public ILogger DefaultLogger { get; }
 
-        public ILogger FindLogger(string name) => loggers.TryGetValue(name, out var logger) ? logger : null;
+        public ILogger FindLogger(string name)
+        {
+            return loggers.TryGetValue(name, out var logger) ? logger : null;
+        }
 
-        public ILogger CreateLogger(string name, LogLevel level = LogLevel.All, params TraceListener[] listeners) =>
-            loggers.GetOrAdd(name, _ => new Logger(name, level, listeners));
+        public ILogger CreateLogger(string name, LogLevel level = LogLevel.All, params TraceListener[] listeners)
+        {
+            return loggers.GetOrAdd(name, _ => new Logger(name, level, listeners));
+        }
 
         public void AddListener(TraceListener listener, ILogger logger = null)
         {

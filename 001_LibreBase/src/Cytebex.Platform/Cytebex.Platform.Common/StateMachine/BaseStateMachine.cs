@@ -23,7 +23,10 @@ public abstract class BaseStateMachine
 
     public State PreviousState => previousState;
 
-    protected void AddTransition(State from, string evt, State to) => transitions[(from, evt)] = to;
+    protected void AddTransition(State from, string evt, State to)
+    {
+        transitions[(from, evt)] = to;
+    }
 
     /// <summary>
     /// Enters the initial state, its handler getting <paramref name="data"/>

@@ -10,11 +10,20 @@ public class MessagingEventProvider : IEvent
     private readonly IMessenger messenger = new WeakReferenceMessenger();
 
     public void Publish<Event>(Event e)
-        where Event : class => messenger.Send(e);
+        where Event : class
+    {
+        messenger.Send(e);
+    }
 
     public void Subscribe<Event>(IRecipient<Event> recipient)
-        where Event : class => messenger.Register(recipient);
+        where Event : class
+    {
+        messenger.Register(recipient);
+    }
 
     public void Unsubscribe<Event>(IRecipient<Event> recipient)
-        where Event : class => messenger.Unregister<Event>(recipient);
+        where Event : class
+    {
+        messenger.Unregister<Event>(recipient);
+    }
 }

@@ -12,6 +12,9 @@ namespace Cytebex.Platform.Security
 
         public byte[] EncryptedBytes { get; }
 
-        public bool IsValid() => EncryptedBytes?.Length > 0;
+        public bool IsValid()
+        {
+            return EncryptedBytes?.Length > 0;
+        }
     }
 }

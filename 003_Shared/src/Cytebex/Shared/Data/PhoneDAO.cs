@@ -42,8 +42,10 @@ public class PhoneDAO : Properties<PhoneData>, IPhoneDAO
         }
     }
 
-    public bool PhoneDataChanged(IPhoneData phoneDataToCompare = null, IPhoneData previousPhoneData = null) =>
-        JsonConvert.SerializeObject(phoneDataToCompare ?? CurrentPhoneData) != JsonConvert.SerializeObject(previousPhoneData ?? PreviousPhoneData);
+    public bool PhoneDataChanged(IPhoneData phoneDataToCompare = null, IPhoneData previousPhoneData = null)
+    {
+        return JsonConvert.SerializeObject(phoneDataToCompare ?? CurrentPhoneData) != JsonConvert.SerializeObject(previousPhoneData ?? PreviousPhoneData);
+    }
 
     public void UpdatePhoneData(IPhoneData phoneDataToUpdate = null)
     {

@@ -18,7 +18,10 @@ public class PerformanceMonitor
 
     public void OnConnect()
     {
-        lock (locker) connect.Restart();
+        lock (locker)
+        {
+            connect.Restart();
+        }
     }
 
     public void OnConnected()
@@ -32,7 +35,10 @@ public class PerformanceMonitor
 
     public void OnReconnecting()
     {
-        lock (locker) PerformanceData.TelemetryBreaks++;
+        lock (locker)
+        {
+            PerformanceData.TelemetryBreaks++;
+        }
     }
 
     public void OnDisconnected()
@@ -49,7 +55,10 @@ public class PerformanceMonitor
 
     public void OnWriteStarted()
     {
-        lock (locker) write.Restart();
+        lock (locker)
+        {
+            write.Restart();
+        }
     }
 
     public void OnWriteCompleted(int bytes)
@@ -69,12 +78,18 @@ public class PerformanceMonitor
 
     public void OnWriteFailed()
     {
-        lock (locker) PerformanceData.WriteFailureCount++;
+        lock (locker)
+        {
+            PerformanceData.WriteFailureCount++;
+        }
     }
 
     public void OnReadStarted()
     {
-        lock (locker) read.Restart();
+        lock (locker)
+        {
+            read.Restart();
+        }
     }
 
     public void OnReadCompleted(int bytes)
@@ -102,6 +117,8 @@ public class PerformanceMonitor
         }
     }
 
-    private static double Speed(int bytes, Stopwatch stopwatch) =>
-        stopwatch.Elapsed.TotalSeconds > 0 ? bytes / stopwatch.Elapsed.TotalSeconds : bytes;
+    private static double Speed(int bytes, Stopwatch stopwatch)
+    {
+        return stopwatch.Elapsed.TotalSeconds > 0 ? bytes / stopwatch.Elapsed.TotalSeconds : bytes;
+    }
 }
