@@ -15,23 +15,14 @@ public interface DeviceManagerDelegate
 /// </summary>
 public interface DeviceEntryDelegate
 {
-    void AbortDataReceived(DeviceEntry deviceEntry, CommProxyMsgArgs args);
-    void AgentModeUpdate(DeviceEntry deviceEntry, AgentModeUpdateMsgArgs msgArgs);
     void AlertStatusUpdate(DeviceEntry deviceEntry, AlertStatusMsgArgs args);
     void Connected(DeviceEntry deviceEntry, BondedMsgArgs msgArgs);
-    void ConnParamsUpdate(DeviceEntry deviceEntry, ConnectionParamsUpdateMsgArgs args);
     void DataReceived(DeviceEntry deviceEntry, DataReceivedMsgArgs args);
     void DataWritten(DeviceEntry deviceEntry);
     void Disconnected(DeviceEntry deviceEntry, CommProxyMsgArgs args);
     void FailedToWrite(DeviceEntry deviceEntry, CommProxyMsgArgs args);
-    void FirmwareAppTypeUpdate(DeviceEntry deviceEntry, FirmwareAppTypeUpdateMsgArgs args);
     void PassKeyUpdate(DeviceEntry deviceEntry, PasskeyMsgArgs args);
     void Reconnecting(DeviceEntry deviceEntry);
-    void RtDataReceived(DeviceEntry deviceEntry, DataReceivedMsgArgs args);
-    void FailedToUpdateFirmwareApp(DeviceEntry device, CommProxyMsgArgs msgArgs);
-    void FwDownloadProgressUpdate(DeviceEntry device, ProgressChangedMsgArgs progressMsgArgs);
-    void TestDataReceived(DeviceEntry device, DataReceivedMsgArgs dataReceivedMsgArgs);
-    void UpdateFwAppComplete(DeviceEntry deviceEntry);
 }
 
 public interface TraceListenerDelegate

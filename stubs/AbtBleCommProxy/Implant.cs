@@ -15,7 +15,6 @@ namespace AbtBleCommProxy;
 [Flags]
 internal enum Alerts
 {
-    None = 0,
     PhoneToBePluggedIn = 1,
     MriHighPower = 2,
     BrsActivated = 4,
@@ -59,7 +58,6 @@ internal sealed partial class Implant
         public string Uuid { get; set; }
         public Alerts Alerts { get; set; }
         public string RelationshipKey { get; set; }
-        public string BondedPhone { get; set; }
         public long ClockOffset { get; set; }
         public SortedDictionary<string, string> Attributes { get; set; } = new();
     }
@@ -107,7 +105,6 @@ internal sealed partial class Implant
         {
             newRelationshipKey = RandomNumberGenerator.GetBytes(32);
             stored.RelationshipKey = Convert.ToBase64String(newRelationshipKey);
-            stored.BondedPhone = setup is ConnectionSetupV2 v2 ? Convert.ToBase64String(v2.PublicIdentityRecord) : setup.PlatformId.ToString(CultureInfo.InvariantCulture);
             Save();
             return CommProxyStatus.OK;
         }

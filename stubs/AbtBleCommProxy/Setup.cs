@@ -48,14 +48,12 @@ public class ConnectionSetup
     public ConnectionSetup(ExternalApplicationRoleType role, int connectionDuration, int reconnectTimeout, int platformId, byte[] bondCredentials)
         : this(role, connectionDuration, reconnectTimeout)
     {
-        PlatformId = platformId;
         BondCredentials = bondCredentials;
     }
 
     internal ExternalApplicationRoleType Role { get; }
     internal int ConnectionDuration { get; }
     internal int ReconnectTimeout { get; }
-    internal int PlatformId { get; }
     internal byte[] BondCredentials { get; init; }
 
     public override string ToString() =>
@@ -72,19 +70,14 @@ public class ConnectionSetupV2 : ConnectionSetup
     public ConnectionSetupV2(ExternalApplicationRoleType role, int connectionDuration, int reconnectTimeout, byte[] publicIdentityRecord, byte[] bondCredentials, byte[] privateKey)
         : base(role, connectionDuration, reconnectTimeout)
     {
-        PublicIdentityRecord = publicIdentityRecord;
         BondCredentials = bondCredentials;
-        PrivateKey = privateKey;
     }
 
     public ConnectionSetupV2(ExternalApplicationRoleType role, int connectionDuration, int reconnectTimeout, byte[] publicIdentityRecord, byte[] relationshipKey)
         : base(role, connectionDuration, reconnectTimeout)
     {
-        PublicIdentityRecord = publicIdentityRecord;
         RelationshipKey = relationshipKey;
     }
 
-    internal byte[] PublicIdentityRecord { get; }
-    internal byte[] PrivateKey { get; }
     internal byte[] RelationshipKey { get; }
 }

@@ -26,7 +26,6 @@ public static class IotHubSimulation
     /// </summary>
     public static bool NetworkAvailable
     {
-        get => InMemoryHub.NetworkAvailable;
         set => InMemoryHub.SetNetwork(value);
     }
 
@@ -53,11 +52,7 @@ public static class IotHubSimulation
 /// <summary>A device-to-cloud event as the hub received it.</summary>
 public sealed record HubEvent(
     string DeviceId,
-    byte[] Body,
-    IReadOnlyDictionary<string, string> Properties,
-    string ContentType,
-    string ContentEncoding,
-    DateTimeOffset EnqueuedTime);
+    byte[] Body);
 
 /// <summary>Where a cloud-to-device message is.</summary>
 public enum CloudToDeviceOutcome

@@ -119,7 +119,7 @@ internal sealed class Host(MerlinServer server)
                 return api.Connect(region, Uri.UnescapeDataString(serial), Json(await BodyAsync(request)));
             case [var region, "logs", "prebonding"] when post && ContentServer.Regions.Contains(region):
                 RequireToken(request, MerlinServer.PrebondingLogBearerToken);
-                return api.KeepLog("prebonding", request.Query["fileName"], request.Headers["userDeviceInfo"], await BytesAsync(request), null);
+                return api.KeepLog("prebonding", request.Query["fileName"], request.Headers["userDeviceInfo"], await BytesAsync(request));
         }
 
         if (!post || path is not ["merlin", ..])
@@ -150,8 +150,7 @@ internal sealed class Host(MerlinServer server)
                     throw ApiError.Unauthorized();
                 }
 
-                return api.KeepLog("postbonding", request.Query["fileName"], request.Headers["userDeviceInfo"], await BytesAsync(request),
-                    client.Subject);
+                return api.KeepLog("postbonding", request.Query["fileName"], request.Headers["userDeviceInfo"], await BytesAsync(request));
             default:
                 throw ApiError.NotFound();
         }

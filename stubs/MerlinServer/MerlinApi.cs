@@ -26,11 +26,6 @@ internal sealed class MerlinApi(MerlinServer server)
             throw ApiError.BadRequest();
         }
 
-        lock (server.Lock)
-        {
-            patient.PhoneProfile = phoneData.ToString(Formatting.None);
-        }
-
         var merlinUrl = server.BaseUrl + "/merlin";
         var environment = new JObject
         {
@@ -127,7 +122,7 @@ internal sealed class MerlinApi(MerlinServer server)
         }));
     }
 
-    /// <summary>POST /merlin/activationCode {contactType: "email" or "phone", userRecordId}: makes and keeps a code.</summary>
+    /// <summary>POST /merlin/activationCode {contactType: "email" or "phone", userRecordId}: answers that a code was sent to the contact.</summary>
     public Reply RequestActivationCode(JObject body)
     {
         if (!long.TryParse((string)body["userRecordId"], NumberStyles.Integer, CultureInfo.InvariantCulture, out var userRecordId))
@@ -141,12 +136,6 @@ internal sealed class MerlinApi(MerlinServer server)
         if (string.IsNullOrEmpty(contact))
         {
             throw ApiError.BadRequest();
-        }
-
-        lock (server.Lock)
-        {
-            patient.ActivationCode = RandomNumberGenerator.GetInt32(0, 1000000).ToString("D6", CultureInfo.InvariantCulture);
-            patient.ActivationCodeContactType = contactType;
         }
 
         return Reply.Json(ActivationResponse(patient, new JObject { ["status"] = "activationCodeSent" }));
@@ -165,11 +154,6 @@ internal sealed class MerlinApi(MerlinServer server)
                 return Reply.Json(new { patientAppIdentityRecord = IssueIdentityRecord(patient, (string)content["publicKey"]) });
             case "relationshipKeyRenew":
                 var credential = RandomNumberGenerator.GetBytes(32);
-                lock (server.Lock)
-                {
-                    patient.BondCredential = credential;
-                }
-
                 return Reply.Json(new { patientAppImdCredential = Record(patient.BondCredentialIdentifier, Convert.ToBase64String(credential)) });
             default:
                 throw ApiError.BadRequest();
@@ -189,8 +173,6 @@ internal sealed class MerlinApi(MerlinServer server)
         lock (server.Lock)
         {
             patient.PushNotificationToken = token;
-            patient.PushNotificationOsName = (string)content["osName"];
-            patient.NotificationHubName = (string)content["notificationHubName"];
         }
 
         return Reply.Text("registered");
@@ -247,9 +229,7 @@ internal sealed class MerlinApi(MerlinServer server)
             throw ApiError.BadRequest();
         }
 
-        var kept = new KeptSessionRecord((string)payload["azureId"], (long?)payload["userRecordId"] ?? 0, (string)payload["recordId"],
-            (string)payload["fileName"], fileName, (int?)payload["workflowId"] ?? 0, (string)payload["payloadLabel"],
-            (long?)payload["appTime"] ?? 0, (string)payload["patientAppIdentityRecord"], client?.Subject, content);
+        var kept = new KeptSessionRecord((string)payload["azureId"], (string)payload["recordId"], content);
         lock (server.Lock)
         {
             server.KeptSessionRecords.RemoveAll(r => r.RecordId == kept.RecordId);
@@ -260,7 +240,7 @@ internal sealed class MerlinApi(MerlinServer server)
     }
 
     /// <summary>Keeps an uploaded log zip with its user device info header (base64 of JSON; kept decoded).</summary>
-    public Reply KeepLog(string kind, string fileName, string userDeviceInfo, byte[] zip, string clientSubject)
+    public Reply KeepLog(string kind, string fileName, string userDeviceInfo, byte[] zip)
     {
         if (string.IsNullOrEmpty(fileName) || zip.Length == 0)
         {
@@ -280,7 +260,7 @@ internal sealed class MerlinApi(MerlinServer server)
         var info = string.IsNullOrEmpty(userDeviceInfo) ? null : TryDecodeBase64(userDeviceInfo) ?? userDeviceInfo;
         lock (server.Lock)
         {
-            server.KeptLogs.Add(new KeptLog(kind, fileName, info, clientSubject, zip));
+            server.KeptLogs.Add(new KeptLog(kind, fileName, info, zip));
         }
 
         return Reply.Json(new { fileName });

@@ -17,7 +17,7 @@ namespace Stubs.Merlin;
 /// <see cref="StateFileName"/> there, written after each call and taken up by the next server given that folder; what it
 /// received (session records, logs) it keeps in memory only.
 /// </remarks>
-public sealed class MerlinServer : IDisposable
+public sealed class MerlinServer
 {
     /// <summary>The bearer token of the azure data endpoint (the app's settings: CDNService.SetBearerTokens).</summary>
     public const string AzureDataBearerToken = "cytebex-azuredata-token";
@@ -97,8 +97,6 @@ public sealed class MerlinServer : IDisposable
         host = null;
         Port = 0;
     }
-
-    public void Dispose() => Stop();
 
     /// <summary>Writes what it keeps to its folder, if it was given one.</summary>
     internal void Save()
@@ -225,27 +223,15 @@ public sealed class PatientRecord
     [JsonProperty]
     public string PirCertificatePem { get; internal set; }
 
-    /// <summary>The last bond credential issued.</summary>
-    public byte[] BondCredential { get; internal set; }
-
-    public string ActivationCode { get; internal set; }
-    public string ActivationCodeContactType { get; internal set; }
-
-    /// <summary>The phone data of the last global configuration request (JSON).</summary>
-    public string PhoneProfile { get; internal set; }
-
     [JsonProperty]
     public string PushNotificationToken { get; internal set; }
-    public string PushNotificationOsName { get; internal set; }
-    public string NotificationHubName { get; internal set; }
 }
 
-/// <summary>A decrypted session record with the payload fields it came with.</summary>
-public sealed record KeptSessionRecord(string AzureId, long UserRecordId, string RecordId, string FileName, string UploadFileName,
-    int WorkflowId, string PayloadLabel, long AppTime, string PatientAppIdentityRecord, string ClientCertificateSubject, byte[] Content);
+/// <summary>A decrypted session record with the azure id and record id it came with.</summary>
+public sealed record KeptSessionRecord(string AzureId, string RecordId, byte[] Content);
 
 /// <summary>An uploaded log zip: Kind "prebonding" or "postbonding"; UserDeviceInfo the decoded header (JSON).</summary>
-public sealed record KeptLog(string Kind, string FileName, string UserDeviceInfo, string ClientCertificateSubject, byte[] Zip);
+public sealed record KeptLog(string Kind, string FileName, string UserDeviceInfo, byte[] Zip);
 
 /// <summary>One entry of the app-version file: Os "Android" or "iOS".</summary>
 public sealed record AppVersion(string Os, string Id, string Version, string MinimumOSVersion);

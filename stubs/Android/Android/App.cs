@@ -11,10 +11,7 @@ namespace Android.App
 
     public enum Importance
     {
-        Foreground = 100,
-        Visible = 200,
-        Service = 300,
-        Cached = 400
+        Foreground = 100
     }
 
     public class ActivityManager

@@ -46,7 +46,6 @@ namespace Android.Views
 {
     public enum DisplayState
     {
-        Unknown = 0,
         Off = 1,
         On = 2
     }

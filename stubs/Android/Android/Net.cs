@@ -7,8 +7,7 @@ namespace Android.Net
     public enum TransportType
     {
         Cellular = 0,
-        Wifi = 1,
-        Ethernet = 3
+        Wifi = 1
     }
 
     public enum ConnectivityType
@@ -21,7 +20,6 @@ namespace Android.Net
     public enum RestrictBackgroundStatus
     {
         Disabled = 1,
-        Whitelisted = 2,
         Enabled = 3
     }
 

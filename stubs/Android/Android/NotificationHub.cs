@@ -1,5 +1,5 @@
 // Stand-in for the Azure Notification Hubs SDK for Android (WindowsAzure.Messaging): a hub that keeps
-// the registrations it takes in memory, where the phone can read them.
+// the registrations it takes in memory.
 namespace WindowsAzure.Messaging
 {
     public class Registration
@@ -31,20 +31,6 @@ namespace WindowsAzure.Messaging
             }
 
             this.notificationHubPath = notificationHubPath;
-        }
-
-        /// <summary>
-        /// The registrations the hubs took, oldest first
-        /// </summary>
-        public static IReadOnlyList<Registration> Registrations
-        {
-            get
-            {
-                lock (Kept)
-                {
-                    return Kept.ToList();
-                }
-            }
         }
 
         public Registration Register(string pnsHandle, params string[] tags)

@@ -3,8 +3,5 @@ namespace Javax.Net.Ssl
 {
     public class SSLHandshakeException : Java.Lang.Exception
     {
-        public SSLHandshakeException(string message) : base(message)
-        {
-        }
     }
 }

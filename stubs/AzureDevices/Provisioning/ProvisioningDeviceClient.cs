@@ -66,9 +66,6 @@ public class DeviceRegistrationResult
 
 public enum ProvisioningRegistrationStatusType
 {
-    Unassigned = 1,
-    Assigning = 2,
     Assigned = 3,
     Failed = 4,
-    Disabled = 5,
 }

@@ -29,10 +29,9 @@ public class SecurityProviderX509Certificate : SecurityProvider
     public X509Certificate2 GetAuthenticationCertificate() => this.leaf;
 }
 
-/// <summary>Whether a transport uses TCP, WebSocket, or TCP falling back to WebSocket.</summary>
+/// <summary>Whether a transport uses WebSocket, or TCP falling back to WebSocket.</summary>
 public enum TransportFallbackType
 {
     TcpWithWebSocketFallback,
     WebSocketOnly,
-    TcpOnly,
 }

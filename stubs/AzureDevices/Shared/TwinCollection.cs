@@ -22,6 +22,4 @@ public class TwinCollection
     internal JObject Json { get; }
 
     public string ToJson(Formatting formatting = Formatting.None) => this.Json.ToString(formatting);
-
-    public override string ToString() => this.ToJson();
 }

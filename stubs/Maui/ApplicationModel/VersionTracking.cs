@@ -6,13 +6,13 @@ namespace Microsoft.Maui.ApplicationModel;
 
 public static class VersionTracking
 {
-    private static readonly Lazy<(List<string> Versions, List<string> Builds, bool FirstEver)> History = new(Track);
+    private static readonly Lazy<(List<string> Versions, List<string> Builds, bool FirstEver, bool FirstForVersion, bool FirstForBuild)> History = new(Track);
 
     public static bool IsFirstLaunchEver => History.Value.FirstEver;
 
-    public static bool IsFirstLaunchForCurrentVersion => History.Value.Versions.Count(v => v == CurrentVersion) == 1 && History.Value.Versions[^1] == CurrentVersion;
+    public static bool IsFirstLaunchForCurrentVersion => History.Value.FirstForVersion;
 
-    public static bool IsFirstLaunchForCurrentBuild => History.Value.Builds.Count(b => b == CurrentBuild) == 1 && History.Value.Builds[^1] == CurrentBuild;
+    public static bool IsFirstLaunchForCurrentBuild => History.Value.FirstForBuild;
 
     public static string CurrentVersion => AppInfo.VersionString;
 
@@ -30,24 +30,26 @@ public static class VersionTracking
 
     public static IReadOnlyList<string> BuildHistory => History.Value.Builds;
 
-    private static (List<string>, List<string>, bool) Track()
+    private static (List<string>, List<string>, bool, bool, bool) Track()
     {
         var path = Path.Combine(Storage.FileSystem.AppDataDirectory, "versiontracking.json");
         var history = File.Exists(path)
             ? JsonSerializer.Deserialize<Dictionary<string, List<string>>>(File.ReadAllText(path))
             : new Dictionary<string, List<string>> { ["versions"] = new(), ["builds"] = new() };
         var firstEver = history["versions"].Count == 0;
-        if (!history["versions"].Contains(CurrentVersion))
+        var firstForVersion = !history["versions"].Contains(CurrentVersion);
+        var firstForBuild = !history["builds"].Contains(CurrentBuild);
+        if (firstForVersion)
         {
             history["versions"].Add(CurrentVersion);
         }
 
-        if (!history["builds"].Contains(CurrentBuild))
+        if (firstForBuild)
         {
             history["builds"].Add(CurrentBuild);
         }
 
         File.WriteAllText(path, JsonSerializer.Serialize(history));
-        return (history["versions"], history["builds"], firstEver);
+        return (history["versions"], history["builds"], firstEver, firstForVersion, firstForBuild);
     }
 }

@@ -14,29 +14,18 @@ public enum BatteryState
 
 public enum BatteryPowerSource
 {
-    Unknown = 0,
     Battery = 1,
-    AC = 2,
-    Usb = 3,
-    Wireless = 4
+    AC = 2
 }
 
 public enum EnergySaverStatus
 {
-    Unknown = 0,
     On = 1,
     Off = 2
 }
 
 public class BatteryInfoChangedEventArgs : EventArgs
 {
-    public BatteryInfoChangedEventArgs(double level, BatteryState state, BatteryPowerSource source)
-    {
-        ChargeLevel = level;
-        State = state;
-        PowerSource = source;
-    }
-
     public double ChargeLevel { get; }
 
     public BatteryState State { get; }
@@ -46,11 +35,6 @@ public class BatteryInfoChangedEventArgs : EventArgs
 
 public class EnergySaverStatusChangedEventArgs : EventArgs
 {
-    public EnergySaverStatusChangedEventArgs(EnergySaverStatus saverStatus)
-    {
-        EnergySaverStatus = saverStatus;
-    }
-
     public EnergySaverStatus EnergySaverStatus { get; }
 }
 

@@ -4,18 +4,12 @@ namespace Microsoft.Maui.Devices;
 
 public enum DisplayOrientation
 {
-    Unknown = 0,
-    Portrait = 1,
-    Landscape = 2
+    Portrait = 1
 }
 
 public enum DisplayRotation
 {
-    Unknown = 0,
-    Rotation0 = 1,
-    Rotation90 = 2,
-    Rotation180 = 3,
-    Rotation270 = 4
+    Rotation0 = 1
 }
 
 public readonly record struct DisplayInfo(double Width, double Height, double Density, DisplayOrientation Orientation, DisplayRotation Rotation);

@@ -3,11 +3,4 @@ namespace Microsoft.Maui.Storage;
 
 public interface IFileSystem
 {
-    string CacheDirectory { get; }
-
-    string AppDataDirectory { get; }
-
-    Task<bool> AppPackageFileExistsAsync(string filename);
-
-    Task<Stream> OpenAppPackageFileAsync(string filename);
 }

@@ -1,7 +1,6 @@
 // Stand-in for the Azure IoT device/provisioning SDK over an in-memory IoT hub and DPS: the hub and DPS
 // themselves, in-process. DeviceClient and ProvisioningDeviceClient call in here instead of going on the wire;
 // IotHubSimulation.cs is the public face of it for the cloud's side.
-using System.Collections.ObjectModel;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Azure.Devices.Client.Simulation;
@@ -161,8 +160,7 @@ internal static class InMemoryHub
         lock (Sync)
         {
             EnsureConnected(client);
-            var properties = new ReadOnlyDictionary<string, string>(new Dictionary<string, string>(message.Properties, StringComparer.Ordinal));
-            Events.Add(new HubEvent(client.DeviceId, message.Body.ToArray(), properties, message.ContentType, message.ContentEncoding, DateTimeOffset.UtcNow));
+            Events.Add(new HubEvent(client.DeviceId, message.Body.ToArray()));
         }
     }
 

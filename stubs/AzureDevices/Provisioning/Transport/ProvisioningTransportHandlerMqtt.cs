@@ -18,8 +18,5 @@ public class ProvisioningTransportHandlerMqtt : ProvisioningTransportHandler
 {
     public ProvisioningTransportHandlerMqtt(TransportFallbackType transportFallback = TransportFallbackType.TcpWithWebSocketFallback)
     {
-        this.FallbackType = transportFallback;
     }
-
-    internal TransportFallbackType FallbackType { get; }
 }
