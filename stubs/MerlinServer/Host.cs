@@ -68,7 +68,7 @@ internal sealed class Host(MerlinServer server)
         Reply reply;
         try
         {
-            reply = server.TakeUnavailableRequest() ? Reply.Text("maintenance") with { Status = 503 } : await RouteAsync(context);
+            reply = await RouteAsync(context);
         }
         catch (ApiError error)
         {

@@ -76,9 +76,6 @@ public sealed class MerlinServer
     /// <summary>Base64 SHA-256 of the TLS certificate's SubjectPublicKeyInfo, as Web.cs computes pins.</summary>
     public string TlsPin => Keys.TlsPin;
 
-    /// <summary>How many of the next requests it answers 503 Service Unavailable, as during maintenance.</summary>
-    public int UnavailableRequests { get; set; }
-
     /// <summary>How many days the identity certificates it issues are valid.</summary>
     public int CertificateValidityDays { get; set; } = 365;
 
@@ -115,20 +112,6 @@ public sealed class MerlinServer
 
         Directory.CreateDirectory(Path.GetDirectoryName(statePath));
         File.WriteAllText(statePath, json);
-    }
-
-    internal bool TakeUnavailableRequest()
-    {
-        lock (Lock)
-        {
-            if (UnavailableRequests == 0)
-            {
-                return false;
-            }
-
-            UnavailableRequests--;
-            return true;
-        }
     }
 
     /// <summary>Sets up a patient, or replaces the one with the same serial number.</summary>
