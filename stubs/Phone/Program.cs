@@ -69,7 +69,8 @@ foreach (var line in args.Length > 0 ? args : ReadLines())
             break;
         case "token":
             Console.WriteLine(Cloud.Token(words[1]));
-            Console.WriteLine($"server: push token of {Cloud.Patient?.SerialNumber}: {Cloud.Patient?.PushNotificationToken}");
+            var patient = Cloud.Patient;
+            Console.WriteLine($"server: push token of {patient?.SerialNumber}: {patient?.PushNotificationToken}");
             break;
         case "bluetooth":
             Bluetooth.Turn(words.ElementAtOrDefault(1) != "off");

@@ -9,7 +9,7 @@ public class LoggingTests
     /// <summary>
     /// The lines of the given ids; the app's background work may log other lines meanwhile
     /// </summary>
-    private sealed class Lines(params string[] ids) : TraceListener
+    internal sealed class Lines(params string[] ids) : TraceListener
     {
         public readonly List<string> Written = new();
 

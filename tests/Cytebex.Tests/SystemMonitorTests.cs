@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Cytebex.Core.Logging;
 using Cytebex.Core.Repository;
 using Cytebex.Platform.SystemMonitor;
@@ -7,26 +6,11 @@ namespace Cytebex.Tests;
 
 public class SystemMonitorTests
 {
-    private sealed class Findings : TraceListener
-    {
-        public readonly List<string> Written = new();
-
-        public override void Write(string message) => WriteLine(message);
-
-        public override void WriteLine(string message)
-        {
-            if (message.Contains(": P0271 CheckSystem"))
-            {
-                lock (Written) Written.Add(message);
-            }
-        }
-    }
-
     [Fact]
     public void SystemCheckFindsTheNetworkThePhoneReports()
     {
         TestApp.Start();
-        var findings = new Findings();
+        var findings = new LoggingTests.Lines(": P0271 CheckSystem");
         Log.Logging.AddListener(findings);
         try
         {
