@@ -4,6 +4,8 @@ using Cytebex.Core.Extensions;
 using Cytebex.Core.Repository;
 using Cytebex.Phone;
 using Cytebex.Platform.IMD;
+using Cytebex.Platform.IMD.Communication;
+using Cytebex.Platform.IMD.Workflow.Communication;
 using Cytebex.Platform.IMD.Workflow;
 using Cytebex.Platform.IMD.Workflow.Execution.Protocol;
 using Cytebex.Platform.IMD.Workflow.Json;
@@ -80,7 +82,32 @@ public class InterrogationTests
         Assert.Equal(WorkflowResultCode.Successful, Run(Script("6", Read("01 02"))));
     }
 
+    [Fact]
+    public void WorkflowExecutedAgainRunsEachScriptOnce()
+    {
+        new PhoneSession("5200005").Ready();
+        var workflow = new Workflow(ServiceUtil.Get<IDevice>().Channel, new RawDeviceDataGenerator(), new SessionData(), Bluetooth.AppBluetoothConfig, null, false);
+        var scripts = new[] { Script("7", Read("01 02")) };
+
+        workflow.Execute(scripts);
+
+        Assert.Equal(WorkflowResultCode.Successful, workflow.Execute(scripts).WorkflowResultCode);
+        Assert.Equal(new[] { "1-7" }, workflow.DimScriptsExecutionStatus.ScriptExecutionStatus.Keys);
+    }
+
+    [Fact]
+    public void ReadReportsAFailureThatCameBeforeItAtOnce()
+    {
+        var ioHandler = new IOHandler(new PerformanceMonitor(), Bluetooth.AppBluetoothConfig);
+        ioHandler.AbortDataReceived();
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+
+        Assert.Equal(ReadResultCode.Failed, ioHandler.Read(5000).ReadResultCode);
+        Assert.True(watch.ElapsedMilliseconds < 2000);
+    }
+
     [Theory]
+    [InlineData(0, "00")]
     [InlineData(127, "7f")]
     [InlineData(128, "81 80")]
     [InlineData(256, "82 00 01")]
@@ -94,6 +121,7 @@ public class InterrogationTests
     [InlineData(127, "7f")]
     [InlineData(128, "81 00")]
     [InlineData(256, "82 00")]
+    [InlineData(49443, "83 82 23")]
     public void ObjectIdCodecAtItsBoundaries(int objectId, string encoded)
     {
         Assert.Equal(encoded, EncodingProtocol.EncodeObjectId((ushort)objectId).AsHexString(" "));

@@ -24,13 +24,7 @@ public class SecurityTests
 
         Assert.NotEqual(Message, encrypted);
         Assert.Equal(Message, security.AesDecrypt(keyStorage, "AliasOne", encrypted));
-        try
-        {
-            Assert.Null(security.AesDecrypt(keyStorage, "AliasTwo", encrypted));
-        }
-        catch (DecryptionException)
-        {
-        }
+        Assert.Throws<DecryptionException>(() => security.AesDecrypt(keyStorage, "AliasTwo", encrypted));
     }
 
     [Fact]
@@ -66,6 +60,8 @@ public class SecurityTests
         using var app = AppPublicKey(security, "AliasAppEcKeyPair");
         Assert.True(app.VerifyData(Message, signature, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence));
         Assert.False(app.VerifyData(Message.Reverse().ToArray(), signature, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence));
+        // The raw private key has the fixed length of the curve, whatever its leading bits
+        Assert.All(Enumerable.Range(0, 16), i => Assert.Equal(32, security.EcPrivateKey("AliasRaw" + i).Length));
     }
 
     [Fact]

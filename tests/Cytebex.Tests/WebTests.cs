@@ -71,6 +71,60 @@ public class WebTests
     }
 
     [Fact]
+    public async Task FailedReachabilityCheckIsNotReachableUntilARecheckReachesTheAddress()
+    {
+        TestApp.Start();
+        using var server = new LocalServer(context => context.Response.WriteAsync("ok"));
+        var config = Repository.Get<IRemotePlatformConfigDAO>().RemotePlatformConfigData;
+        config.ConnectivityCheckRetryCount = 1;
+        config.ConnectivityCheckURI = server.Url;
+        Assert.Equal(ConnectivityStatus.ConnectedReachable, await Rechecked(ConnectivityStatus.ConnectedReachable));
+        config.ConnectivityCheckURI = "https://127.0.0.1:9/";
+        var published = new List<ConnectivityStatus>();
+        var recipient = new EventRecipient<ConnectivityStatusChangedEvent>(e => { lock (published) published.Add(e.Value.ConnectivityStatus); });
+        ServiceUtil.Get<IEvent>().Subscribe(recipient);
+        try
+        {
+            Assert.Equal(ConnectivityStatus.ConnectedNotReachable, await Rechecked(ConnectivityStatus.ConnectedNotReachable));
+            lock (published)
+            {
+                Assert.DoesNotContain(ConnectivityStatus.Connected, published);
+            }
+
+            config.ConnectivityCheckURI = server.Url;
+            Assert.Equal(ConnectivityStatus.ConnectedReachable, await Rechecked(ConnectivityStatus.ConnectedReachable));
+        }
+        finally
+        {
+            ServiceUtil.Get<IEvent>().Unsubscribe(recipient);
+        }
+    }
+
+    [Fact]
+    public void CheckAddressTheCloudGaveSurvivesARestart()
+    {
+        TestApp.Start();
+        var dao = Repository.Get<IRemotePlatformConfigDAO>();
+        dao.RemotePlatformConfigData.ConnectivityCheckURI = "https://127.0.0.1:5443/content/eula";
+        dao.Save();
+
+        Phone.Phone.Start(TestApp.Home);
+
+        Assert.Equal("https://127.0.0.1:5443/content/eula", Repository.Get<IRemotePlatformConfigDAO>().RemotePlatformConfigData.ConnectivityCheckURI);
+    }
+
+    private static async Task<ConnectivityStatus> Rechecked(ConnectivityStatus wanted)
+    {
+        var configuration = ServiceUtil.Get<IConfiguration>();
+        for (var i = 0; i < 300 && configuration.GetConnectivityStatus(recheckReachability: true) != wanted; i++)
+        {
+            await Task.Delay(100);
+        }
+
+        return configuration.GetConnectivityStatus();
+    }
+
+    [Fact]
     public void BuildUrlEncodesTheQuery()
     {
         TestApp.Start();

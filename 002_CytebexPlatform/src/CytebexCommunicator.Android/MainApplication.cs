@@ -79,8 +79,12 @@ namespace Cytebex.Platform
             Log.Info(LogEnum.A0002, nameof(FileStorage), FileStorage.SharedInstance.InitLog);
             RegisterDAOs();
             var remotePlatformConfig = Repository.Get<IRemotePlatformConfigDAO>();
-            remotePlatformConfig.RemotePlatformConfigData.ConnectivityCheckURI = (string)settings["connectivityCheckUri"];
-            remotePlatformConfig.Save();
+            if (remotePlatformConfig.RemotePlatformConfigData.ConnectivityCheckURI == Configuration.Configuration.DefaultConnectivityCheckURI)
+            {
+                // The shipped check address, until the cloud gives another
+                remotePlatformConfig.RemotePlatformConfigData.ConnectivityCheckURI = (string)settings["connectivityCheckUri"];
+                remotePlatformConfig.Save();
+            }
 
             Repository.Register<IConfiguration>(Configuration.Configuration.SharedInstance);
             Repository.Register<IPermissions>(new Permissions.Permissions());

@@ -129,6 +129,8 @@ namespace Cytebex.Platform.Configuration
 
         public static string iOSPlatformLocale => null;
 
+        private static string DefaultAppLocale => Java.Util.Locale.Default.ToString();
+
         public bool IsNotificationEnabled(Context context)
         {
             AppOpsManager notificationManager = (AppOpsManager)context.GetSystemService(Context.AppOpsService);

@@ -103,11 +103,11 @@ namespace Cytebex.Platform.Configuration
     }
     public partial class Configuration : IConfiguration
     {
-        public string AppLocale { get; set; } = Java.Util.Locale.Default.ToString();
+        public string AppLocale { get; set; } = DefaultAppLocale;
 
         private IRecipient<Platform.Web.ConnectivityStatusChangedEvent> connectivityStatusChangedEventRecipient;
 
-        private static Lazy<IConfiguration> instance = new Lazy<IConfiguration>(() => new Configuration(), System.Threading.LazyThreadSafetyMode.PublicationOnly);
+        private static Lazy<IConfiguration> instance = new Lazy<IConfiguration>(() => new Configuration(), System.Threading.LazyThreadSafetyMode.ExecutionAndPublication);
         public static IConfiguration SharedInstance => instance.Value;
 
         private volatile bool _isInBackground;
@@ -222,7 +222,7 @@ namespace Cytebex.Platform.Configuration
         {
             if (recheckReachability)
             {
-                if (_lastKnownConnectivityStatus == ConnectivityStatus.Connected || _lastKnownConnectivityStatus == ConnectivityStatus.ConnectedReachable)
+                if (_lastKnownConnectivityStatus == ConnectivityStatus.Connected || _lastKnownConnectivityStatus == ConnectivityStatus.ConnectedReachable || _lastKnownConnectivityStatus == ConnectivityStatus.ConnectedNotReachable)
                 {
                     CheckInternetReachable();
                 }

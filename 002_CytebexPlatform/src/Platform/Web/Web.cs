@@ -262,9 +262,13 @@ namespace Cytebex.Platform.Web
                 catch (Exception ex)
                 {
                     Log.Exception("Exception encountered while checking reachability", ex);
-                    Cytebex.Core.Repository.ServiceUtil.Get<IEvent>()
-                        .Publish(new ConnectivityStatusChangedEvent(new ConnectivityStatusChangedEventArgs(ConnectivityStatus.Connected,
-                            Cytebex.Core.Repository.ServiceUtil.Get<IConfiguration>().ConnectionProfiles)));
+                    // A check cancelled as the network went away tells nothing of the server
+                    if (!cancellationToken.IsCancellationRequested)
+                    {
+                        Cytebex.Core.Repository.ServiceUtil.Get<IEvent>()
+                            .Publish(new ConnectivityStatusChangedEvent(new ConnectivityStatusChangedEventArgs(ConnectivityStatus.ConnectedNotReachable,
+                                Cytebex.Core.Repository.ServiceUtil.Get<IConfiguration>().ConnectionProfiles)));
+                    }
                 }
 
                 if (cancellationToken.IsCancellationRequested)
@@ -552,7 +556,7 @@ namespace Cytebex.Platform.Web
         /// </remarks>
         private void IncrementServerFailureCount()
         {
-            ServerFailureCount++;
+            Interlocked.Increment(ref _serverFailureCount);
             Log.Verify(LogEnum.C0545, nameof(IncrementServerFailureCount), ServerFailureCount);
         }
 

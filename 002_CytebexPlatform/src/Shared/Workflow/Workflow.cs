@@ -201,6 +201,8 @@ namespace Cytebex.Platform.IMD.Workflow
             {
                 this.DeviceInteractionScripts = deviceInteractionScripts;
                 this.DimScriptsExecutionStatus.ScriptExecutionStatus = new Dictionary<string, bool>();
+                this.interrogationScripts.Clear();
+                this.commitScripts.Clear();
                 var isCommitterScript = false;
                 var count = 1;
 

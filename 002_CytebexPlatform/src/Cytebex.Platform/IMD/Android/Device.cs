@@ -333,7 +333,7 @@ namespace Cytebex.Platform.IMD
         {
 			if (CommunicationStateMachine == null)
 			{
-                CommunicationStateMachine = new CommunicationStateMachine(caPublicKey, sessionAttributes, appBluetoothConfig);
+                CommunicationStateMachine = mockCommunicationStateMachine ?? new CommunicationStateMachine(caPublicKey, sessionAttributes, appBluetoothConfig);
                 CommunicationStateMachine.Execute();
             }
             else
@@ -475,7 +475,7 @@ namespace Cytebex.Platform.IMD
             AndroidPlatformService.InitializePlaform();
         }
 
-        public bool HasBluetoothPermission => Build.VERSION.SdkInt >= BuildVersionCodes.S && ServiceUtil.Get<IPermissions>().CheckStatus(AppPermission.BluetoothScan) == Cytebex.Platform.Permissions.PermissionStatus.Granted;
+        public bool HasBluetoothPermission => Build.VERSION.SdkInt < BuildVersionCodes.S || ServiceUtil.Get<IPermissions>().CheckStatus(AppPermission.BluetoothScan) == Cytebex.Platform.Permissions.PermissionStatus.Granted;
 
         public void InitializeBluetoothLibraries()
         {

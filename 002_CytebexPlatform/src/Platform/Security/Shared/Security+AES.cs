@@ -304,7 +304,7 @@ namespace Cytebex.Platform.Security
                 catch (Exception ex) when (ex is CryptoException || ex is GeneralSecurityException)
                 {
                     Log.Exception("Decryption failed", ex);
-                    return null;
+                    throw;
                 }
             }
         }

@@ -117,7 +117,7 @@ namespace Cytebex.Platform.Security
 			var pair = RetrieveOrGenerateEcKeyPair(alias);
 
 			var parameters = pair.Private as ECPrivateKeyParameters;
-			return parameters.D.ToByteArray();
+			return Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(key_size / 8, parameters.D);
 		}
 
 		/// <summary>

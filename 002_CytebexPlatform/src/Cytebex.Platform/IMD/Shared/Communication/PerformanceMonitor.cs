@@ -114,6 +114,7 @@ public class PerformanceMonitor
         {
             PerformanceData.ReadFailureCount++;
             PerformanceData.TotalBytesRead += bytesSoFar;
+            readTime += read.Elapsed.TotalSeconds;
         }
     }
 

@@ -73,7 +73,7 @@ public class GetObjectsFromEachAttributeInListCmd : DynamicCmd
         Array.Copy(indexAttribute, payload, indexAttribute.Length);
         payload[2] = 0x01;
 
-        var cmd = new StandardCmd(96, payload, segmentableCommand: true);
+        var cmd = new StandardCmd(RequestType, payload, segmentableCommand: true);
         cmd.Instruction = DeriveInstructionFor(cmd);
         return cmd;
     }

@@ -230,7 +230,8 @@ public class CommunicationStateMachine : BaseStateMachine, DeviceEntryDelegate, 
     /// </summary>
     public void Disconnected(DeviceEntry deviceEntry, CommProxyMsgArgs args)
     {
-        if (ServiceUtil.Get<IConfiguration>().IsiOS)
+        // Idle and Disconnected take no disconnect event, so nothing would end a background safe task started there
+        if (ServiceUtil.Get<IConfiguration>().IsiOS && CurrentState != S_Idle && CurrentState != S_Disconnected)
         {
             disconnectBackgroundSafeTaskCompletionSource = new TaskCompletionSource<bool>();
             ServiceUtil.Get<Background.IBackground>().PerformBackgroundSafeTask(() =>
@@ -1323,7 +1324,7 @@ public class CommunicationStateMachine : BaseStateMachine, DeviceEntryDelegate, 
             // at which point a notification will be issued as a result of a transition from searching to ready
             lock (stopFindDevicesLock)
             {
-                bool timedout = !Monitor.Wait(stopFindDevicesLock, TimeSpan.FromSeconds(2));
+                bool timedout = DeviceManager.Instance.State == DeviceManagerState.SEARCHING && !Monitor.Wait(stopFindDevicesLock, TimeSpan.FromSeconds(2));
                 Log.Debug(LogEnum.S0188, "StopFindDevices", this, timedout);
             }
         }

@@ -121,7 +121,7 @@ public class IOHandler
             {
                 lock (writeLock)
                 {
-                    var notTimedOut = Monitor.Wait(writeLock, defaultWriteTimeout);
+                    var notTimedOut = writeStatus != CommProxyStatus.BleWriteCharRequested || Monitor.Wait(writeLock, defaultWriteTimeout);
 
                     if (writeStatus == CommProxyStatus.Success)
                     {
@@ -214,7 +214,7 @@ public class IOHandler
 
                 var notTimedOut = true;
 
-                if (!readSuccessful)
+                if (!readSuccessful && readResultCode is ReadResultCode.NotSet or ReadResultCode.Successful)
                 {
                     notTimedOut = Monitor.Wait(readLock, readTimeout);
 
@@ -266,8 +266,11 @@ public class IOHandler
             readResultCode = ReadResultCode.Aborted;
         }
 
-        monitor.OnReadFailed(receivedData.Count);
-        return new ReadResult(receivedData.ToArray(), readResultCode);
+        lock (readLock)
+        {
+            monitor.OnReadFailed(receivedData.Count);
+            return new ReadResult(receivedData.ToArray(), readResultCode);
+        }
     }
 
     public ReadResult AbortLastCommand(DeviceEntry deviceEntry, byte[] abortCommand)

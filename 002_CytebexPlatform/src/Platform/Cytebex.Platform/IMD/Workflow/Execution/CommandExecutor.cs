@@ -370,7 +370,7 @@ namespace Cytebex.Platform.IMD.Workflow.Execution
                     {
                         Log.Info(LogEnum.S0129);
 
-                        if (!Monitor.Wait(telemetryLock, reconnectTimeout + ReconnectTimeoutBufferMs))
+                        if (socket.IsReconnecting && !Monitor.Wait(telemetryLock, reconnectTimeout + ReconnectTimeoutBufferMs))
                         {
                             Log.Error(LogEnum.S0141);
                             return new ExecutionResult(CommandResult.FailedConnectionInterrupted, readResult?.Data);

@@ -98,8 +98,6 @@ namespace Cytebex.Platform.IMD.Workflow.Execution.Protocol
 
                 objectId[numberOfObjectIdBytes - 1] &= 0x7F;
                 objectId[numberOfObjectIdBytes - 1] = (byte)(objectId[numberOfObjectIdBytes - 1] >> (numberOfObjectIdBytes - 1));
-
-                Array.Reverse(objectId);
             }
             else
             {

@@ -7,7 +7,7 @@ namespace Cytebex.Platform.IMD.Workflow.Execution.Protocol
     {
         public static byte[] EncodeLength(long length)
         {
-            if (length <= 127 && length > 0)
+            if (length <= 127 && length >= 0)
             {
                 return new byte[] { (byte)length };
             }
@@ -90,10 +90,10 @@ namespace Cytebex.Platform.IMD.Workflow.Execution.Protocol
             // Encode the second byte
             encodeObject.Add((byte)(tempValue[0] & 0x7F)); // 01111111 in hex is 127
 
-            // Check the most significant bit of tempValue[1]
-            if ((tempValue[1] & 0x80) == 0x80) // 10000000 in hex is 128
+            // An object id over 16383 (0x3FFF) takes its two most significant bits in a byte of its own, ahead of the others
+            if (value > 0x3FFF)
             {
-                encodeObject.Add(0x81); // 10000001 in hex is 129
+                encodeObject.Insert(0, (byte)((value >> 14) | 0x80));
             }
 
             return encodeObject.ToArray();
