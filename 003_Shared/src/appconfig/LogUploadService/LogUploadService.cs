@@ -40,12 +40,6 @@ public class LogUploadService : ILogUploadService
     {
         var logUploadDao = Repository.Get<ILogUploadDAO>();
         var blankingPeriod = Repository.Get<ICloudDAO>().CloudData?.AzureConfig?.LogsConfig?.LogUploadBlankingPeriod ?? 0;
-        if (!immediate && DateTimeOffset.UtcNow.Subtract(logUploadDao.LastSuccessfulLogUpload).TotalMinutes < blankingPeriod)
-        {
-            Log.Info(LogEnum.C1273, nameof(UploadAsync), logUploadDao.LastSuccessfulLogUpload, blankingPeriod);
-            return false;
-        }
-
         var logListener = Log.Logging.DefaultLogger.Listeners.OfType<RemoteLogListener>().FirstOrDefault();
         if (logListener == null || this.merlinDotNetService == null)
         {
@@ -56,6 +50,12 @@ public class LogUploadService : ILogUploadService
         await this.uploadSemaphore.WaitAsync().ConfigureAwait(false);
         try
         {
+            if (!immediate && DateTimeOffset.UtcNow.Subtract(logUploadDao.LastSuccessfulLogUpload).TotalMinutes < blankingPeriod)
+            {
+                Log.Info(LogEnum.C1273, nameof(UploadAsync), logUploadDao.LastSuccessfulLogUpload, blankingPeriod);
+                return false;
+            }
+
             var zippedContent = logListener.CreateZippedContentData();
             var zipInfo = zippedContent.Item1;
             var zippedFiles = zippedContent.Item2;

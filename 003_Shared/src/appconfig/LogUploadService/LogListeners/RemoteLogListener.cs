@@ -44,9 +44,9 @@ public class RemoteLogListener : LogListener
     public RemoteLogListener()
     {
         this.fileServices = ServiceUtil.Get<IFileSystem>();
-        this.fileServices.LocalStorage.CreateFolder(PendingLogsFolderName, CollisionOption.ReplaceCurrent);
+        this.fileServices.LocalStorage.CreateFolder(PendingLogsFolderName, CollisionOption.OpenIfExists);
         this.pendingLogsFolderPath = System.IO.Path.Combine(this.fileServices.LocalStorage.FullPath, PendingLogsFolderName);
-        this.flushThread = new Thread(this.FlushLogsToFiles);
+        this.flushThread = new Thread(this.FlushLogsToFiles) { IsBackground = true };
         this.flushThread.Start();
     }
 
@@ -70,6 +70,7 @@ public class RemoteLogListener : LogListener
         var maxFileSizeLimit = maxFileSizeMB * 1000000L;
         lock (this.locker)
         {
+            this.logFilesToDelete = null;
             try
             {
                 this.WriteNewFile();
@@ -365,7 +366,7 @@ public class RemoteLogListener : LogListener
         {
             lastLogLine = lastLine;
         }
-        else if (lastLogArray.Length > 2)
+        else if (lastLogArray.Length > 1)
         {
             lastLogLine = lastLogArray[lastLogArray.Length - 2];
         }
