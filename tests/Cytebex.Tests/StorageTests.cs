@@ -47,4 +47,14 @@ public class StorageTests
         Assert.DoesNotContain("patient-app-7", System.Text.Encoding.UTF8.GetString(stored));
         Assert.Equal("patient-app-7", new SharedDAO().PatientAppId);
     }
+
+    [Fact]
+    public void DaoWhoseStoredValueDoesNotDecryptStartsEmpty()
+    {
+        TestApp.Start();
+        var dao = new SharedDAO();
+        FileStorage.SharedInstance[dao.Key] = Convert.ToBase64String(new byte[48]);
+
+        Assert.Equal(0, dao.UserRecordId);
+    }
 }

@@ -29,7 +29,7 @@ public abstract class Properties<T> : IPersistantDAO where T : class, new()
                     {
                         var s = DateTimeOffset.UtcNow;
                         var value = FileStorage.SharedInstance[Key];
-                        _object = value != null ? DeserializeDecrypt(value) : new T();
+                        _object = value != null ? DeserializeDecrypt(value) ?? new T() : new T();
                         Log.Debug(LogEnum.C0472, nameof(NewObject), GetType().Name, DateTimeOffset.UtcNow.Subtract(s).TotalMilliseconds);
                     }
                 }
@@ -41,7 +41,7 @@ public abstract class Properties<T> : IPersistantDAO where T : class, new()
     public void Save()
     {
         var s = DateTimeOffset.UtcNow;
-        lock (this) FileStorage.SharedInstance[Key] = SerializeEncrypt(NewObject);
+        lock (this) FileStorage.SharedInstance[Key] = SerializeEncrypt(NewObject) ?? FileStorage.SharedInstance[Key];
         Log.Debug(LogEnum.C0473, nameof(Save), GetType().Name, DateTimeOffset.UtcNow.Subtract(s).TotalMilliseconds);
         
         s = DateTimeOffset.UtcNow;

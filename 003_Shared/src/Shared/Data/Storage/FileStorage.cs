@@ -51,9 +51,12 @@ namespace Cytebex.Shared.Data.Storage
                 }
 
                 string value;
-                if (!this.properties.TryGetValue(key, out value))
+                lock (this)
                 {
-                    return null;
+                    if (!this.properties.TryGetValue(key, out value))
+                    {
+                        return null;
+                    }
                 }
 
                 return value;
@@ -175,16 +178,17 @@ namespace Cytebex.Shared.Data.Storage
 
             var fileInfo = new DirectoryInfo(iOSLegacyStoragePath);
             var legacyFiles = fileInfo.GetFiles();
-            var copied = false;
+            var copied = legacyFiles.Length > 0;
 
+            Directory.CreateDirectory(StorageDirectoryPath);
             foreach(var file in legacyFiles)
             {
                 var targetFile = Path.Combine(StorageDirectoryPath, file.Name);
                 try{
                     file.CopyTo(targetFile, true);
-                    copied = true;
                 }catch(Exception ex)
                 { 
+                    copied = false;
                     InitLog += $"Failed to copy {file.Name} due to {ex.Message} > ";
                 }
             }
