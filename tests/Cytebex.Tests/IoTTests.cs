@@ -2,6 +2,7 @@ using Cytebex.Core.Data;
 using Cytebex.Core.Extensions;
 using Cytebex.Core.Repository;
 using Cytebex.Phone;
+using Cytebex.Platform.File;
 using Cytebex.Shared.Data;
 using Cytebex.Shared.IoTService;
 using Cytebex.Shared.IoTService.Data;
@@ -84,6 +85,34 @@ public class IoTTests
         Assert.Equal(20, cloudData.AzureConfig.LogsConfig.MaxLogStorageInMB);
         Assert.EndsWith("/content/strings", cloudData.Content.ContentUrls.Strings);
         Assert.Equal("azure-8100004", cloudData.AppConfig.AzureId);
+    }
+
+    [Fact]
+    public async Task DesiredDictionaryWithAKeyRemovedIsApplied()
+    {
+        TestApp.Start();
+        Cloud.Setup("8100007");
+        Assert.StartsWith("iot: Connected", Iot.Connect());
+
+        Assert.True(await IotHubSimulation.UpdateDesiredPropertiesAsync("azure-8100007",
+            "{\"content\":{\"unsupportedLocaleRemapping\":{\"fr-CA\":\"fr\",\"de-AT\":null}}}"));
+        Phone.Phone.Start(TestApp.Home);
+
+        Assert.Equal("fr", Repository.Get<ICloudDAO>().CloudData.Content.UnsupportedLocaleRemapping["fr-CA"]);
+    }
+
+    [Fact]
+    public async Task QueuedFileThatIsNotBase64IsDroppedAndTheOthersAreSent()
+    {
+        TestApp.Start();
+        Cloud.Setup("8100008");
+        Assert.StartsWith("iot: Connected", Iot.Connect());
+        Assert.True(await IoT.EnqueueAsync(new WorkflowStatus(), 8100008));
+        File.WriteAllText(Path.Combine(ServiceUtil.Get<IFileSystem>().LocalStorage.FullPath, FileSystem.AppLifeEventsFolderName, "0"), "not base64!");
+
+        Assert.True(await IoT.SendPendingMessagesAsync());
+        Assert.Equal(0, IoT.PendingMessageCount);
+        Assert.Equal("workflowStatus", (string)Assert.Single(HubMessages("azure-8100008"))["content"]["type"]);
     }
 
     [Fact]

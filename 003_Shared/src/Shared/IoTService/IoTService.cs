@@ -230,9 +230,9 @@ namespace Cytebex.Shared.IoTService
 
                 Log.Verify(LogEnum.C0031, nameof(ConnectAsync), iotHubUrl, azureId);
 
-                this.connectionCompletionSource = new TaskCompletionSource<ConnectionStatus>();
-
                 await this.CloseAsync().ConfigureAwait(false);
+
+                this.connectionCompletionSource = new TaskCompletionSource<ConnectionStatus>();
 
                 using (var securityProvider = new SecurityProviderX509Certificate(x509Certificate))
                 using (var authentication = new DeviceAuthenticationWithX509Certificate(azureId, securityProvider.GetAuthenticationCertificate(), null))
@@ -519,6 +519,11 @@ namespace Cytebex.Shared.IoTService
                                 break;
                             }
                         }
+                    }
+                    catch (FormatException)
+                    {
+                        Log.Info(LogEnum.C1419, nameof(SendPendingMessagesAsync), Path.GetFileName(fullPathFileName)); //Found invalid file in IoT message directory. Deleting file {0}.
+                        this.fileSystem.DeleteFile(fullPathFileName);
                     }
                     catch (IOException ex)
                     {

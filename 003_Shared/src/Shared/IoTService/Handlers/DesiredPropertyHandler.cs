@@ -59,10 +59,10 @@ public abstract class DesiredPropertyHandler
         if (property.PropertyType.Equals(typeof(Dictionary<string, string>)))
         {
             Dictionary<string, string> currentDictData = currentValue as Dictionary<string, string>;
-            string currentDictDataList = currentDictData == null ? "null" : "{" + string.Join(", ", currentDictData.Select(kvp => kvp.Key + ":" + kvp.Value.ToString())) + "}";
+            string currentDictDataList = currentDictData == null ? "null" : "{" + string.Join(", ", currentDictData.Select(kvp => kvp.Key + ":" + kvp.Value)) + "}";
 
             Dictionary<string, string> newDictData = newValue as Dictionary<string, string>;
-            string newDictDataList = newDictData == null ? "null" : "{" + string.Join(", ", newDictData.Select(kvp => kvp.Key + ":" + kvp.Value.ToString())) + "}";
+            string newDictDataList = newDictData == null ? "null" : "{" + string.Join(", ", newDictData.Select(kvp => kvp.Key + ":" + kvp.Value)) + "}";
 
             Log.Verify(LogEnum.C1506, nameof(LogGlobalParameter), property?.Name, currentDictDataList, newDictDataList);
         }
