@@ -5,6 +5,7 @@ using Cytebex.Phone;
 using Cytebex.Platform.IMD;
 using Cytebex.Shared.CertificateRefreshService;
 using Cytebex.Shared.CertificateRefreshService.Data;
+using Cytebex.Shared.Data;
 using Cytebex.Shared.IoTService;
 using Cytebex.Shared.Utilities;
 
@@ -50,6 +51,20 @@ public class CertificateRefreshTests
         Assert.Equal(ConnectionStatus.Connected, ServiceUtil.Get<IIoTService>().ConnectionStatus);
         Assert.False(RefreshPir().IsSuccessful);
         Assert.Equal(renewed, CredentialRetriever.RetrievePatientAppIdentityRecordX509Certificate().Thumbprint);
+    }
+
+    [Fact]
+    public void RefreshEndpointIsFetchedAndKeptWhenNoAzureConfigIsStored()
+    {
+        TestApp.Start();
+        Cloud.Setup("5500004", 30);
+        ServiceUtil.Get<IDevice>().SerialNumber = "5500004";
+        var cloudData = Repository.Get<ICloudDAO>().CloudData;
+        cloudData.AzureConfig = null;
+        cloudData.AppConfig.ServerEnvironmentData.CertificateRefresh = null;
+
+        Assert.True(RefreshPir().IsSuccessful);
+        Assert.Equal("/certificateRefresh", cloudData.AppConfig.ServerEnvironmentData.CertificateRefresh);
     }
 
     [Fact]

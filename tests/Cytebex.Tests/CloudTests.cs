@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.Net;
+using Cytebex.Core.Logging;
 using Cytebex.Core.Data;
 using Cytebex.Core.Repository;
 using Cytebex.Phone;
@@ -10,6 +12,7 @@ using Cytebex.Shared;
 using Cytebex.Shared.ContentService;
 using Cytebex.Shared.Data;
 using Cytebex.Shared.MerlinDotNetService;
+using Cytebex.Shared.PushNotificationService;
 using Stubs.Merlin;
 
 namespace Cytebex.Tests;
@@ -93,6 +96,17 @@ public class CloudTests
     }
 
     [Fact]
+    public void ContentPageCheckDoesNotHoldItsCallerWhileItAsks()
+    {
+        TestApp.Start();
+        Cloud.Cdn();
+
+        var check = ContentService.SharedInstance.CheckContentUrl(Repository.Get<ICloudDAO>().CloudData.Content.ContentUrls.Eula);
+        Assert.False(check.IsCompleted);
+        Assert.True(check.GetAwaiter().GetResult());
+    }
+
+    [Fact]
     public void UpdateIsOfferedOnlyForAHigherVersion()
     {
         TestApp.Start();
@@ -125,6 +139,44 @@ public class CloudTests
         security.SaveCertificate(SharedConstants.AliasPatientAppIdentityRecord, record);
         Assert.Equal("token: second registered True", Cloud.Token("second"));
         Assert.Equal("second", Phone.Phone.Server.FindPatient("7000002").PushNotificationToken);
+    }
+
+    /// <summary>The phone's push service gives the app a new token when the app writes the line of the given id</summary>
+    private sealed class TokenRefreshOn(string id, string token) : TraceListener
+    {
+        public override void Write(string message) => WriteLine(message);
+
+        public override void WriteLine(string message)
+        {
+            if (message.Contains(id))
+            {
+                PushNotificationService.SharedInstance.OnTokenRefresh(token);
+            }
+        }
+    }
+
+    [Fact]
+    public void PushTokenRefreshedWhileTheOldOneRegistersIsRegisteredAfter()
+    {
+        TestApp.Start();
+        Cloud.Setup("7000004");
+        var refresh = new TokenRefreshOn(": C1792", "second");
+        Log.Logging.AddListener(refresh);
+        try
+        {
+            PushNotificationService.SharedInstance.OnTokenRefresh("first");
+            for (var i = 0; i < 100 && Phone.Phone.Server.FindPatient("7000004").PushNotificationToken != "second"; i++)
+            {
+                Thread.Sleep(50);
+                PushNotificationService.SharedInstance.RegisterPushNotificationToken();
+            }
+        }
+        finally
+        {
+            Log.Logging.RemoveListener(refresh);
+        }
+
+        Assert.Equal("second", Phone.Phone.Server.FindPatient("7000004").PushNotificationToken);
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.Text;
+using Cytebex.Core.Data;
 using Cytebex.Core.Repository;
 using Cytebex.Phone;
 using Cytebex.Platform.Configuration;
@@ -61,6 +62,18 @@ public class SessionRecordTests
 
         Assert.True(Upload());
         Assert.Contains(Phone.Phone.Server.SessionRecords, record => record.RecordId == recordId);
+    }
+
+    [Fact]
+    public void RecordQueuedBeforeTheAppConfigurationIsLoadedStaysQueued()
+    {
+        TestApp.Start();
+        var dao = Repository.Get<ISessionRecordDAO>();
+        dao.Insert(new SessionRecordEntry { RecordId = "5400004", FileName = "5400004.json", Timestamp = DateTimeOffset.UtcNow, ReadyToSend = true });
+        dao.Save();
+
+        Assert.False(Upload());
+        Assert.Equal(1, Service.GetQueueDepthCount());
     }
 
     [Fact]

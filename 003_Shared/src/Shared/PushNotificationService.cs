@@ -130,6 +130,7 @@ namespace Cytebex.Shared.PushNotificationService
 		                {
 		                    Log.Info(LogEnum.C1735, args: new object[] { pnData.PushNotificationToken });
 		                    bool success = false;
+		                    var registeredToken = pnData.PushNotificationToken;
 
 		                    if (!string.IsNullOrEmpty(pnTokenRefreshUrl))
 		                    {
@@ -179,7 +180,7 @@ namespace Cytebex.Shared.PushNotificationService
 		                        }
 		                    }
 
-		                    if (success)
+		                    if (success && registeredToken.Equals(pnData.PushNotificationToken, StringComparison.InvariantCulture))
 		                    {
 		                        Log.Info(LogEnum.C0735);
 		                        pnData.PushNotificationTokenRegistered = true;

@@ -636,7 +636,7 @@ namespace Cytebex.Shared.CertificateRefreshService
         {
             bool successful = false;
             ICloudDAO cloudDao = Repository.Get<ICloudDAO>();
-            CertificateRefreshConfig existingCertificateRefreshConfig = cloudDao.CloudData.AzureConfig.CertificateRefreshConfig;
+            CertificateRefreshConfig existingCertificateRefreshConfig = cloudDao.CloudData.AzureConfig?.CertificateRefreshConfig;
 
             if (phoneProfileResponse != null)
             {
@@ -645,6 +645,7 @@ namespace Cytebex.Shared.CertificateRefreshService
 
                 if (existingCertificateRefreshConfig == null)
                 {
+                    cloudDao.CloudData.AzureConfig = cloudDao.CloudData.AzureConfig ?? new AzureConfigData();
                     cloudDao.CloudData.AzureConfig.CertificateRefreshConfig = new CertificateRefreshConfig();
                 }
 

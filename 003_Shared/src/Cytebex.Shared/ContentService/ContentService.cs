@@ -35,7 +35,7 @@ namespace Cytebex.Shared.ContentService
 
                 using (var client = new HttpClient())
                 using (var request = new HttpRequestMessage(HttpMethod.Head, url))
-                using (var response = client.SendAsync(request).Result)
+                using (var response = await client.SendAsync(request).ConfigureAwait(false))
                 {
                     var reachable = response.IsSuccessStatusCode && response.Content.Headers.ContentLength > 0;
                     return reachable;

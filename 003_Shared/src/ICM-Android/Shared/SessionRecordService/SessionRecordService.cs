@@ -600,7 +600,7 @@ namespace Cytebex.Shared.SessionRecordService
 
                 AppConfigData appConfig = iCloudDAO.CloudData.AppConfig;
 
-                string azureId = iCloudDAO.CloudData.AppConfig.AzureId;
+                string azureId = appConfig?.AzureId;
 
                 IWeb iWeb = ServiceUtil.Get<IWeb>();
 
