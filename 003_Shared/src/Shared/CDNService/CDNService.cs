@@ -95,13 +95,13 @@ namespace Cytebex.Shared.CDNService
 
             Log.Debug(LogEnum.C1373);
 
-            // Set up content
-            cloudConfig.Content = new Shared.Data.Content();
-
             if (azureEnvironment == null)
             {
                 return false;
             }
+
+            // Set up content
+            cloudConfig.Content = new Shared.Data.Content();
 
             cloudConfig.Content.UnsupportedLocaleRemapping = azureEnvironment.UnsupportedLocaleRemapping;
 

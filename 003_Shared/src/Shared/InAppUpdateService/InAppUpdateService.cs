@@ -263,11 +263,12 @@ public class InAppUpdateService : IInAppUpdateService
         try
         {
             Uri uri;
+            bool opened = true;
 
             if (ServiceUtil.Get<IConfiguration>().IsAndroid)
             {
                 uri = new Uri(string.Format("https://play.google.com/store/apps/details?id={0}", appPackageName));
-                await Launcher.Default.TryOpenAsync(uri).ConfigureAwait(false);
+                opened = await Launcher.Default.TryOpenAsync(uri).ConfigureAwait(false);
             }
             else
             {
@@ -278,7 +279,7 @@ public class InAppUpdateService : IInAppUpdateService
                 });
             }
             Log.Debug(LogEnum.C1739, nameof(OpenApplicationStoreAsync));
-            return true;
+            return opened;
         }
         catch (Exception ex)
         {
