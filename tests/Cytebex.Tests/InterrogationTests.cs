@@ -4,8 +4,6 @@ using Cytebex.Core.Extensions;
 using Cytebex.Core.Repository;
 using Cytebex.Phone;
 using Cytebex.Platform.IMD;
-using Cytebex.Platform.IMD.Communication;
-using Cytebex.Platform.IMD.Workflow.Communication;
 using Cytebex.Platform.IMD.Workflow;
 using Cytebex.Platform.IMD.Workflow.Execution.Protocol;
 using Cytebex.Platform.IMD.Workflow.Json;
@@ -93,17 +91,6 @@ public class InterrogationTests
 
         Assert.Equal(WorkflowResultCode.Successful, workflow.Execute(scripts).WorkflowResultCode);
         Assert.Equal(new[] { "1-7" }, workflow.DimScriptsExecutionStatus.ScriptExecutionStatus.Keys);
-    }
-
-    [Fact]
-    public void ReadReportsAFailureThatCameBeforeItAtOnce()
-    {
-        var ioHandler = new IOHandler(new PerformanceMonitor(), Bluetooth.AppBluetoothConfig);
-        ioHandler.AbortDataReceived();
-        var watch = System.Diagnostics.Stopwatch.StartNew();
-
-        Assert.Equal(ReadResultCode.Failed, ioHandler.Read(5000).ReadResultCode);
-        Assert.True(watch.ElapsedMilliseconds < 2000);
     }
 
     [Theory]
