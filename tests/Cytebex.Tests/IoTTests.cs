@@ -77,7 +77,8 @@ public class IoTTests
         Assert.StartsWith("iot: Connected", Iot.Connect());
 
         Assert.True(await IotHubSimulation.UpdateDesiredPropertiesAsync("azure-8100004",
-            "{\"azureConfig\":{\"logsConfig\":{\"logUploadBlankingPeriod\":7}},\"content\":{\"contentUrls\":{\"strings\":null}}}"));
+            "{\"azureConfig\":{\"logsConfig\":{\"logUploadBlankingPeriod\":7}},\"content\":{\"contentUrls\":{\"strings\":null}," +
+            "\"unsupportedLocaleRemapping\":{\"fr-CA\":\"fr\",\"de-AT\":null}}}"));
         Phone.Phone.Start(TestApp.Home);
 
         var cloudData = Repository.Get<ICloudDAO>().CloudData;
@@ -85,20 +86,7 @@ public class IoTTests
         Assert.Equal(20, cloudData.AzureConfig.LogsConfig.MaxLogStorageInMB);
         Assert.EndsWith("/content/strings", cloudData.Content.ContentUrls.Strings);
         Assert.Equal("azure-8100004", cloudData.AppConfig.AzureId);
-    }
-
-    [Fact]
-    public async Task DesiredDictionaryWithAKeyRemovedIsApplied()
-    {
-        TestApp.Start();
-        Cloud.Setup("8100007");
-        Assert.StartsWith("iot: Connected", Iot.Connect());
-
-        Assert.True(await IotHubSimulation.UpdateDesiredPropertiesAsync("azure-8100007",
-            "{\"content\":{\"unsupportedLocaleRemapping\":{\"fr-CA\":\"fr\",\"de-AT\":null}}}"));
-        Phone.Phone.Start(TestApp.Home);
-
-        Assert.Equal("fr", Repository.Get<ICloudDAO>().CloudData.Content.UnsupportedLocaleRemapping["fr-CA"]);
+        Assert.Equal("fr", cloudData.Content.UnsupportedLocaleRemapping["fr-CA"]);
     }
 
     [Fact]
