@@ -43,7 +43,7 @@ public interface IServerEnvironmentData
     public string CertificateRefreshToken { get; set; }
 }
 
-public interface ISharedDAO : IPersistantDAO
+public interface ISharedDAO : IPersistentDAO
 {
     /// <summary>
     /// The ICM identifier.

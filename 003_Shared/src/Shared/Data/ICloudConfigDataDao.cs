@@ -6,8 +6,8 @@ namespace Cytebex.Shared.Data
     /// A DAO handler for device specific configuration. Non dao version can be found in
     /// <see cref="ICloudData" />.
     /// </summary>
-    /// <seealso cref="Cytebex.Core.Data.IPersistantDAO" />
-    public interface ICloudConfigDataDAO : IPersistantDAO
+    /// <seealso cref="Cytebex.Core.Data.IPersistentDAO" />
+    public interface ICloudConfigDataDAO : IPersistentDAO
     {
         ICloudConfigData CloudConfigData { get; }
     }

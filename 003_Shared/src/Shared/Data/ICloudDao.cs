@@ -2,7 +2,7 @@ using Cytebex.Core.Data;
 
 namespace Cytebex.Shared.Data
 {
-    public interface ICloudDAO : IPersistantDAO
+    public interface ICloudDAO : IPersistentDAO
     {
         ICloudData CloudData { get; }
     }

@@ -2,7 +2,7 @@ using Cytebex.Core.Data;
 using System.Collections.Generic;
 namespace Cytebex.Shared.Data
 {
-    public interface IEHDUsageDAO : IPersistantDAO
+    public interface IEHDUsageDAO : IPersistentDAO
     {
         void DeleteAll();
         IEnumerable<EhdUsageData> GetAllEHDUsagePermissions();

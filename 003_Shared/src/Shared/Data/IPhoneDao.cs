@@ -2,7 +2,7 @@ using Cytebex.Core.Data;
 
 namespace Cytebex.Shared.Data
 {
-    public interface IPhoneDAO: IPersistantDAO
+    public interface IPhoneDAO: IPersistentDAO
     {
         IPhoneData PreviousPhoneData { get; }
         IPhoneData CurrentPhoneData { get; }

@@ -2,7 +2,7 @@ using Cytebex.Core.Data;
 
 namespace Cytebex.Shared.Data
 {
-    public interface ISystemDAO : IPersistantDAO
+    public interface ISystemDAO : IPersistentDAO
     {
     }
 }

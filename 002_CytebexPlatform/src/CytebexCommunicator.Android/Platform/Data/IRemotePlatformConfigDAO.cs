@@ -5,7 +5,7 @@ namespace Cytebex.Platform.Data
     /// <summary>
     /// Persists the platform settings that the cloud may change
     /// </summary>
-    public interface IRemotePlatformConfigDAO : IPersistantDAO
+    public interface IRemotePlatformConfigDAO : IPersistentDAO
     {
         RemotePlatformConfigData RemotePlatformConfigData { get; }
     }

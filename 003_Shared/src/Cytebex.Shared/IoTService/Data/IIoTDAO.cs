@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using Cytebex.Core.Data;
 
 namespace Cytebex.Shared.IoTService.Data;
-public interface IIoTDAO : IPersistantDAO
+public interface IIoTDAO : IPersistentDAO
 {
     string Url { get; set; }
 }
@@ -12,7 +12,7 @@ public interface IIoTData
     string Url { get; set; }
 }
 
-public interface IMessageQueueDAO : IPersistantDAO
+public interface IMessageQueueDAO : IPersistentDAO
 {
     /// <summary>
     /// Dequeues (removes) the message for the given file name

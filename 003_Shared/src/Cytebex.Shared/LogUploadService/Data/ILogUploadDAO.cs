@@ -3,7 +3,7 @@ using Cytebex.Core.Data;
 
 namespace Cytebex.Shared.LogUploadService.Data;
 
-public interface ILogUploadDAO : IPersistantDAO
+public interface ILogUploadDAO : IPersistentDAO
 {
     public string PrebondingLogUrl { get; set; }
 

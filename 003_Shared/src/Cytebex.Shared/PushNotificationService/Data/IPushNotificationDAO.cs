@@ -1,7 +1,7 @@
 using Cytebex.Core.Data;
 
 namespace Cytebex.Shared.PushNotificationService.Data;
-public interface IPushNotificationDAO : IPersistantDAO
+public interface IPushNotificationDAO : IPersistentDAO
 {
     public IPushNotificationData PushNotificationData { get; }
 }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace Cytebex.Shared.SessionRecordService.Data;
 
-public interface ISessionRecordDAO : IPersistantDAO
+public interface ISessionRecordDAO : IPersistentDAO
 {
     /// <summary>
     /// Deletes all.

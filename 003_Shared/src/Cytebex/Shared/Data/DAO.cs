@@ -11,7 +11,7 @@ using Newtonsoft.Json;
 
 namespace Cytebex.Shared.Data;
 
-public abstract class Properties<T> : IPersistantDAO where T : class, new()
+public abstract class Properties<T> : IPersistentDAO where T : class, new()
 {
     public abstract string Key { get; }
 

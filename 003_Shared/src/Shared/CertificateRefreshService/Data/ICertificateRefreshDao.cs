@@ -2,7 +2,7 @@ using Cytebex.Core.Data;
 
 namespace Cytebex.Shared.CertificateRefreshService.Data
 {
-    public interface ICertificateRefreshDAO : IPersistantDAO
+    public interface ICertificateRefreshDAO : IPersistentDAO
     {
         ICertificateRefreshData CertificateRefreshData { get; }
 

@@ -3,7 +3,7 @@ using Cytebex.Shared.Data;
 
 namespace Cytebex.Shared.LogUploadService.Data;
 
-public class LogUploadDAO : Properties<LogUploadData>, ILogUploadDAO, IPersistantDAO
+public class LogUploadDAO : Properties<LogUploadData>, ILogUploadDAO, IPersistentDAO
 {
     public override string Key => "LogUploadData";
 

@@ -5,7 +5,7 @@ namespace Cytebex.Platform.IMD.Data;
 /// <summary>
 /// Persists the paired implant's data
 /// </summary>
-public interface IDeviceDAO : IPersistantDAO
+public interface IDeviceDAO : IPersistentDAO
 {
     IDeviceData DeviceData { get; }
 

@@ -5,7 +5,7 @@ namespace Cytebex.Platform.Security.Data
     /// <summary>
     /// Persists the app's own keys and certificates
     /// </summary>
-    public interface ISecurityDAO : IPersistantDAO
+    public interface ISecurityDAO : IPersistentDAO
     {
         ISecurityData SecurityData { get; }
     }

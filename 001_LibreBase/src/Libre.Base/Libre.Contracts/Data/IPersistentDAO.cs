@@ -1,6 +1,6 @@
 namespace Cytebex.Core.Data;
 
-public interface IPersistantDAO
+public interface IPersistentDAO
 {
     void Save();
     Task SaveAsync();
