@@ -21,7 +21,7 @@ public class ObjectRepository : IObjectRepository
     /// <summary>
     /// The instance last registered as <typeparamref name="T"/>, or null
     /// </summary>
-    public T GetInstanceType<T>() where T : class
+    public T GetInstanceByType<T>() where T : class
     {
         if (!instances.TryGetValue(typeof(T), out var list))
         {

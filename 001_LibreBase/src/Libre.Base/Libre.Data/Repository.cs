@@ -17,7 +17,7 @@ namespace Cytebex.Core.Data
 
         public static T Get<T>() where T : class
         {
-            return objectRepository.GetInstanceType<T>();
+            return objectRepository.GetInstanceByType<T>();
         }
 
         public static List<T> GetInstances<T>() where T : class

@@ -4,7 +4,7 @@ public interface IObjectRepository
 {
     public void Register<T>(T instance) where T : class;
 
-    public T GetInstanceType<T>() where T : class;
+    public T GetInstanceByType<T>() where T : class;
 
     public List<T> GetInstancesByType<T>() where T : class;
 }
