@@ -20,9 +20,9 @@ public interface IInAppUpdateService
     /// <summary>
     /// Fetches app version info from MerlinDotNet service
     /// </summary>
-    /// <param name="applicatiappVersionFileUrl">URL to fetch available app version from server</param>
+    /// <param name="appVersionFileUrl">URL to fetch available app version from server</param>
     /// <returns>True if address is not empty, false otherwise</returns>
     /// <remarks>For .NET MAUI Rewrite; this method will only fetch the data from the Network,
     /// the overriding class will decide how to save the data on the device.</remarks>
-    Task<bool> FetchAppVersionFromServer(string applicatiappVersionFileUrl);
+    Task<bool> FetchAppVersionFromServer(string appVersionFileUrl);
 }

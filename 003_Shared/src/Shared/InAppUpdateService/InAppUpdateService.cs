@@ -70,9 +70,9 @@ public class InAppUpdateService : IInAppUpdateService
     /// <summary>
     /// Method to fetch app version from the server and to compare version in server.
     /// </summary>
-    /// <param name="applicatiappVersionFileUrl"></param>
+    /// <param name="appVersionFileUrl"></param>
     /// <returns>true if update is available, otherwise false</returns>
-    public async Task<bool> FetchAppVersionFromServer(String applicatiappVersionFileUrl)
+    public async Task<bool> FetchAppVersionFromServer(String appVersionFileUrl)
     {
         String applicationVersionFromJSONFile = string.Empty;
 
@@ -89,8 +89,8 @@ public class InAppUpdateService : IInAppUpdateService
         try
         {
             
-            Log.Debug(LogEnum.C1743, nameof(FetchAppVersionFromServer), applicatiappVersionFileUrl);
-            var response = await merlinDotNetService.FetchAppVersionFromServer(applicatiappVersionFileUrl).ConfigureAwait(false);
+            Log.Debug(LogEnum.C1743, nameof(FetchAppVersionFromServer), appVersionFileUrl);
+            var response = await merlinDotNetService.FetchAppVersionFromServer(appVersionFileUrl).ConfigureAwait(false);
             Log.Debug(LogEnum.C1746, nameof(FetchAppVersionFromServer), response);
 
             if (response != null && response.IsSuccessful())
