@@ -513,9 +513,9 @@ namespace Cytebex.Shared.CertificateRefreshService
                     {
                         ServiceUtil.Get<ISecurity>().SaveCertificate("PIRRefresh_AliasPatientAppIdentityRecord", refreshedPatientAppIdentityRecord);
                         Log.Verify(LogEnum.C1692);
-                        var dpsSuccessful = await ProvisionIoTHubDeviceForPirRefreshAsync().ConfigureAwait(false);
+                        var provisionedCertificate = await ProvisionIoTHubDeviceForPirRefreshAsync().ConfigureAwait(false);
 
-                        Log.Info(LogEnum.C1656, new object[] { dpsSuccessful != null });
+                        Log.Info(LogEnum.C1656, new object[] { provisionedCertificate != null });
                     }
                     else
                     {

@@ -91,7 +91,7 @@ namespace Cytebex.Shared.CDNService
             var phoneDAO = Repository.Get<IPhoneDAO>();
             var cloudDAO = Repository.Get<ICloudDAO>();
             var cloudConfigDAO = Repository.Get<ICloudConfigDataDAO>();
-            var cloudConfig = cloudDAO.CloudData;
+            var cloudData = cloudDAO.CloudData;
 
             Log.Debug(LogEnum.C1373);
 
@@ -101,11 +101,11 @@ namespace Cytebex.Shared.CDNService
             }
 
             // Set up content
-            cloudConfig.Content = new Shared.Data.Content();
+            cloudData.Content = new Shared.Data.Content();
 
-            cloudConfig.Content.UnsupportedLocaleRemapping = azureEnvironment.UnsupportedLocaleRemapping;
+            cloudData.Content.UnsupportedLocaleRemapping = azureEnvironment.UnsupportedLocaleRemapping;
 
-            cloudConfig.Content.ContentUrls = new ContentUrls(
+            cloudData.Content.ContentUrls = new ContentUrls(
                 azureEnvironment.Eula,
                 azureEnvironment.Privacy,
                 azureEnvironment.Faq,

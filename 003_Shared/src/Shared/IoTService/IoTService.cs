@@ -553,9 +553,9 @@ namespace Cytebex.Shared.IoTService
 
                 return false;
             }
-            catch (DirectoryNotFoundException formatEx)
+            catch (DirectoryNotFoundException directoryNotFoundEx)
             {
-                Log.Exception("IoT hub message could not be sent", formatEx);
+                Log.Exception("IoT hub message could not be sent", directoryNotFoundEx);
 
                 return false;
             }

@@ -126,13 +126,13 @@ namespace Cytebex.Shared.Data.Storage
         public bool Save()
         {
             string finalPath = FileStorage.primaryfilePath;
-            string primaryPath = FileStorage.tempFilePath;
+            string tempPath = FileStorage.tempFilePath;
             Dictionary<string, string> localProperty = properties;
             lock (this)
             {
                 try
                 {
-                    using (var stream = new FileStream(primaryPath, FileMode.Create))
+                    using (var stream = new FileStream(tempPath, FileMode.Create))
                     using (var writer = new BinaryWriter(stream, System.Text.Encoding.UTF8))
                     {
                         writer.Write(localProperty.Count(kvp => kvp.Key != null && kvp.Value != null));
@@ -161,7 +161,7 @@ namespace Cytebex.Shared.Data.Storage
                     {
                         File.Copy(finalPath, backupFilePath, true);
                     }
-                    File.Copy(primaryPath, finalPath, true);
+                    File.Copy(tempPath, finalPath, true);
                     return true;
                 }
                 catch (Exception ex)
