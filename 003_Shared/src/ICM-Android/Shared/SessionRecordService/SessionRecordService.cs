@@ -371,9 +371,9 @@ namespace Cytebex.Shared.SessionRecordService
                     WorkflowId = sessionRecordUploadRequest.WorkflowId,
                     PayloadLabel = sessionRecordUploadRequest.UploadPayloadLabel,
                     RecordId = sessionRecordUploadRequest.RecordId,
-                    TransmissionKey = ecEncryptionResult.EncryptedData[0].Base64Encode(),
+                    TransmissionKey = ecEncryptionResult.EncryptedData[SharedConstants.EncryptionResultKeyIndex].Base64Encode(),
                     RandomSeed = ecEncryptionResult.RandomSeed.Base64Encode(),
-                    PayloadHashValue = ecEncryptionResult.EncryptedData[1].Base64Encode(),
+                    PayloadHashValue = ecEncryptionResult.EncryptedData[EncryptionResultHashIndex].Base64Encode(),
                     PatientAppIdentityRecord = sessionRecordUploadRequest.PatientAppIdentityRecord,
                     Payload = encryptedContent.Base64Encode(),
                 };
