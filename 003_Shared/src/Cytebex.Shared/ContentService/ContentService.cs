@@ -37,8 +37,7 @@ namespace Cytebex.Shared.ContentService
                 using (var request = new HttpRequestMessage(HttpMethod.Head, url))
                 using (var response = await client.SendAsync(request).ConfigureAwait(false))
                 {
-                    var reachable = response.IsSuccessStatusCode && response.Content.Headers.ContentLength > 0;
-                    return reachable;
+                    return response.IsSuccessStatusCode && response.Content.Headers.ContentLength > 0;
                 }
             }
             catch (HttpRequestException httpRequestException)

@@ -421,14 +421,12 @@ namespace Cytebex.Shared.SessionRecordService
                 string encodedContent = JsonConvert.SerializeObject(sessionRecordPayload).Utf8Encode().Base64Encode();
                 string signature = iSecurity.Sign("AliasAppEcKeyPair", encodedContent.Utf8Encode()).Base64Encode();
 
-                SessionRecordPayloadWrapper fileUploadPayload = new SessionRecordPayloadWrapper()
+                return new SessionRecordPayloadWrapper()
                 {
                     EncodedContent = encodedContent,
                     RecordId = sessionRecordPayload.RecordId,
                     Signature = signature,
                 };
-
-                return fileUploadPayload;
             }
             catch (JsonException jsonEx)
             {
