@@ -44,7 +44,7 @@ namespace Cytebex.Platform.IMD.Workflow.Commands
                                                        instruction.Payload.HexStringAsByteArray());
                     break;
                 case "SetAttribruteForEachObjectInList":
-                    command = new SetAttribruteForEachObjectInListCmd(instruction.RequestType.HexStringAsByte(),
+                    command = new SetAttributeForEachObjectInListCmd(instruction.RequestType.HexStringAsByte(),
                                                                       instruction.Payload,
                                                                       instruction.SingleEntrySize);
                     break;

@@ -9,7 +9,7 @@ namespace Cytebex.Platform.IMD.Workflow.Json
         public const string GetObjectsFromAttributeCmdType = "GetObjectsFromAttribute";
         public const string GetObjectsFromEachAttributeInListCmdType = "GetObjectsFromEachAttributeInList";
         public const string SetStoredCmdType = "SetStored";
-        public const string SetAttribruteForEachObjectInListCmdType = "SetAttribruteForEachObjectInList";
+        public const string SetAttributeForEachObjectInListCmdType = "SetAttribruteForEachObjectInList";
         
         public const string GetClockAttributeCmdType = "GetClockAttribute";
         public const string StartBatchCmdType = "StartBatch";

@@ -10,7 +10,7 @@ namespace Cytebex.Platform.IMD.Workflow.Commands;
 /// found in an attribute (an attribute that defines a list), a value from another object
 /// in the DIM
 /// </summary>
-public class SetAttribruteForEachObjectInListCmd : DynamicCmd
+public class SetAttributeForEachObjectInListCmd : DynamicCmd
 {
     private const int ListObjectIdIndex = 0;
     private const int ListAttributeIdIndex = 1;
@@ -26,7 +26,7 @@ public class SetAttribruteForEachObjectInListCmd : DynamicCmd
     private int singleEntrySize;
 
     /// <param name="payload">{ListObjectId_ListAttributeId_ValueObjectId_ValueAttributeId_IndexAttributeId}</param>
-    public SetAttribruteForEachObjectInListCmd(byte requestType, string payload, int singleEntrySize)
+    public SetAttributeForEachObjectInListCmd(byte requestType, string payload, int singleEntrySize)
     {
         RequestType = requestType;
 
