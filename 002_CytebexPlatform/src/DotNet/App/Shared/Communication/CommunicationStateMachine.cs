@@ -393,7 +393,7 @@ public class CommunicationStateMachine : BaseStateMachine, DeviceEntryDelegate, 
 
             TaskUtil.FireAndForget(() =>
             {
-                eventServices.Publish(new DeviceDiscoveredEvent(new DevicedDiscoveredArgs(advertisedDeviceData, lastDiscovered)));
+                eventServices.Publish(new DeviceDiscoveredEvent(new DeviceDiscoveredArgs(advertisedDeviceData, lastDiscovered)));
             });
         }
         else if (args.DeviceEntry == null && args.Status != CommProxyStatus.RequestAborted)

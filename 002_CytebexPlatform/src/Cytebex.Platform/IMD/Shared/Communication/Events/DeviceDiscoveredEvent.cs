@@ -2,19 +2,19 @@ using Cytebex.Core.Event;
 
 namespace Cytebex.Platform.IMD.Communication;
 
-public class DeviceDiscoveredEvent : BaseEvent<DevicedDiscoveredArgs>
+public class DeviceDiscoveredEvent : BaseEvent<DeviceDiscoveredArgs>
 {
-	public DeviceDiscoveredEvent(DevicedDiscoveredArgs payload) : base(payload)
+	public DeviceDiscoveredEvent(DeviceDiscoveredArgs payload) : base(payload)
 	{
 	}
 }
 
-public class DevicedDiscoveredArgs
+public class DeviceDiscoveredArgs
 {
     public AdvertisedDeviceData AdvertisedDeviceData { get; }
     public string LastDiscovered { get; }
 
-    public DevicedDiscoveredArgs(AdvertisedDeviceData advertisedDeviceData, string lastDiscovered)
+    public DeviceDiscoveredArgs(AdvertisedDeviceData advertisedDeviceData, string lastDiscovered)
     {
         AdvertisedDeviceData = advertisedDeviceData;
         LastDiscovered = lastDiscovered;
