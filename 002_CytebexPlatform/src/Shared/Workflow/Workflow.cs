@@ -95,7 +95,7 @@ namespace Cytebex.Platform.IMD.Workflow
                     this.snapshotRepositories.TryGetValue(key, out AttributeRepository repo);
                     if (repo != null)
                     {
-                        repo.Commited = true;
+                        repo.Committed = true;
                     }
                 });
                 this.UpdateAllScriptsCompleted();
@@ -177,7 +177,7 @@ namespace Cytebex.Platform.IMD.Workflow
                 this.snapshotRepositories.TryGetValue(key, out AttributeRepository repo);
                 if (repo != null)
                 {
-                    if (includeAllSnapshots || repo.Commited)
+                    if (includeAllSnapshots || repo.Committed)
                     {
                         this.rawDeviceDataGenerator.AddSnapshot(key, repo);
                     }
@@ -302,8 +302,8 @@ namespace Cytebex.Platform.IMD.Workflow
             // Spinel
             if (ServiceUtil.Get<IDevice>().ImplantableDeviceType == ImplantableDeviceType.ProclaimSpinal_Active_Tissue_Stimulator)
             {
-                var firmwareVersiodn = this.FindAttributeValue(1, 6);
-                this.SessionData.SoftwareVersion = "00" + (firmwareVersiodn != null && firmwareVersiodn.Length >= 6 ? firmwareVersiodn.Substring(0, 6) : firmwareVersiodn);
+                var firmwareVersion = this.FindAttributeValue(1, 6);
+                this.SessionData.SoftwareVersion = "00" + (firmwareVersion != null && firmwareVersion.Length >= 6 ? firmwareVersion.Substring(0, 6) : firmwareVersion);
             }
 
             // Application Mode 

@@ -8,7 +8,7 @@ namespace Cytebex.Platform.IMD.Workflow.Data
         private List<DimAttribute> attributeRepository = new List<DimAttribute>();
 
         public DateTimeOffset Timestamp { get; } = DateTimeOffset.UtcNow;
-        public bool Commited { get; set; }
+        public bool Committed { get; set; }
 
         public void AddOrUpdate(List<DimAttribute> dimAttributes)
         {

@@ -18,16 +18,16 @@ public sealed class ConnectionConfiguration
     /// <summary>
     ///     Constructs ConnectionConfiguration.
     /// </summary>
-    /// <param name="connnectionDuration">Duration in seconds of connection to ICM.</param>
+    /// <param name="connectionDuration">Duration in seconds of connection to ICM.</param>
     /// <param name="reconnectTimeout">Period in seconds ICM may wait for connection to be restored.</param>
     /// <param name="publicIdentityRecord">Public identity record.</param>
     /// <param name="relationshipKey">Relationship key.</param>
     /// <param name="bondCredentials">The bond credentials.</param>
     /// <param name="privateKey">Private key.</param>
-    public ConnectionConfiguration(int connnectionDuration, int reconnectTimeout, byte[]? publicIdentityRecord = null,
+    public ConnectionConfiguration(int connectionDuration, int reconnectTimeout, byte[]? publicIdentityRecord = null,
         byte[]? relationshipKey = null, byte[]? bondCredentials = null, byte[]? privateKey = null)
     {
-        ConnectionDuration = connnectionDuration;
+        ConnectionDuration = connectionDuration;
         ReconnectTimeout = reconnectTimeout;
         PublicIdentityRecord = publicIdentityRecord;
         RelationshipKey = relationshipKey;

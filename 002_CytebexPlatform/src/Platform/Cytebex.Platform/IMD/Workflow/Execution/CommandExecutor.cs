@@ -729,7 +729,7 @@ namespace Cytebex.Platform.IMD.Workflow.Execution
             return segments.Sum(segment => segment.Length);
         }
 
-        private void AppendSegment(byte[] segmentBytes, int attributeDataStarttIndex)
+        private void AppendSegment(byte[] segmentBytes, int attributeDataStartIndex)
         {
             byte[] segment = segmentBytes;
 
@@ -737,8 +737,8 @@ namespace Cytebex.Platform.IMD.Workflow.Execution
             if (segments.Count > 0)
             {
                 // Chop off any header bytes present (not attribute data) to ensure we don't include headers when calculating the segment length and the re-constructed attribute data value.
-                segment = new byte[segmentBytes.Length - attributeDataStarttIndex];
-                Array.Copy(segmentBytes, attributeDataStarttIndex, segment, 0, segment.Length);
+                segment = new byte[segmentBytes.Length - attributeDataStartIndex];
+                Array.Copy(segmentBytes, attributeDataStartIndex, segment, 0, segment.Length);
             }
 
             Log.Info(LogEnum.C0969, segment.Length);
@@ -767,12 +767,12 @@ namespace Cytebex.Platform.IMD.Workflow.Execution
             var objectIdLength = DecodingProtocol.DecodeObjectId(response, objectIdIndex);
             var attrIdIndex = objectIdIndex + objectIdLength.NumberOfBytesInLength + 1;
             var attributeDataLength = DecodingProtocol.DecodeLength(response, attrIdIndex);
-            var attributeDataStarttIndex = attrIdIndex + attributeDataLength.NumberOfBytesInLength;
+            var attributeDataStartIndex = attrIdIndex + attributeDataLength.NumberOfBytesInLength;
             long rawAttributeDataLength = 1 + objLength.NumberOfBytesInLength + objLength.Length;
 
-            Log.Info(LogEnum.C0971, attributeDataStarttIndex, rawAttributeDataLength);
+            Log.Info(LogEnum.C0971, attributeDataStartIndex, rawAttributeDataLength);
 
-            return attributeDataStarttIndex;
+            return attributeDataStartIndex;
         }
 
         private CommandResult GetCommandResult(byte[] response)
