@@ -1375,27 +1375,27 @@ public class CommunicationStateMachine : BaseStateMachine, DeviceEntryDelegate, 
 
         // Implementation Note: Although it seems odd to define this data reference, this provides a central location for this mapping, such that - if the power vs. battery status should ever change - we can fix it up here and around this area
         // This is how we decode the alert status:
-        bool phoneToBePluggedIn = (alertData & 0x40) != 0;
-        bool mriHighPower = (alertData & 0x04) != 0;
-        bool mriLowPower = false;
-        bool brsActivated = (alertData & 0x10) != 0;
-        bool ereActivated = (alertData & 0x20) != 0;
-        bool tqtActivated = (alertData & 0x01) != 0;
-        bool freqAdaptOrFreqHistActivated = false;
-        bool upTitrationInProgress = (alertData & 0x08) != 0;
-        bool antitachyPacingDelivered = false;
+        bool deviceAtEOS = (alertData & 0x40) != 0;
+        bool lowBattery = (alertData & 0x04) != 0;
+        bool patientNotifierTriggered = false;
+        bool programmedSinceLastInterrogation = (alertData & 0x10) != 0;
+        bool remoteCareAlertTriggered = (alertData & 0x20) != 0;
+        bool serviceApp = (alertData & 0x01) != 0;
+        bool urgentAlert = false;
+        bool alertTriggeredSinceLastCleared = (alertData & 0x08) != 0;
+        bool highConsumptionFailure = false;
 
         return new AdvertisedDeviceData(
              alertData,
-             phoneToBePluggedIn,
-             mriHighPower,
-             mriLowPower,
-             brsActivated,
-             ereActivated,
-             tqtActivated,
-             freqAdaptOrFreqHistActivated,
-             upTitrationInProgress,
-             antitachyPacingDelivered
+             deviceAtEOS,
+             lowBattery,
+             patientNotifierTriggered,
+             programmedSinceLastInterrogation,
+             remoteCareAlertTriggered,
+             serviceApp,
+             urgentAlert,
+             alertTriggeredSinceLastCleared,
+             highConsumptionFailure
          );
     }
 
@@ -1404,27 +1404,27 @@ public class CommunicationStateMachine : BaseStateMachine, DeviceEntryDelegate, 
         // Implementation Note: Although this data could directly pass to the AdvertisedDeviceData constructor, this method provides a central location for this mapping, such that if adding or removing unsupported flags for ICM 2.0, those changes can be made here in future releases
 
         // This is how we decode the alert status according to the ICM 2.0 Interface Control Document
-        bool phoneToBePluggedIn = (alertData & 0x10) != 0;
-        bool mriHighPower = (alertData & 0x04) != 0;
-        bool mriLowPower = false;
-        bool brsActivated = (alertData & 0x20) != 0;
-        bool ereActivated = (alertData & 0x80) != 0;
-        bool tqtActivated = (alertData & 0x01) != 0;
-        bool freqAdaptOrFreqHistActivated = (alertData & 0x08) != 0;
-        bool upTitrationInProgress = (alertData & 0x40) != 0;
-        bool antitachyPacingDelivered = (alertData & 0x200) != 0;
+        bool deviceAtEOS = (alertData & 0x10) != 0;
+        bool lowBattery = (alertData & 0x04) != 0;
+        bool patientNotifierTriggered = false;
+        bool programmedSinceLastInterrogation = (alertData & 0x20) != 0;
+        bool remoteCareAlertTriggered = (alertData & 0x80) != 0;
+        bool serviceApp = (alertData & 0x01) != 0;
+        bool urgentAlert = (alertData & 0x08) != 0;
+        bool alertTriggeredSinceLastCleared = (alertData & 0x40) != 0;
+        bool highConsumptionFailure = (alertData & 0x200) != 0;
 
         return new AdvertisedDeviceData(
             alertData,
-            phoneToBePluggedIn,
-            mriHighPower,
-            mriLowPower,
-            brsActivated,
-            ereActivated,
-            tqtActivated,
-            freqAdaptOrFreqHistActivated,
-            upTitrationInProgress,
-            antitachyPacingDelivered
+            deviceAtEOS,
+            lowBattery,
+            patientNotifierTriggered,
+            programmedSinceLastInterrogation,
+            remoteCareAlertTriggered,
+            serviceApp,
+            urgentAlert,
+            alertTriggeredSinceLastCleared,
+            highConsumptionFailure
         );
     }
 
