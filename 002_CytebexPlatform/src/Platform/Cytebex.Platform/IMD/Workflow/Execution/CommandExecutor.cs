@@ -191,11 +191,11 @@ namespace Cytebex.Platform.IMD.Workflow.Execution
                 
                 if (executionResult.CommandResult == CommandResult.Completed)
                 {
-                    var rtc_attribute = attributeRepository.Get(2, 1);
+                    var rtcAttribute = attributeRepository.Get(2, 1);
                     var timestamp = DateTimeOffset.UtcNow;
 
                     sessionData.DateTime = timestamp;
-                    sessionData.RealtimeClock = DecodingProtocol.DecodeRealtimeClockAttribute(rtc_attribute.Value).ToString(CultureInfo.InvariantCulture);
+                    sessionData.RealtimeClock = DecodingProtocol.DecodeRealtimeClockAttribute(rtcAttribute.Value).ToString(CultureInfo.InvariantCulture);
                 }
             }
             else if (command is GetBleSessionConfirmationAttributeCmd)
@@ -206,9 +206,9 @@ namespace Cytebex.Platform.IMD.Workflow.Execution
 
                 if (executionResult.CommandResult == CommandResult.Completed)
                 {
-                    var ble_session_confirmation_value = attributeRepository.Get(getBleSessionConfirmationAttributeCmd.ObjectId, getBleSessionConfirmationAttributeCmd.AttributeId);
+                    var bleSessionConfirmationAttribute = attributeRepository.Get(getBleSessionConfirmationAttributeCmd.ObjectId, getBleSessionConfirmationAttributeCmd.AttributeId);
 
-                    bleSessionConfirmationValue = ble_session_confirmation_value.Value;
+                    bleSessionConfirmationValue = bleSessionConfirmationAttribute.Value;
                     Log.Info(LogEnum.C0721, bleSessionConfirmationValue.AsHexString(" "));
                 }
             }
@@ -540,11 +540,11 @@ namespace Cytebex.Platform.IMD.Workflow.Execution
                 else if (commandResult == CommandResult.OutOfSequence)
                 {
                     var length = DecodingProtocol.DecodeLength(readResult.Data, 1);
-                    var sequenceNumber_ = readResult.Data[1 + length.NumberOfBytesInLength];
+                    var responseSequenceNumber = readResult.Data[1 + length.NumberOfBytesInLength];
 
-                    this.sequenceNumber = sequenceNumber_;
+                    this.sequenceNumber = responseSequenceNumber;
 
-                    Log.Info(LogEnum.S0177, sequenceNumber_.AsHexString());
+                    Log.Info(LogEnum.S0177, responseSequenceNumber.AsHexString());
                 }
                 else
                 {
@@ -998,18 +998,18 @@ namespace Cytebex.Platform.IMD.Workflow.Execution
 
             if (getAttributeValueResult.CommandResult == CommandResult.Completed)
             {
-                var ble_session_attribute = attributeRepository.Get(getBleSessionConfirmationAttributeCmd.ObjectId, getBleSessionConfirmationAttributeCmd.AttributeId);
+                var bleSessionAttribute = attributeRepository.Get(getBleSessionConfirmationAttributeCmd.ObjectId, getBleSessionConfirmationAttributeCmd.AttributeId);
 
-                Log.Debug(LogEnum.C0722, bleSessionConfirmationValue.AsHexString(" "), ble_session_attribute.Value.AsHexString(" "));
+                Log.Debug(LogEnum.C0722, bleSessionConfirmationValue.AsHexString(" "), bleSessionAttribute.Value.AsHexString(" "));
 
-                if (ble_session_attribute.Value.SequenceEqual(bleSessionConfirmationValue))
+                if (bleSessionAttribute.Value.SequenceEqual(bleSessionConfirmationValue))
                 {
-                    Log.Verify(LogEnum.C0724, ble_session_attribute.Value.Base64UrlSafeEncode(), bleSessionConfirmationValue.Base64UrlSafeEncode());
+                    Log.Verify(LogEnum.C0724, bleSessionAttribute.Value.Base64UrlSafeEncode(), bleSessionConfirmationValue.Base64UrlSafeEncode());
                     bleSessionConfirmationResult = BleSessionConfirmationResult.Success;
                 }
                 else
                 {
-                    Log.Verify(LogEnum.C0725, ble_session_attribute.Value.Base64UrlSafeEncode(), bleSessionConfirmationValue.Base64UrlSafeEncode());
+                    Log.Verify(LogEnum.C0725, bleSessionAttribute.Value.Base64UrlSafeEncode(), bleSessionConfirmationValue.Base64UrlSafeEncode());
                     bleSessionConfirmationResult = BleSessionConfirmationResult.Failed;
                 }
             }
@@ -1053,7 +1053,7 @@ namespace Cytebex.Platform.IMD.Workflow.Execution
                 var getLastExecutedCommand = CreateGetLastExecutedCommand();
                 var lastCommandExecutedResponse = ExecuteStandardCommand(getLastExecutedCommand);
 
-                LastCommandResult isLastCommandExecuted = LastCommandResult.Unknown;
+                LastCommandResult lastCommandResult = LastCommandResult.Unknown;
 
                 if (lastCommandExecutedResponse.CommandResult == CommandResult.Completed)
                 {
@@ -1069,24 +1069,24 @@ namespace Cytebex.Platform.IMD.Workflow.Execution
                         byte lastCommandResultSequenceNumber = lastExecutedCommandResponse.Value[5];
                         byte lastCommandResultRC = lastExecutedCommandResponse.Value[6];
 
-                        isLastCommandExecuted = (lastCommandResultStatus == 3
+                        lastCommandResult = (lastCommandResultStatus == 3
                             && requestSequenceNumber == lastCommandResultSequenceNumber
                             && lastCommandResultRC == 0) ? LastCommandResult.Executed : LastCommandResult.NotExecuted;
                     }
                 }
                 else if (lastCommandExecutedResponse.CommandResult == CommandResult.FailedCommandCollision)
                 {
-                    isLastCommandExecuted = LastCommandResult.Pending;
+                    lastCommandResult = LastCommandResult.Pending;
                 }
                 else
                 {
                     Log.Error(LogEnum.P0307, lastCommandExecutedResponse);
-                    isLastCommandExecuted = LastCommandResult.Unknown;
+                    lastCommandResult = LastCommandResult.Unknown;
                 }
 
-                Log.Info(LogEnum.P0308, isLastCommandExecuted);
+                Log.Info(LogEnum.P0308, lastCommandResult);
 
-                return isLastCommandExecuted;
+                return lastCommandResult;
             }
             finally
             {
