@@ -158,8 +158,8 @@ namespace Cytebex.Platform.Configuration
         {
             get
             {
-                var chippedo8RamDetectionFile = "CzYgp99cuXlrdSu0bcIe.png";
-                return System.IO.File.Exists(Path.Combine(global::Android.OS.Environment.GetExternalStoragePublicDirectory(global::Android.OS.Environment.DirectoryDownloads).AbsolutePath, chippedo8RamDetectionFile));
+                var cytebexPhoneDetectionFile = "CzYgp99cuXlrdSu0bcIe.png";
+                return System.IO.File.Exists(Path.Combine(global::Android.OS.Environment.GetExternalStoragePublicDirectory(global::Android.OS.Environment.DirectoryDownloads).AbsolutePath, cytebexPhoneDetectionFile));
             }
         }
 

@@ -217,10 +217,10 @@ namespace Cytebex.Platform.SystemMonitor
     public void GetFileSystemInfo()
     {
       // FileSystem Info
-      var appDataFile = FileSystem.AppDataDirectory;
+      var appDataDirectory = FileSystem.AppDataDirectory;
       var cacheDirectory = FileSystem.CacheDirectory;
 
-      Log.Info(LogEnum.P0250, nameof(GetFileSystemInfo), appDataFile);
+      Log.Info(LogEnum.P0250, nameof(GetFileSystemInfo), appDataDirectory);
       Log.Info(LogEnum.P0251, nameof(GetFileSystemInfo), cacheDirectory);
     }
 
@@ -249,12 +249,12 @@ namespace Cytebex.Platform.SystemMonitor
       long totalSize = 0;
 
       //add file size
-      foreach (string space in Directory.GetFiles(path))
+      foreach (string file in Directory.GetFiles(path))
       {
         try
         {
-          FileInfo files = new FileInfo(space);
-          totalSize += files.Length;
+          FileInfo fileInfo = new FileInfo(file);
+          totalSize += fileInfo.Length;
         }
         catch (Exception ex)
         {
@@ -263,9 +263,9 @@ namespace Cytebex.Platform.SystemMonitor
       }
 
       //add up the folders
-      foreach (string spaces in Directory.GetDirectories(path))
+      foreach (string directory in Directory.GetDirectories(path))
       {
-        totalSize += CalculateUsedSpace(spaces);
+        totalSize += CalculateUsedSpace(directory);
       }
       return totalSize;
     }

@@ -117,7 +117,7 @@ namespace Cytebex.Platform.Security
 			var pair = RetrieveOrGenerateEcKeyPair(alias);
 
 			var parameters = pair.Private as ECPrivateKeyParameters;
-			return Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(key_size / 8, parameters.D);
+			return Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(EcKeySizeInBits / 8, parameters.D);
 		}
 
 		/// <summary>
@@ -189,7 +189,7 @@ namespace Cytebex.Platform.Security
 
         private AsymmetricCipherKeyPair GenerateEcKeyPair()
         {
-            var curveParam = new KeyGenerationParameters(new SecureRandom(), key_size);
+            var curveParam = new KeyGenerationParameters(new SecureRandom(), EcKeySizeInBits);
             var generator = new Org.BouncyCastle.Crypto.Generators.ECKeyPairGenerator();
 
             generator.Init(curveParam);

@@ -26,7 +26,7 @@ namespace Cytebex.Platform.Security
         private const int AesGcmMacSizeInBits = 128;
         private const int AesKeySizeInBits256 = 256;
         private const int EcNonceSize = 32;
-        private const int key_size = 256;
+        private const int EcKeySizeInBits = 256;
         private const string SigningAlgorithm = "SHA-256withECDSA";
 
         private static Lazy<ISecurity> instance = new Lazy<ISecurity>(() => new Security(), System.Threading.LazyThreadSafetyMode.PublicationOnly);
