@@ -143,7 +143,7 @@ namespace Cytebex.Platform.Configuration
                 Java.Lang.Class appOpsClass = Java.Lang.Class.ForName(Java.Lang.Class.FromType(typeof(AppOpsManager)).CanonicalName);
                 Java.Lang.Reflect.Method checkOpNoThrowMethod = appOpsClass.GetMethod("checkOpNoThrow", Java.Lang.Integer.Type, Java.Lang.Integer.Type, new Java.Lang.String().Class);
 
-                int OP_POST_NOTIFICATION = (int)appOpsClass.GetDeclaredField("OP_POST_NOTIFICATION").GetInt(Java.Lang.Integer.Type);
+                int OP_POST_NOTIFICATION = appOpsClass.GetDeclaredField("OP_POST_NOTIFICATION").GetInt(Java.Lang.Integer.Type);
 
                 return (int)checkOpNoThrowMethod.Invoke(notificationManager, OP_POST_NOTIFICATION, uid, packageName) == (int)AppOpsManagerMode.Allowed;
 

@@ -401,7 +401,7 @@ namespace Cytebex.Platform.Configuration
             if (platformId == -1)
             {
                 var systemMonitor = ServiceUtil.Get<Platform.SystemMonitor.ISystemMonitor>();
-                platformId = (long)systemMonitor.AvailableStorageSize / 1024 / 1024;
+                platformId = systemMonitor.AvailableStorageSize / 1024 / 1024;
             }
             return platformId;
         }

@@ -105,7 +105,7 @@ namespace Cytebex.Platform.SystemMonitor
     {
       var status = e.EnergySaverStatus;
 
-      Log.Info(LogEnum.P0163, nameof(OnEnergySaverStatusChanged), (bool)(EnergySaverStatus == EnergySaverStatus.On));
+      Log.Info(LogEnum.P0163, nameof(OnEnergySaverStatusChanged), EnergySaverStatus == EnergySaverStatus.On);
     }
 
     private void OnBatteryChanged(object sender, BatteryInfoChangedEventArgs e)

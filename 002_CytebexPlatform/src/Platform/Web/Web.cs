@@ -241,7 +241,7 @@ namespace Cytebex.Platform.Web
                 }
 
                 var uri = remoteConfig.ConnectivityCheckURI;
-                var timeout = TimeSpan.FromSeconds((int) remoteConfig.ConnectivityCheckTimeout.Value);
+                var timeout = TimeSpan.FromSeconds(remoteConfig.ConnectivityCheckTimeout.Value);
                 retryCount = remoteConfig.ConnectivityCheckRetryCount;
 
                 Log.Debug(LogEnum.P0438, nameof(PingAsync), uri);

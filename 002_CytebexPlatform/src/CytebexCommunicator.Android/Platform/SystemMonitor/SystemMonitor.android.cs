@@ -49,7 +49,7 @@ namespace Cytebex.Platform.SystemMonitor
             Log.Info(LogEnum.P0171, usageStatsManager.IsAppInactive(Application.Context.PackageName));
 
 #pragma warning disable CA1416
-            if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.P)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.P)
             {
                 Log.Info(LogEnum.P0172, usageStatsManager.AppStandbyBucket);
             }

@@ -368,7 +368,7 @@ public class CommunicationStateMachine : BaseStateMachine, DeviceEntryDelegate, 
 
             deviceServices.LastDiscovered = discoveryTime;
 
-            AdvertisedDeviceData advertisedDeviceData = nonsecureAdvertisedDeviceData = ConvertToAdvertisedDeviceData((ushort)args.JunoAlertStatus);
+            AdvertisedDeviceData advertisedDeviceData = nonsecureAdvertisedDeviceData = ConvertToAdvertisedDeviceData(args.JunoAlertStatus);
 
             deviceEntry = newDeviceEntry;
 

@@ -801,7 +801,7 @@ namespace Cytebex.Platform.IMD.Workflow.Execution
 
             if (status == ResponseStatus.Success && response[0] == 0x60)
             {
-                var headerLength = (long)(len.NumberOfBytesInLength + len.Length + 1);
+                var headerLength = len.NumberOfBytesInLength + len.Length + 1;
 
                 if (headerLength != response.Length)
                 {

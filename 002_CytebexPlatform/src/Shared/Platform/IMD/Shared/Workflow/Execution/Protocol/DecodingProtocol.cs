@@ -33,7 +33,7 @@ namespace Cytebex.Platform.IMD.Workflow.Execution.Protocol
                     {
                         uint byteValue = message[startIndex + i] & 0xFFu;
                         long shiftedValue = byteValue << (8 * i);
-                        length += Convert.ToInt64(shiftedValue);
+                        length += shiftedValue;
                     }
                 }
                 else

@@ -70,7 +70,7 @@ namespace Cytebex.Platform.IMD.Workflow.Execution.Protocol
             //Handled 0-127 obj ids here
             if (value <= sbyte.MaxValue)
             {
-                return new byte[] { (byte)System.Convert.ToUInt16(value) };
+                return new byte[] { (byte)value };
             }
 
             byte C0 = 0;
