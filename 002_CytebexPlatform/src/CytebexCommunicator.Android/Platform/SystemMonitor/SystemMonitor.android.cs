@@ -139,7 +139,7 @@ namespace Cytebex.Platform.SystemMonitor
 
             // Get accessibility zoom level
 #pragma warning disable CA1416
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 24)
+            if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.N)
 #pragma warning restore CA1416
             {
 #pragma warning disable CA1416

@@ -147,7 +147,7 @@ namespace Cytebex.Platform.Security
 
 				if (key == null)
 				{
-					key = GenerateAesKey(256);
+					key = GenerateAesKey(AesKeySizeInBits256);
 					SecureStorage.SetAsync(alias, key.Base64Encode())
                         .GetAwaiter()
                         .GetResult();
@@ -169,7 +169,7 @@ namespace Cytebex.Platform.Security
 
                 if (key == null)
                 {
-                    key = GenerateAesKey(256);
+                    key = GenerateAesKey(AesKeySizeInBits256);
                     SaveKeyInDAO(alias, key.Base64Encode());
                 }
             }
@@ -205,7 +205,7 @@ namespace Cytebex.Platform.Security
 
         private OneTimeEncryptionResult AesEncryptOneTimeUse(byte[] data)
         {
-            byte[] key = GenerateAesKey(256);
+            byte[] key = GenerateAesKey(AesKeySizeInBits256);
             EncryptionResult result = AesEncrypt(data, key);
 
             return new OneTimeEncryptionResult(encryptedBytes: result.EncryptedBytes, key: key);

@@ -57,7 +57,7 @@ namespace Cytebex.Platform.Security
 			for (int i=0; i<data.Length; i++)
 			{
 				var iv = GenerateEcIV(AesGcmIVSizeInBits);
-				var parameters = new AeadParameters(new KeyParameter(relationshipKey), 128, iv, null);
+				var parameters = new AeadParameters(new KeyParameter(relationshipKey), AesGcmMacSizeInBits, iv, null);
 				GcmBlockCipher cipher = new GcmBlockCipher(new AesEngine());
 				cipher.Init(true, parameters);
 
@@ -86,7 +86,7 @@ namespace Cytebex.Platform.Security
                 destinationArray: iv, destinationIndex: 0,
                 length: IvSize);
 
-            var parameters = new AeadParameters(new KeyParameter(relationshipKey), 128, iv, null);
+            var parameters = new AeadParameters(new KeyParameter(relationshipKey), AesGcmMacSizeInBits, iv, null);
             GcmBlockCipher cipher = new GcmBlockCipher(new AesEngine());
             cipher.Init(false, parameters);
             byte[] plainText = new byte[cipher.GetOutputSize(encryptedData.Length - IvSize)];
