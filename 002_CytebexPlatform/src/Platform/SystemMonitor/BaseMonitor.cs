@@ -103,8 +103,6 @@ namespace Cytebex.Platform.SystemMonitor
 
     public virtual void OnEnergySaverStatusChanged(object sender, EnergySaverStatusChangedEventArgs e)
     {
-      var status = e.EnergySaverStatus;
-
       Log.Info(LogEnum.P0163, nameof(OnEnergySaverStatusChanged), EnergySaverStatus == EnergySaverStatus.On);
     }
 

@@ -229,7 +229,6 @@ namespace Cytebex.Platform.Web
             long delay = remoteConfig.ConnectivityCheckInitialDelay; // The initial delay (ms)
             long? retryCount = remoteConfig.ConnectivityCheckRetryCount; //Number of times to retry until conencted. -1 loops forever.
             int attemptCount = 0;
-            HttpResponseMessage httpResponse;
             maxDelay = maxDelay ?? TimeSpan.FromMinutes(1);
 
             while (retryCount == InfiniteRetries || attemptCount < retryCount)
@@ -256,8 +255,7 @@ namespace Cytebex.Platform.Web
                 httpRequest.SetTimeout(timeout);
                 try
                 {
-                    httpResponse = await httpClient.SendAsync(httpRequest, cancellationToken);
-                    return httpResponse;
+                    return await httpClient.SendAsync(httpRequest, cancellationToken);
                 }
                 catch (Exception ex)
                 {
@@ -695,8 +693,7 @@ namespace Cytebex.Platform.Web
                 var bcCert = parser.ReadCertificate(bcCertStream);
                 var subjectPublicKeyInfo = Org.BouncyCastle.X509.SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(bcCert.GetPublicKey());
                 var subjectPublicKeyInfoBytes = subjectPublicKeyInfo.GetEncoded();
-                var subjectPublicKeyBase64Encoded = shaHasher.ComputeHash(subjectPublicKeyInfoBytes).Base64Encode();
-                return subjectPublicKeyBase64Encoded;
+                return shaHasher.ComputeHash(subjectPublicKeyInfoBytes).Base64Encode();
             }
             catch (Exception e)
             {

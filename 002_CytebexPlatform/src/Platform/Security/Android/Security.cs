@@ -102,8 +102,7 @@ namespace Cytebex.Platform.Security
 
         private Javax.Crypto.ISecretKey AndroidRetrieveAesKeyFromKeyStore(string alias)
         {
-            var key = ((Java.Security.KeyStore.SecretKeyEntry)androidKeyStore.GetEntry(alias, null))?.SecretKey;
-            return key;
+            return ((Java.Security.KeyStore.SecretKeyEntry)androidKeyStore.GetEntry(alias, null))?.SecretKey;
         }
 
         private Javax.Crypto.Cipher AndroidGetCipher(Javax.Crypto.CipherMode mode, Javax.Crypto.ISecretKey key, byte[] iv)

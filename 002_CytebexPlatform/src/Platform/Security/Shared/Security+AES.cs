@@ -255,8 +255,7 @@ namespace Cytebex.Platform.Security
                         //Write Cipher Text
                         binaryWriter.Write(cipherText);
 
-                        var encryptionResult = new EncryptionResult(combinedStream.ToArray());
-                        return encryptionResult;
+                        return new EncryptionResult(combinedStream.ToArray());
                     }
                 }
             }

@@ -136,8 +136,7 @@ namespace Cytebex.Platform.Security
         public string GetPrivateKeyAsString(string alias)
         {
             var keyAttribute = alias + PrivateKeySuffix;
-            var pemString = Repository.Get<ISecurityDAO>().SecurityData.GetKey(keyAttribute);
-            return pemString;
+            return Repository.Get<ISecurityDAO>().SecurityData.GetKey(keyAttribute);
         }
 
 		private byte[] GenerateEcRelationshipKey(string privateKeyAlias, string publicKeyAlias, byte[] randomSeed)

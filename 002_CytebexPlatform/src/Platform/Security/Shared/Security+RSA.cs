@@ -40,8 +40,7 @@ namespace Cytebex.Platform.Security
         {
             var modulus = new BigInteger(1, System.Convert.FromBase64String(mod));
             var exponent = new BigInteger(1, System.Convert.FromBase64String(exp));
-            var rsaKeyParams = new RsaKeyParameters(isPrivate, modulus, exponent);
-            return rsaKeyParams;
+            return new RsaKeyParameters(isPrivate, modulus, exponent);
         }
 
         public byte[] RsaEncrypt(AsymmetricKeyParameter keyParameters, byte[] secretMessage)
@@ -60,9 +59,7 @@ namespace Cytebex.Platform.Security
             {
                 var cipher = new Pkcs1Encoding(new RsaEngine());
                 cipher.Init(true, keyParameters);
-                byte[] result = cipher.ProcessBlock(secretMessage, 0, secretMessage.Length);
-
-                return result;
+                return cipher.ProcessBlock(secretMessage, 0, secretMessage.Length);
             }
             catch (Exception ex) when (ex is CryptoException || ex is GeneralSecurityException)
             {
@@ -88,9 +85,7 @@ namespace Cytebex.Platform.Security
             {
                 var cipher = new Pkcs1Encoding(new RsaEngine());
                 cipher.Init(false, keyParameters);
-                byte[] result = cipher.ProcessBlock(encryptedMessage, 0, encryptedMessage.Length);
-
-                return result;
+                return cipher.ProcessBlock(encryptedMessage, 0, encryptedMessage.Length);
             }
             catch (Exception ex) when (ex is CryptoException || ex is GeneralSecurityException)
             {

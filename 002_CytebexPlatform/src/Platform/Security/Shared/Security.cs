@@ -69,8 +69,7 @@ namespace Cytebex.Platform.Security
         private string RetrieveCertificateFromDAO(string alias)
         {
             var securityDAO = Repository.Get<ISecurityDAO>();
-            var cert = securityDAO.SecurityData.GetCertificate(alias);
-            return cert;
+            return securityDAO.SecurityData.GetCertificate(alias);
         }
 
         private void SaveCertificateInDAO(string alias, string certificate)

@@ -50,8 +50,7 @@ namespace Cytebex.Platform.IMD.Workflow.Data
         /// </summary>
         public IEnumerable<DimAttribute> GetAll(int objectId)
         {
-            var result = attributeRepository.Where(attribute => attribute.ObjectId == objectId);
-            return result;
+            return attributeRepository.Where(attribute => attribute.ObjectId == objectId);
         }
 
         public override string ToString()

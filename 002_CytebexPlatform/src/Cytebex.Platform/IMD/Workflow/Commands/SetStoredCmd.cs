@@ -46,8 +46,7 @@ public class SetStoredCmd : DynamicCmd
             payload.AddRange(EncodingProtocol.EncodeLength(attribute.Value.Length));
             payload.AddRange(attribute.Value);
 
-            byte[] p8 = payload.ToArray();
-            Commands = new List<StandardCmd>() { new StandardCmd(RequestType, p8) };
+            Commands = new List<StandardCmd>() { new StandardCmd(RequestType, payload.ToArray()) };
         }
         else
         {

@@ -192,8 +192,7 @@ namespace Cytebex.Platform.IMD.Workflow.Execution.Protocol
                     var attributeId = responseData[responseStartIndex + lengthInfo.NumberOfBytesInLength + objectIdInfo.NumberOfBytesInLength];
                     var attributeLengthInfo = DecodingProtocol.DecodeLength(responseData, responseStartIndex + lengthInfo.NumberOfBytesInLength + objectIdInfo.NumberOfBytesInLength + 1);
                     var failureReasonIndex = responseStartIndex + lengthInfo.NumberOfBytesInLength + objectIdInfo.NumberOfBytesInLength + 1 + attributeLengthInfo.NumberOfBytesInLength;
-                    var failureReason = responseData[failureReasonIndex];
-                    return failureReason;
+                    return responseData[failureReasonIndex];
                 }
                 catch (Exception exc) { Log.Exception("Error decoding failure reason", exc); }
 
