@@ -103,9 +103,7 @@ namespace Cytebex.Platform.SystemMonitor
 
     public virtual void OnEnergySaverStatusChanged(object sender, EnergySaverStatusChangedEventArgs e)
     {
-      var status = e.EnergySaverStatus;
-
-      Log.Info(LogEnum.P0163, nameof(OnEnergySaverStatusChanged), (bool)(EnergySaverStatus == EnergySaverStatus.On));
+      Log.Info(LogEnum.P0163, nameof(OnEnergySaverStatusChanged), EnergySaverStatus == EnergySaverStatus.On);
     }
 
     private void OnBatteryChanged(object sender, BatteryInfoChangedEventArgs e)
@@ -217,10 +215,10 @@ namespace Cytebex.Platform.SystemMonitor
     public void GetFileSystemInfo()
     {
       // FileSystem Info
-      var appDataFile = FileSystem.AppDataDirectory;
+      var appDataDirectory = FileSystem.AppDataDirectory;
       var cacheDirectory = FileSystem.CacheDirectory;
 
-      Log.Info(LogEnum.P0250, nameof(GetFileSystemInfo), appDataFile);
+      Log.Info(LogEnum.P0250, nameof(GetFileSystemInfo), appDataDirectory);
       Log.Info(LogEnum.P0251, nameof(GetFileSystemInfo), cacheDirectory);
     }
 
@@ -249,12 +247,12 @@ namespace Cytebex.Platform.SystemMonitor
       long totalSize = 0;
 
       //add file size
-      foreach (string space in Directory.GetFiles(path))
+      foreach (string file in Directory.GetFiles(path))
       {
         try
         {
-          FileInfo files = new FileInfo(space);
-          totalSize += files.Length;
+          FileInfo fileInfo = new FileInfo(file);
+          totalSize += fileInfo.Length;
         }
         catch (Exception ex)
         {
@@ -263,9 +261,9 @@ namespace Cytebex.Platform.SystemMonitor
       }
 
       //add up the folders
-      foreach (string spaces in Directory.GetDirectories(path))
+      foreach (string directory in Directory.GetDirectories(path))
       {
-        totalSize += CalculateUsedSpace(spaces);
+        totalSize += CalculateUsedSpace(directory);
       }
       return totalSize;
     }

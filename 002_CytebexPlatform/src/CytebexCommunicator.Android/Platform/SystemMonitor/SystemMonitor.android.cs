@@ -49,7 +49,7 @@ namespace Cytebex.Platform.SystemMonitor
             Log.Info(LogEnum.P0171, usageStatsManager.IsAppInactive(Application.Context.PackageName));
 
 #pragma warning disable CA1416
-            if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.P)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.P)
             {
                 Log.Info(LogEnum.P0172, usageStatsManager.AppStandbyBucket);
             }
@@ -139,7 +139,7 @@ namespace Cytebex.Platform.SystemMonitor
 
             // Get accessibility zoom level
 #pragma warning disable CA1416
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 24)
+            if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.N)
 #pragma warning restore CA1416
             {
 #pragma warning disable CA1416

@@ -57,7 +57,7 @@ namespace Cytebex.Platform.Security
 			for (int i=0; i<data.Length; i++)
 			{
 				var iv = GenerateEcIV(AesGcmIVSizeInBits);
-				var parameters = new AeadParameters(new KeyParameter(relationshipKey), 128, iv, null);
+				var parameters = new AeadParameters(new KeyParameter(relationshipKey), AesGcmMacSizeInBits, iv, null);
 				GcmBlockCipher cipher = new GcmBlockCipher(new AesEngine());
 				cipher.Init(true, parameters);
 
@@ -86,7 +86,7 @@ namespace Cytebex.Platform.Security
                 destinationArray: iv, destinationIndex: 0,
                 length: IvSize);
 
-            var parameters = new AeadParameters(new KeyParameter(relationshipKey), 128, iv, null);
+            var parameters = new AeadParameters(new KeyParameter(relationshipKey), AesGcmMacSizeInBits, iv, null);
             GcmBlockCipher cipher = new GcmBlockCipher(new AesEngine());
             cipher.Init(false, parameters);
             byte[] plainText = new byte[cipher.GetOutputSize(encryptedData.Length - IvSize)];
@@ -117,7 +117,7 @@ namespace Cytebex.Platform.Security
 			var pair = RetrieveOrGenerateEcKeyPair(alias);
 
 			var parameters = pair.Private as ECPrivateKeyParameters;
-			return Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(key_size / 8, parameters.D);
+			return Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(EcKeySizeInBits / 8, parameters.D);
 		}
 
 		/// <summary>
@@ -136,8 +136,7 @@ namespace Cytebex.Platform.Security
         public string GetPrivateKeyAsString(string alias)
         {
             var keyAttribute = alias + PrivateKeySuffix;
-            var pemString = Repository.Get<ISecurityDAO>().SecurityData.GetKey(keyAttribute);
-            return pemString;
+            return Repository.Get<ISecurityDAO>().SecurityData.GetKey(keyAttribute);
         }
 
 		private byte[] GenerateEcRelationshipKey(string privateKeyAlias, string publicKeyAlias, byte[] randomSeed)
@@ -189,7 +188,7 @@ namespace Cytebex.Platform.Security
 
         private AsymmetricCipherKeyPair GenerateEcKeyPair()
         {
-            var curveParam = new KeyGenerationParameters(new SecureRandom(), key_size);
+            var curveParam = new KeyGenerationParameters(new SecureRandom(), EcKeySizeInBits);
             var generator = new Org.BouncyCastle.Crypto.Generators.ECKeyPairGenerator();
 
             generator.Init(curveParam);

@@ -8,7 +8,7 @@ namespace Cytebex.Platform.IMD.Workflow.Data
         private List<DimAttribute> attributeRepository = new List<DimAttribute>();
 
         public DateTimeOffset Timestamp { get; } = DateTimeOffset.UtcNow;
-        public bool Commited { get; set; }
+        public bool Committed { get; set; }
 
         public void AddOrUpdate(List<DimAttribute> dimAttributes)
         {
@@ -50,8 +50,7 @@ namespace Cytebex.Platform.IMD.Workflow.Data
         /// </summary>
         public IEnumerable<DimAttribute> GetAll(int objectId)
         {
-            var result = attributeRepository.Where(attribute => attribute.ObjectId == objectId);
-            return result;
+            return attributeRepository.Where(attribute => attribute.ObjectId == objectId);
         }
 
         public override string ToString()
