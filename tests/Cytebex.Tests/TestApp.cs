@@ -24,9 +24,17 @@ public static class TestApp
     public static MainApplication Start()
     {
         Phone.Phone.EndApp();
-        if (Directory.Exists(Home))
+        // A save or log line of the app that ended can still land while its folder is emptied: the delete is tried again
+        for (var attempt = 1; Directory.Exists(Home); attempt++)
         {
-            Directory.Delete(Home, true);
+            try
+            {
+                Directory.Delete(Home, true);
+            }
+            catch (IOException) when (attempt < 20)
+            {
+                Thread.Sleep(50);
+            }
         }
 
         return Phone.Phone.Start(Home);

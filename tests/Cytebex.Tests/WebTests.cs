@@ -149,6 +149,8 @@ public class WebTests
         ServiceUtil.Get<IEvent>().Subscribe(recipient);
         try
         {
+            // the start's own check ends first, so that no check of the network that was up lands after it went off
+            await TestApp.Connectivity(status => status == ConnectivityStatus.ConnectedReachable);
             Connectivity.SetNetwork(false);
             Assert.Equal(ConnectivityStatus.None, ServiceUtil.Get<IConfiguration>().GetConnectivityStatus());
 
