@@ -31,7 +31,7 @@ public class RemoteLogListener : LogListener
     /// <summary>
     /// flushQueue
     /// </summary>
-    private BlockingCollection<LogEntry> persistanceQueue = new(new ConcurrentQueue<LogEntry>());
+    private BlockingCollection<LogEntry> persistenceQueue = new(new ConcurrentQueue<LogEntry>());
     private string zipFileName = default;
     private string mostRecentFileFullPath = string.Empty;
     private long totalBytesWrittenToMostRecentFile = default;
@@ -54,7 +54,7 @@ public class RemoteLogListener : LogListener
     /// Adding cached log to flush queue
     /// </summary>
     /// <param name="logEntry"></param>
-    public override void Write(LogEntry logEntry) => this.persistanceQueue.Add(logEntry);
+    public override void Write(LogEntry logEntry) => this.persistenceQueue.Add(logEntry);
 
     /// <summary>
     /// This will zip the files of the lower size (based on the configuration) and empty the existing cached log file
@@ -209,16 +209,16 @@ public class RemoteLogListener : LogListener
         while (true) // Keep looping until app terminated
         {
             // Try and take the next log
-            var hasValue = this.persistanceQueue.TryTake(out var nextLog, Timeout.Infinite);
+            var hasValue = this.persistenceQueue.TryTake(out var nextLog, Timeout.Infinite);
 
             if (hasValue)
             {
                 var message = this.CreateMessageWithEncryptedArgs(nextLog);
                 var bytesToWrite = Encoding.UTF8.GetByteCount(message);
                 var logsToWrite = new List<string>() { message };
-                while (this.persistanceQueue.Count > 0 && logsToWrite.Count < 10)
+                while (this.persistenceQueue.Count > 0 && logsToWrite.Count < 10)
                 {
-                    var nextLogToWrite = this.persistanceQueue.Take();
+                    var nextLogToWrite = this.persistenceQueue.Take();
                     message = this.CreateMessageWithEncryptedArgs(nextLogToWrite);
                     bytesToWrite += Encoding.UTF8.GetByteCount(message);
                     logsToWrite.Add(message);
